@@ -1,0 +1,7 @@
+namespace BelroNia.Electron.Services
+{
+    public interface IServerUrlOptions
+    {
+        string ServerUrl { get; set; }
+    }
+}

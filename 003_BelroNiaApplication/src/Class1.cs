@@ -1,0 +1,9 @@
+namespace BelroNia.Application
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    public class Class1
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+using System.Threading.Tasks;
+
+namespace BelroNia.Application.Interfaces;
+
+public interface IErrorSender : IDisposable
+{
+    public Task SendError();
+}

@@ -1,0 +1,218 @@
+using System.Globalization;
+using System.Text;
+using BelroNia.Application.Models;
+using BelroNia.Application.Types;
+using BelroNia.Application.ViewModels;
+
+namespace BelroNia.Application.Logic.ExportLogic;
+
+public class ExportLogic
+{
+    /// <summary>
+    /// Returns a WHERE-style condition string. "1=1" matches every record; "Id=-1" is used when
+    /// there are no filters or none matches a known header, so nothing is exported.
+    /// </summary>
+    public string LoadConstraints(RecordModel model)
+    {
+        var recordHeaders = model.RecordHeaders;
+        var builder = new StringBuilder();
+
+        if (model.IsAllRecords == true)
+        {
+            builder.Append("1=1");
+        }
+        else
+        {
+            if (model.Filters?.Count > 0 && recordHeaders.Select(m => m.Id).Intersect(model.Filters.Select(m => m.Id)).Any())
+            {
+                ConstraintBuilder(builder, model.Filters, recordHeaders);
+            }
+            else
+            {
+                builder.Append("Id=-1");
+            }
+        }
+
+        return builder.ToString();
+    }
+
+    /// <summary>
+    /// Filters whose Id has no matching header are skipped without adding " AND ", so the joined
+    /// conditions stay well formed. Conditions are always joined with AND.
+    /// </summary>
+    public void ConstraintBuilder(StringBuilder builder, List<FilterModel> filters,
+        List<RecordHeaderModel> recordHeaderModels)
+    {
+        var isFirst = true;
+        for (var i = 0; i < filters.Count; i++)
+        {
+            var filter = filters[i];
+            var dateFilter = "";
+            
+            if (filter.UnitOptionType is UnitOptionType.DateAfter or UnitOptionType.DateBefore)
+            {
+                try
+                {
+                    // Date filters carry DateTime ticks as text. They are formatted invariantly so
+                    // the text does not depend on the machine culture; if parsing fails,
+                    // dateFilter stays empty.
+                    var dateInTicksAsLong = long.Parse(filter.Value);
+                    var date = new DateTime(dateInTicksAsLong);
+                    dateFilter = date.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); 
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Parse Date Constraint" +e.Message);
+                }
+            }
+            
+            var model =
+                recordHeaderModels.FirstOrDefault(m =>
+                    m.Id == filter.Id);
+            if (model != null)
+            {
+                if (!isFirst)
+                {
+                    builder.Append(" AND ");
+                }
+                else
+                {
+                    isFirst = false;
+                }
+
+                // The MAX(CASE ...) form picks one parameter's value out of the pivoted rows.
+                // Comparing against it needs a grouped query over pv.
+                var pivotExpr = GetPivotExpression(model);
+                switch (filter.UnitOptionType)
+                {
+                    case UnitOptionType.LessThanOrEqual:
+                        builder.AppendFormat(
+                            "{0} <= {1}",
+                            pivotExpr,
+                            NumberOrQuoted(filter.Value));
+                        break;
+                    case UnitOptionType.GreaterThanOrEqual:
+                        builder.AppendFormat(
+                            "{0} >= {1}",
+                            pivotExpr,
+                            NumberOrQuoted(filter.Value));
+                        break;
+                    case UnitOptionType.RangeXY:
+                        var rangeParts = filter.Value.Split(',');
+                        // A range needs exactly two comma-separated parts, for example "10,20"
+                        // gives BETWEEN 10 AND 20. Any other count skips the condition, but the "
+                        // AND " for it has already been appended.
+                        if (rangeParts.Length != 2) continue;
+                        var xValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[0].Trim()) : QuoteIfStringNumber(model, rangeParts[0].Trim());
+                        var yValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[1].Trim()) : QuoteIfStringNumber(model, rangeParts[1].Trim());
+                        builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr, xValue, yValue);
+                        break;
+                    case UnitOptionType.TimespanBefore:
+                        builder.AppendFormat("{0} < {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
+                        break;
+                    case UnitOptionType.DateBefore:
+                        builder.AppendFormat("{0} < {1}", pivotExpr, QuoteIfStringNumber(model, dateFilter));
+                        break;
+                    case UnitOptionType.TimeSpanAfter:
+                        builder.AppendFormat("{0} > {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
+                        break;
+                    case UnitOptionType.DateAfter:
+                        builder.AppendFormat("{0} > {1}", pivotExpr, QuoteIfStringNumber(model, dateFilter));
+                        break;
+                    case UnitOptionType.TimespanRange:
+                        var timespanParts = filter.Value.Split(',');
+                        if (timespanParts.Length != 2) continue;
+                        builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr,  QuoteIfStringNumber(model, timespanParts[0].Trim()),  QuoteIfStringNumber(model, timespanParts[1].Trim()));
+                        break;
+                    case UnitOptionType.DateRange:
+                        var dateRangeParts = filter.Value.Split(',');
+                        if (dateRangeParts.Length != 2) continue;
+
+                        // Unlike the single-date cases, a bad tick value here is not caught and
+                        // makes the whole call throw.
+                        long lowerDateTicks = long.Parse(dateRangeParts[0].Trim());
+                        var lowerDateTime = new DateTime(lowerDateTicks);
+                        var lowerDate = lowerDateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); 
+
+                        long upperDateTicks = long.Parse(dateRangeParts[1].Trim());
+                        var upperDateTime = new DateTime(upperDateTicks);
+                        var upperDate = upperDateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+
+                        builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr, QuoteIfStringNumber(model, lowerDate),  QuoteIfStringNumber(model, upperDate));
+                        break;
+                    case UnitOptionType.Contains:
+                        // Only single quotes are doubled, so a % or _ in the value still acts as a
+                        // LIKE wildcard.
+                        builder.AppendFormat("{0} LIKE '%{1}%'", pivotExpr, EscapeQuotes(filter.Value));
+                        break;
+                    case UnitOptionType.Equals:
+                        builder.AppendFormat("{0} = {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
+                        break;
+                    case UnitOptionType.StartsWith:
+                        builder.AppendFormat("{0} LIKE '{1}%'", pivotExpr, EscapeQuotes(filter.Value));
+                        break;
+                    case UnitOptionType.EndsWith:
+                        builder.AppendFormat("{0} LIKE '%{1}'", pivotExpr, EscapeQuotes(filter.Value));
+                        break;
+                    case UnitOptionType.DoesNotContain:
+                        builder.AppendFormat("{0} NOT LIKE '%{1}%'", pivotExpr, EscapeQuotes(filter.Value));
+                        break;
+                }
+            }
+        }
+    }
+
+
+    /// <summary>
+    /// Numeric headers (FilterType 3) leave valid numbers unquoted. Every other type is always
+    /// quoted as an SQL string, for example O'Brien becomes 'O''Brien'.
+    /// </summary>
+    private string QuoteIfStringNumber(RecordHeaderModel model, string value)
+    {
+        if (model.FilterType == 3)
+        {
+            return NumberOrQuoted(value);
+        }
+
+        return $"'{value.Replace("'", "''")}'";
+    }
+
+    /// <summary>
+    /// Any value that parses as an invariant decimal, such as "1.5e3", is inserted as is. Other
+    /// values become quoted strings.
+    /// </summary>
+    private static string NumberOrQuoted(string value)
+    {
+        if (decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+        {
+            return value;
+        }
+
+        return $"'{EscapeQuotes(value)}'";
+    }
+
+    private static string EscapeQuotes(string value) => value?.Replace("'", "''");
+
+    /// <summary>
+    /// FilterType 3 reads pv.ValueNumeric and 4 reads pv.ValueDateTime. Type 5 and any other type
+    /// read the text column pv.Value.
+    /// </summary>
+    private string GetPivotExpression(RecordHeaderModel model)
+    {
+        // Map FilterType to correct SQL expression
+        if (model.FilterType == 3)
+        {
+            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
+        }
+        else if (model.FilterType == 4)
+        {
+            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueDateTime END)";
+        }
+        else if (model.FilterType == 5)
+        {
+            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)";
+        }
+
+        return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)"; // default to text
+    }
+}

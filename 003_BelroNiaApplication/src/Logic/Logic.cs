@@ -1,0 +1,10 @@
+namespace BelroNia.Application.Logic
+{
+    public class Logic : ILogic
+    {
+        public Logic()
+        {
+
+        }
+    }
+}

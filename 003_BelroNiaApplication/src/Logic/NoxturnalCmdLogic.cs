@@ -1,0 +1,149 @@
+using BelroNia.Application.Models;
+using Serilog;
+using System.Diagnostics;
+
+namespace BelroNia.Application.Logic
+{
+    /// <summary>
+    /// Runs the program once per command and collects its output lines, or its error lines if it
+    /// fails.
+    /// </summary>
+    public class NoxturnalCmdLogic : INoxturnalCmdLogic
+    {
+        private Process _exeProcess;
+        private System.Timers.Timer _timer;
+
+        private IApplicationLogic _applicationLogic;
+
+        public String LorvitorCmdPath = "";
+        private String OutputDir = "";
+        public NoxturnalCmdLogic(IApplicationLogic applicationLogic)
+        {
+            _applicationLogic = applicationLogic;
+        }
+
+        public ProcessStartInfo GenerateStartInfo(String command)
+        {
+
+            ProcessStartInfo startInfo = new ProcessStartInfo
+            {
+                WindowStyle = ProcessWindowStyle.Normal,
+                WorkingDirectory = "c:\\"
+            };
+
+            var applicationPath = _applicationLogic.GetNoxturnalApplicationPath();
+            startInfo.FileName = applicationPath;
+            var arguments = command;
+            Console.WriteLine(arguments);
+            Log.Information("Noxturnal CLI: " + arguments);
+            startInfo.Arguments = arguments;
+            startInfo.UseShellExecute = false;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.RedirectStandardError = true;
+
+            // Not hides the process
+            startInfo.CreateNoWindow = false;
+
+            return startInfo;
+        }
+
+        /// <summary>
+        /// The result is Finished with the stdout lines, or Failed with the stderr lines plus "Time
+        /// Out" on timeout. If an exception is thrown, the task is never completed and the await
+        /// does not return.
+        /// </summary>
+        public async Task<Tuple<RecordProgress, List<String>>> StartProcess(String command)
+        {
+            var startInfo = GenerateStartInfo(command);
+            var finishOutput = new List<String>();
+            var errorOutput = new List<String>();
+            
+            var tcs = new TaskCompletionSource<Tuple<RecordProgress, List<String>>>();
+
+            var progressStatus = RecordProgress.WaitingForAction;
+
+
+            DataReceivedEventHandler outputRecived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
+            {
+                var output = args.Data;
+                if (!string.IsNullOrEmpty(output))
+                {
+                    Log.Information(output);
+                    finishOutput.Add(output);
+                }
+            });
+            DataReceivedEventHandler errorRecived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
+            {
+                Log.Error("Record Failed: " + args.Data);
+                if (!string.IsNullOrEmpty(args.Data))
+                {
+                    errorOutput.Add(args.Data);
+                }
+                // Any stderr event marks the run as failed, including an empty line or the null
+                // that signals end of stream.
+                progressStatus = RecordProgress.Failed;
+            });
+            Process _exeProcess = new Process { StartInfo = startInfo };
+            try
+            {
+                _exeProcess.OutputDataReceived += outputRecived;
+                _exeProcess.ErrorDataReceived += errorRecived;
+
+                // Event: Detect on process close.
+                _exeProcess.EnableRaisingEvents = true;
+
+                _exeProcess.Start();
+
+                // Only stdout is read asynchronously here.
+                _exeProcess.BeginOutputReadLine();
+
+                // The wait is 12 seconds. Kill(true) also ends child processes. If the process has
+                // already exited, Kill may throw, and that exception is ignored.
+                var finished = _exeProcess.WaitForExit(12000);
+
+                if (finished == false & _exeProcess.HasExited == false)
+                {
+                    try {
+                        _exeProcess.Kill(true);
+                    }catch( Exception e1 )
+                    {
+
+                    }
+                    Log.Error("Time Out");
+                    errorOutput.Add("Time Out");
+                    progressStatus = RecordProgress.Failed;
+                }
+
+                // Contain 2 situation. 1. Process Close function was trigger, 2 WaitForExit on conditional Time away.
+                Tuple <RecordProgress, List<String>> noxturnalOutputMessage;
+                // Still WaitingForAction means there was neither a timeout nor any stderr event.
+                if (progressStatus == RecordProgress.WaitingForAction)
+                {
+                    progressStatus = RecordProgress.Finished;
+                    noxturnalOutputMessage = new Tuple<RecordProgress, List<String>>(RecordProgress.Finished, finishOutput);
+                }
+                else
+                {
+                    noxturnalOutputMessage = new Tuple<RecordProgress, List<String>>(RecordProgress.Failed, errorOutput);
+                }
+                Console.WriteLine("noxturnalOutputMessage: " + noxturnalOutputMessage.Item1.ToString() + " Item 2: " + String.Join(',', noxturnalOutputMessage.Item2));
+                tcs.TrySetResult(noxturnalOutputMessage);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e.Message);
+            }
+            finally
+            {
+                _exeProcess.OutputDataReceived -= outputRecived;
+                _exeProcess.ErrorDataReceived -= errorRecived;
+
+                _exeProcess.Dispose();
+                _exeProcess = null;
+            }
+
+
+            return await tcs.Task;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace BelroNia.Application.Models;
+
+public class ExportDataModel
+{
+}

@@ -1,0 +1,24 @@
+using BelroNia.Application.Handlers;
+
+namespace BelroNia.Application.Services;
+/// <summary>
+/// In-process relay that passes export progress and report lists to whoever subscribes.
+/// </summary>
+public class EventBusService : IEventBusService
+{
+	public event EventHandler<int>? ExportProgress;
+
+	public void PublishExportProgress(int message)
+	{
+		// With no subscribers, publishing does nothing.
+		ExportProgress?.Invoke(this, message);
+	}
+
+	public event EventHandler<ReportListHandler>? SendReportList;
+
+	public void PublishReportList(ReportListHandler reportList)
+	{
+		SendReportList?.Invoke(this, reportList);
+	}
+
+}

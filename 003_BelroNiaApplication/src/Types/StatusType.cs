@@ -1,0 +1,9 @@
+namespace BelroNia.Application.Types
+{
+    public enum StatusType
+    {
+        Normal = 1,
+        IsCancelled = 2,
+        IsError = 3
+    }
+}
