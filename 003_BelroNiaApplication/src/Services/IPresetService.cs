@@ -13,7 +13,7 @@ namespace BelroNia.Application.Services
         Task<bool> Delete(int id);
         Task<PresetViewModel> GetPresetById(int id);
         Task<List<PresetViewModel>> GetPresetList();
-        Task<Preset> GetPresetEntityById(int id);
+        Task<Preset?> GetPresetEntityById(int id);
         /// <summary>
         /// Returns an int, presumably an id or count.
         /// </summary>

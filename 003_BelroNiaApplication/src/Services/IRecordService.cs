@@ -1,4 +1,5 @@
 using BelroNia.Application.Dtos;
+using BelroNia.Application.Models;
 using BelroNia.Application.ViewModels;
 using BelroNia.Domain.Entities;
 using System.Linq.Expressions;
@@ -12,7 +13,9 @@ namespace BelroNia.Application.Services
     {
         Task CreateRecord(Record record);
         Task<List<Record>> GetAllRecords();
-        Task<Record> GetRecord(int id);
+        RecordViewModel GetAllRecordsWithParameters();
+        void CreateRecordViewModelFromSQLResult(RecordViewModel viewModel, List<RecordsWithSelectedParametersModel> recWithSelmodel, RecordModel recModel);
+        Task<Record?> GetRecord(int id);
         Task<int?> GetRecordIdFromyUniqueName(string uniqueName);
         Task<List<Record>> GetRecordsByDatasetId(Guid id);
         /// <summary>

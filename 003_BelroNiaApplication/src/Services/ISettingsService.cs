@@ -5,9 +5,15 @@ using System.Threading.Tasks;
 
 namespace BelroNia.Application.Services;
 
+/// <summary>
+/// Scan schedule settings and the startup self-check.
+/// </summary>
 public interface ISettingsService
 {
     public Task<Tuple<RecordProgress, string>> NoxturnalCMDVersion(); 
+    /// <summary>
+    /// Problems come back as ProcessCheckErrorType flags.
+    /// </summary>
     public Task<ProcessCheckModel> ProcessCheck();
 
     public bool CompareVersions(string version1, string version2);

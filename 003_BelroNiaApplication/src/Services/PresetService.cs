@@ -171,14 +171,3 @@ public class PresetService : IPresetService
     }
 
 }
-
-public interface IPresetService : IDisposable
-{
-    Task<List<PresetViewModel>> GetPresetList();
-    Task<PresetViewModel> GetPresetById(int id);
-    Task<Preset?> GetPresetEntityById(int id);
-    Task<int> Import(string file);
-    Task<bool> Delete(int id);
-    Task Export(PresetExportModel model);
-    Task<int> SaveOrUpdatePreset(PresetModel model);
-}

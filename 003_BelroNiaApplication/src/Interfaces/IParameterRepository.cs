@@ -1,0 +1,8 @@
+using BelroNia.Domain.Entities;
+
+namespace BelroNia.Application.Interfaces
+{
+    public interface IParameterRepository : IRepository<Parameter>
+    {
+    }
+}

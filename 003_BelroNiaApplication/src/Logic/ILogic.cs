@@ -1,0 +1,6 @@
+namespace BelroNia.Application.Logic
+{
+    public interface ILogic
+    {
+    }
+}
