@@ -1,0 +1,1 @@
+namespace Microsoft.Data.SqlClient { class X {} }
