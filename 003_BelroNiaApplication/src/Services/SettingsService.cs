@@ -124,7 +124,7 @@ public class SettingsService : ISettingsService
         try
         {
 
-            model.GetDefaultParameters = await _parameterService.GetDefaultParameters(withRemoteRange: true);
+            model.GetDefaultParameters = await _parameterService.GetDefaultParameters(fromDB: true);
         }
         catch (Exception e)
         {

@@ -21,5 +21,19 @@ namespace BelroNia.Application.Types
         DateBefore = 13,
         DateAfter = 14,
 
+        // Names used by the records table and the export for the same values.
+        Before = LessThanOrEqual, IsLessThanOrEqual = LessThanOrEqual,
+        After = GreaterThanOrEqual, IsGreaterThanOrEqual = GreaterThanOrEqual,
+        Interval = RangeXY, IsBetween = RangeXY,
+        IsEqualTo = Equals,
+        BeginsWith = StartsWith,
+        NotContain = DoesNotContain,
+        DateTimeInterval = TimespanRange, IsBetweenNotInclusive = TimespanRange,
+        DateTimeBefore = TimespanBefore, IsBefore = TimespanBefore,
+        DateTimeAfter = TimeSpanAfter, IsAfter = TimeSpanAfter,
+        ExactDateTImeInterval = DateRange, IsBetweenDate = DateRange,
+        ExactDateTimeBefore = DateBefore, IsOnOrBefore = DateBefore,
+        ExactDateTimeAfter = DateAfter, IsOnOrAfter = DateAfter,
+
     }
 }
