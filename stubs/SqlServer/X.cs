@@ -1,1 +1,0 @@
-namespace Microsoft.Data.SqlClient { class X {} }
