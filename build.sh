@@ -1,9 +1,40 @@
 #!/usr/bin/env bash
-# BelroNia build and run commands. Usage: ./build.sh [build|test]
+# BelroNia build and run commands.
+#   ./build.sh build      build every project
+#   ./build.sh test       build and run the tests
+#   ./build.sh start      start the desktop program (001) with the stand-ins from stubs/
+#   ./build.sh autoscan   run the automatic scan (002) once
 set -euo pipefail
 cd "$(dirname "$0")"
+ROOT=$PWD
+BELRONIA_HOME=${BELRONIA_HOME:-$HOME/.belronia}
+export WINDOWS_REGISTRY_FILE=$BELRONIA_HOME/registry.json
+
+# What an installer does on Windows: the install folder with Shared/, and the registry keys
+# (stubs/WindowsRegistry) that point at it and at the Noxturnal stand-in (stubs/Noxturnal).
+install() {
+  mkdir -p "$BELRONIA_HOME/install"
+  [ -d "$BELRONIA_HOME/install/Shared" ] || cp -r "$ROOT/001_BelroNiaElectron/Shared" "$BELRONIA_HOME/install/"
+  cat > "$WINDOWS_REGISTRY_FILE" <<JSON
+{
+  "HKEY_LOCAL_MACHINE\\\\SOFTWARE\\\\WOW6432Node\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Uninstall\\\\{C4A3E306-1109-480E-AE93-42F126566EB0}_is1": { "InstallLocation": "$BELRONIA_HOME/install" },
+  "HKEY_LOCAL_MACHINE\\\\Software\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Uninstall\\\\Noxturnal_is1": { "InstallLocation": "$ROOT/stubs/Noxturnal", "DisplayVersion": "6.3.1.34323" }
+}
+JSON
+}
+
 case "${1:-build}" in
   build) dotnet build BelroNia.sln ;;
   test) dotnet test BelroNia.sln ;;
-  *) echo "usage: $0 [build|test]" >&2; exit 2 ;;
+  start)
+    dotnet build BelroNia.sln
+    install
+    cd 001_BelroNiaElectron && mkdir -p 'c:\'
+    exec dotnet bin/Debug/net10.0/BelroNia.Electron.dll "${@:2}" ;;
+  autoscan)
+    dotnet build 002_AutoScan
+    install
+    cd 002_AutoScan && mkdir -p 'c:\'
+    exec dotnet bin/Debug/net10.0/BelroNia.AutoScan.dll "${@:2}" ;;
+  *) echo "usage: $0 [build|test|start|autoscan]" >&2; exit 2 ;;
 esac

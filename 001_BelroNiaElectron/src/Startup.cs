@@ -128,7 +128,7 @@ namespace BelroNia.Electron
             return Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback;
         }
 
-        public void Configure(IApplicationBuilder app, IHostingEnvironment env)
+        public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
         {
             // Must come first so that exceptions thrown by all later middleware are routed to
             // /Error.

@@ -15,7 +15,6 @@ using BelroNia.Domain.Entities;
 using BelroNia.Application.Types;
 using BelroNia.Infrastructure.Migrations;
 using System.Text.Json;
-using BelroNia.Application.Filters;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using Microsoft.Extensions.Configuration;

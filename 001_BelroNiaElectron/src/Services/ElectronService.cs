@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using BelroNia.Application.Constants;
-using BelroNia.Application.Helper;
 using BelroNia.Application.Logic;
 using BelroNia.Application.Models;
 using BelroNia.Application.Services;
@@ -1003,7 +1002,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         using var scope = scopeFactory.CreateScope();
         var parameterService = scope.ServiceProvider.GetRequiredService<IParameterService>();
-        var result = await parameterService.GetDefaultParametersFromNoxturnal();
+        var result = await parameterService.GetDefaultParametersFromNoxturnal(true);
         if (result == SyncResult.Success)
         {
             await parameterService.ImportDefaultParametersToDatabase();

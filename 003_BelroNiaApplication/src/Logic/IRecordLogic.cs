@@ -63,6 +63,8 @@ namespace BelroNia.Application.Logic
     {
         CompletedWithoutErrors = 1,
         ScanningInProcess = 2,
-        Error = 3
+        Error = 3,
+        Success = CompletedWithoutErrors,
+        ProcessInProgress = ScanningInProcess
     }
 }

@@ -18,6 +18,8 @@ namespace BelroNia.Application.Models
         NoxturnalCLINotWorking = 256,
         UnknownError = 512,
         None = 1024,
-        MimimumVersionNotFulfilled = 2048
+        MimimumVersionNotFulfilled = 2048,
+        NoxturnalNotRunning = 4096,
+        Unkown = UnknownError
     }
 }

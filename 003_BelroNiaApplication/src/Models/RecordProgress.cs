@@ -9,6 +9,8 @@ namespace BelroNia.Application.Models
         InProgress = 2,
         Finished = 3,
         Failed = 4,
-        Cancelled = 5
+        Cancelled = 5,
+        Error = Failed,
+        AnalyzingFolder = Finished
     }
 }

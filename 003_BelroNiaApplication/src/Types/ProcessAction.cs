@@ -7,6 +7,12 @@ namespace BelroNia.Application.Types
         /// </summary>
         Stop = 0,
         RunPartOfCollection,
-        RunAllCollection
+        RunAllCollection,
+        // Forced and reload syncs re-process every record, the automatic scan only new or failed
+        // ones, and exit stops the sync.
+        ForcedSync = RunAllCollection,
+        Reload = RunAllCollection,
+        AutomaticScan = RunPartOfCollection,
+        Exit = Stop
     }
 }
