@@ -9,11 +9,12 @@ cd "$(dirname "$0")"
 ROOT=$PWD
 BELRONIA_HOME=${BELRONIA_HOME:-$HOME/.belronia}
 export WINDOWS_REGISTRY_FILE=$BELRONIA_HOME/registry.json
+APP=$ROOT/001_BelroNiaElectron/bin/Debug/net10.0
 
 # What an installer does on Windows: the install folder with Shared/, and the registry keys
 # (stubs/WindowsRegistry) that point at it and at the Noxturnal stand-in (stubs/Noxturnal).
 install() {
-  mkdir -p "$BELRONIA_HOME/install"
+  mkdir -p "$BELRONIA_HOME/install" "/usr/share/Lorvitor Medical/BelroNia"
   [ -d "$BELRONIA_HOME/install/Shared" ] || cp -r "$ROOT/001_BelroNiaElectron/Shared" "$BELRONIA_HOME/install/"
   cat > "$WINDOWS_REGISTRY_FILE" <<JSON
 {
@@ -29,12 +30,15 @@ case "${1:-build}" in
   start)
     dotnet build BelroNia.sln
     install
-    cd 001_BelroNiaElectron && mkdir -p 'c:\'
-    exec dotnet bin/Debug/net10.0/BelroNia.Electron.dll "${@:2}" ;;
+    [ -d stubs/ElectronHost/node_modules ] || npm ci --prefix stubs/ElectronHost
+    # The app folder is the output folder; 'c:\' in it stands in for the C: drive (NoxturnalCmdLogic).
+    mkdir -p "$APP/c:\\"
+    exec node stubs/ElectronHost/main.js --cwd "$APP" --web-port "${BELRONIA_WEB_PORT:-5000}" \
+      --control-port "${BELRONIA_CONTROL_PORT:-5001}" -- dotnet BelroNia.Electron.dll ;;
   autoscan)
     dotnet build 002_AutoScan
     install
-    cd 002_AutoScan && mkdir -p 'c:\'
-    exec dotnet bin/Debug/net10.0/BelroNia.AutoScan.dll "${@:2}" ;;
+    cd 002_AutoScan/bin/Debug/net10.0 && mkdir -p 'c:\'
+    exec dotnet BelroNia.AutoScan.dll ;;
   *) echo "usage: $0 [build|test|start|autoscan]" >&2; exit 2 ;;
 esac

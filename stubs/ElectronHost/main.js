@@ -15,14 +15,15 @@ const log = (...parts) => {
 };
 
 function parseArgs(argv) {
-    const opts = { cwd: process.cwd(), controlPort: 0, command: [] };
+    const opts = { cwd: process.cwd(), controlPort: 0, webPort: 0, command: [] };
     for (let i = 0; i < argv.length; i++) {
         if (argv[i] === '--') { opts.command = argv.slice(i + 1); break; }
         else if (argv[i] === '--cwd') opts.cwd = argv[++i];
         else if (argv[i] === '--control-port') opts.controlPort = Number(argv[++i]);
+        else if (argv[i] === '--web-port') opts.webPort = Number(argv[++i]);
         else throw new Error(`unknown argument ${argv[i]}`);
     }
-    if (opts.command.length === 0) throw new Error('usage: node main.js --cwd <appdir> [--control-port P] -- <command> [args...]');
+    if (opts.command.length === 0) throw new Error('usage: node main.js --cwd <appdir> [--control-port P] [--web-port M] -- <command> [args...]');
     return opts;
 }
 
@@ -268,7 +269,7 @@ async function main() {
         if (await listen(v6, ports.electron, '::1').then(() => true, () => false)) break;
         await new Promise(r => server.close(r));
     }
-    ports.web = await freePort([ports.electron]);
+    ports.web = opts.webPort || await freePort([ports.electron]);
     const controlServer = http.createServer((req, res) => {
         let body = '';
         req.setEncoding('utf8').on('data', d => { body += d; }).on('end', () => control(req, res, body).catch(err => {
