@@ -39,6 +39,6 @@ case "${1:-build}" in
     dotnet build 002_AutoScan
     install
     cd 002_AutoScan/bin/Debug/net10.0 && mkdir -p 'c:\'
-    exec dotnet BelroNia.AutoScan.dll ;;
+    exec ./BelroNia.AutoScan ;;
   *) echo "usage: $0 [build|test|start|autoscan]" >&2; exit 2 ;;
 esac

@@ -274,15 +274,14 @@ public sealed class ElectronService : IElectronService, IDisposable
         browserWindow.Maximize();
     }
     /// <summary>
-    /// Reads the setting inside the ScanSchedule section under the key
-    /// "ScanSchedule:LastAutomaticScanning". A notification is shown only when automatic scanning
-    /// is "true" and a last-scan value exists.
+    /// Reads the scan schedule where the automatic scan writes it (scan_state.json). A
+    /// notification is shown only when automatic scanning is on and a last-scan value exists.
     /// </summary>
     private void _AutomaticScanLastScanNotify(){
-        var scanSchedule= _applicationLogic.ReadFromConfigurationSection("ScanSchedule");
-        var isAutoScan= scanSchedule["IsAutomaticScanning"];
-        if(!String.IsNullOrEmpty(isAutoScan) && isAutoScan=="true"){
-            var lastTimeString = scanSchedule["ScanSchedule:LastAutomaticScanning"];
+        using var scope = scopeFactory.CreateScope();
+        var scanSchedule = scope.ServiceProvider.GetRequiredService<ISettingsService>().GetScanSchedule();
+        if(scanSchedule.IsAutomaticScanning){
+            var lastTimeString = scanSchedule.LastAutomaticScanning?.ToString();
             if(!String.IsNullOrEmpty(lastTimeString)){
                 var browserWindow = Electron.WindowManager.BrowserWindows.First();
                 var title= "Automated Scan Complete";
@@ -469,9 +468,9 @@ public sealed class ElectronService : IElectronService, IDisposable
             {
                 if (recordId == null)
                     return;
-                // The id arrives as a string. A non-numeric value throws from int.Parse inside
-                // this handler.
-                var recordid2 = int.Parse(recordId as string);
+                // The id arrives as a string or a number. A non-numeric value throws from int.Parse
+                // inside this handler.
+                var recordid2 = int.Parse(recordId.ToString());
                 await OpenStudyInNoxturnal(recordid2);
             });
 
@@ -1042,7 +1041,7 @@ public sealed class ElectronService : IElectronService, IDisposable
 
     /// <summary>
     /// Type 2 requests a report PDF for the study. A missing id becomes -1. The service returns the
-    /// path without its extension, so ".pdf" is appended here.
+    /// path of the PDF.
     /// </summary>
     public async Task<string> GetCLIReport(CLIReportModel model){
         using var scope = scopeFactory.CreateScope();
@@ -1053,7 +1052,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             Arg= model.Name
         };
         var report = await noxturnalCLIservice.CommandCLIHandler(m);
-        return report.PDFPath+".pdf";
+        return report.PDFPath;
     }
     public async Task<NoxturnalCLIViewModel> GetReportList(CLIReportListModel reportList){
         using var scope = scopeFactory.CreateScope();

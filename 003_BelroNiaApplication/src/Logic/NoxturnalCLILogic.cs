@@ -86,7 +86,7 @@ namespace BelroNia.Application.Logic
         }
         /// <summary>
         /// Produces one report into the per-recording folder and returns the path the program is
-        /// expected to write, which is outputDir plus the report name plus "_1".
+        /// expected to write, which is outputDir plus the report name plus "_1.pdf".
         /// </summary>
         public async Task<string> CLI2Report(NoxturnalCLIModel model, String recordingPath)
         {
@@ -108,7 +108,7 @@ namespace BelroNia.Application.Logic
                 Directory.CreateDirectory(outputDir);
             }
 
-            var outputPath = Path.Combine(outputDir, model.Arg + "_1");
+            var outputPath = Path.Combine(outputDir, model.Arg + "_1.pdf");
 
             // A trailing separator is added so that a sibling folder with a matching prefix, for
             // example "Rec1b" next to "Rec1", does not pass the prefix check.
@@ -140,7 +140,7 @@ namespace BelroNia.Application.Logic
                 proccessLogic.FinishHandler += (sender, args) =>
                 {
                     Console.WriteLine("Get Report From directory, convert to JSON");
-                    var outputPath = Path.Combine(outputDir, model.Arg + "_1");
+                    var outputPath = Path.Combine(outputDir, model.Arg + "_1.pdf");
                     tcs.TrySetResult(outputPath);
                 };
                 await proccessLogic.BuildWorkItem();

@@ -1,0 +1,39 @@
+using BelroNia.Application.Constants;
+using BelroNia.Application.Handlers;
+using BelroNia.Application.Logic;
+using BelroNia.Application.Models;
+using BelroNia.Application.Services;
+
+namespace BelroNia.Tests;
+
+public class NoxturnalCLILogicTests
+{
+    private readonly string _recording = NoxturnalStandIn.Recording(Directory.CreateTempSubdirectory().FullName, "Study7",
+        "AHI\tAHI\t12.3\t/h\nSubjectGender\tSubjectGender\tfemale\t\n");
+
+    [Fact]
+    public async Task Lists_the_reports_of_a_recording()
+    {
+        var eventBus = new EventBusService();
+        ReportListHandler? published = null;
+        eventBus.SendReportList += (sender, list) => published = list;
+        var logic = new NoxturnalCLILogic(new PathConstants(), NoxturnalStandIn.ApplicationLogic(), eventBus);
+
+        var status = await logic.CLI2ReportList(new NoxturnalCLIModel { RecordId = 7 }, _recording);
+
+        Assert.Equal(Application.Types.CLIStatus.Finished, status.Status);
+        Assert.Equal(7, published!.Id);
+        Assert.Contains("Sleep Summary", published.ReportList);
+    }
+
+    [Fact]
+    public async Task Makes_a_report_as_PDF()
+    {
+        var logic = new NoxturnalCLILogic(new PathConstants(), NoxturnalStandIn.ApplicationLogic(), new EventBusService());
+
+        var pdf = await logic.CLI2Report(new NoxturnalCLIModel { RecordId = 7, Arg = "Sleep Summary" }, _recording);
+
+        Assert.Equal("Sleep Summary_1.pdf", Path.GetFileName(pdf));
+        Assert.StartsWith("%PDF", File.ReadAllText(pdf));
+    }
+}
