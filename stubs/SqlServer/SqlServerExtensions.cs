@@ -2,6 +2,7 @@
 // the context to Npgsql's provider, with the names lower-cased (as the T-SQL side meets them),
 // SQL Server column types, identity annotations and T-SQL in migrations mapped to PostgreSQL's.
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Metadata;
@@ -80,21 +81,21 @@ namespace Microsoft.EntityFrameworkCore
 
     /// <summary>
     /// Migrations as the SQL Server provider writes them: column types and SqlServer:Identity
-    /// become PostgreSQL's, index filters and Sql operations are translated from T-SQL, and seed
-    /// rows given an Id move the identity past it (IDENTITY_INSERT in SQL Server).
+    /// become PostgreSQL's and index filters and Sql operations are translated from T-SQL.
     /// </summary>
     internal sealed class SqlServerMigrationsSqlGenerator : NpgsqlMigrationsSqlGenerator
     {
+        private static readonly Regex SerialSequence = new(@"pg_get_serial_sequence\('[^']*', '[^']*'\)");
+
         public SqlServerMigrationsSqlGenerator(MigrationsSqlGeneratorDependencies dependencies, INpgsqlSingletonOptions options) : base(dependencies, options) { }
 
         public override IReadOnlyList<MigrationCommand> Generate(IReadOnlyList<MigrationOperation> operations, IModel? model = null, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
         {
-            var mapped = new List<MigrationOperation>();
             foreach (var operation in operations)
             {
                 var columns = operation switch
                 {
-                    CreateTableOperation table => table.Columns.Cast<ColumnOperation>(),
+                    CreateTableOperation create => create.Columns.Cast<ColumnOperation>(),
                     AlterColumnOperation alter => new ColumnOperation[] { alter, alter.OldColumn },
                     ColumnOperation column => new[] { column },
                     _ => Array.Empty<ColumnOperation>()
@@ -116,14 +117,12 @@ namespace Microsoft.EntityFrameworkCore
                 {
                     sql.Sql = TSql.MigrationSql(sql.Sql);
                 }
-                mapped.Add(operation);
-                if (operation is InsertDataOperation insert && insert.Columns.Contains("Id", StringComparer.OrdinalIgnoreCase))
-                {
-                    var table = TSql.Quote(insert.Table.ToLowerInvariant());
-                    mapped.Add(new SqlOperation { Sql = $"SELECT setval(pg_get_serial_sequence({TSql.Literal(table)}, 'id'), MAX(id)) FROM {table};" });
-                }
             }
-            return base.Generate(mapped, model, options);
+            // Npgsql moves the identity past seeded ids with pg_get_serial_sequence('t', 'Id'): the
+            // column name in that literal is lower-cased as well.
+            return base.Generate(operations, model, options).Select(c => !c.CommandText.Contains("pg_get_serial_sequence") ? c
+                : new MigrationCommand(Dependencies.CommandBuilderFactory.Create().Append(SerialSequence.Replace(c.CommandText, m => m.Value.ToLowerInvariant())).Build(),
+                    Dependencies.CurrentContext.Context, Dependencies.Logger, c.TransactionSuppressed)).ToList();
         }
 
         // Database names keep their case (SqlServerNames lower-cases the rest).

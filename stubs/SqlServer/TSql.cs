@@ -205,17 +205,18 @@ END $$;
         internal static string Sql(List<Token> t)
         {
             var sb = new StringBuilder();
+            var space = false;
             for (int i = 0; i < t.Count; i++)
             {
                 var k = t[i];
                 bool next(string text) => i + 1 < t.Count && t[i + 1].Text.Equals(text, StringComparison.OrdinalIgnoreCase);
                 string? text = null;
-                if ((k.Is("dbo") || (k.Kind == 'i' && k.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase))) && next("."))
+                space |= k.Space;
+                if ((k.Is("dbo") || k.Is("master") || (k.Kind == 'i' && k.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase))) && next("."))
                 {
                     i++;
                     continue;
                 }
-                if (k.Is("master") && next(".")) { i++; continue; }
                 if (k.Is("sys") && next(".") && i + 2 < t.Count && SysViews.TryGetValue(t[i + 2].Text, out var view))
                 {
                     i += 2;
@@ -253,8 +254,9 @@ END $$;
                 else if (k.Kind == 'i') text = Quote(k.Text.ToLowerInvariant());
                 else if (k.Kind == 't') text = Quote(k.Text.ToLowerInvariant());
                 else if (k.Kind == 'v') text = k.Text.ToLowerInvariant();
-                if (k.Space && sb.Length > 0) sb.Append(' ');
+                if (space && sb.Length > 0) sb.Append(' ');
                 sb.Append(text ?? k.Text);
+                space = false;
             }
             return sb.ToString();
         }
