@@ -291,6 +291,10 @@ namespace Microsoft.Data.SqlClient
                 int password = t.FindIndex(k => k.Is("PASSWORD"));
                 return $"CREATE ROLE {TSql.Quote(t[2].Text)} LOGIN" + (password < 0 ? "" : " PASSWORD " + t[password + 2].Text);
             }
+            if (t[0].Is("DROP") && t[1].Is("LOGIN"))
+            {
+                return $"DROP ROLE {TSql.Quote(t[2].Text)}";
+            }
             if (t[0].Is("CREATE") && t[1].Is("USER"))
             {
                 return $"GRANT CONNECT ON DATABASE {TSql.Quote(_connection.Inner.Database)} TO " + (t.Any(k => k.Is("LOGIN")) ? Last("LOGIN") : TSql.Quote(t[2].Text));

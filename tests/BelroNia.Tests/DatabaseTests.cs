@@ -1,10 +1,14 @@
 using BelroNia.Application.Constants;
 using BelroNia.Application.Logic;
+using BelroNia.Application.Services;
+using BelroNia.Application.Types;
+using BelroNia.Application.ViewModels;
 using BelroNia.Domain.Entities;
 using BelroNia.Infrastructure.DataAccess;
 using BelroNia.Infrastructure.Persistence;
 using BelroNia.Infrastructure.Repositories;
 using Record = BelroNia.Domain.Entities.Record;
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting.Internal;
@@ -76,14 +80,89 @@ public sealed class DatabaseFixture : IAsyncLifetime
         await ParameterDataAccess(unitOfWork, context).Flush(values, "ParametersValues", 4);
     }
 
+    /// <summary>Logins that the tests made, dropped with the database.</summary>
+    public readonly List<string> Logins = new();
+
     public async Task DisposeAsync()
     {
         await using var context = NewContext();
         await context.Database.EnsureDeletedAsync();
+        await using var connection = new SqlConnection($"Data Source={Server};Integrated Security=True");
+        await connection.OpenAsync();
+        foreach (var login in Logins)
+        {
+            await using var command = new SqlCommand($"DROP LOGIN [{login}]", connection);
+            await command.ExecuteNonQueryAsync();
+        }
     }
 }
 
 [CollectionDefinition("Database")]
 public class DatabaseCollection : ICollectionFixture<DatabaseFixture>
 {
+}
+
+/// <summary>
+/// The database set-up through DatabaseService and DatabaseConfigurationAndModification: logins
+/// and databases of the server (PostgreSQL roles and databases under the stand-in).
+/// </summary>
+[Collection("Database")]
+public class DatabaseTests
+{
+    private readonly DatabaseFixture _db;
+
+    public DatabaseTests(DatabaseFixture db)
+    {
+        _db = db;
+    }
+
+    private DatabaseService Service(out UnitOfWork unitOfWork)
+    {
+        unitOfWork = new UnitOfWork(_db.NewContext());
+        var configuration = new DatabaseConfigurationAndModification(_db.ApplicationLogic, unitOfWork);
+        return new DatabaseService(_db.Configuration, _db.Environment, configuration, unitOfWork, null!, _db.ApplicationLogic, new PathConstants());
+    }
+
+    [Fact]
+    public async Task Migrates_again_with_nothing_to_do()
+    {
+        var service = Service(out var unitOfWork);
+        var configuration = new DatabaseConfigurationAndModification(_db.ApplicationLogic, unitOfWork);
+
+        await service.Migrate();
+
+        Assert.Equal(DatabaseNeedForMigrationType.NoNeedForMigration, configuration.DoesDatabaseVersionSupportCodeBaseVersion(DatabaseFixture.ConnectionString));
+        Assert.Equal(DatabaseNeedForMigrationType.MigrateForNewDatabase, configuration.DoesDatabaseVersionSupportCodeBaseVersion(
+            $"Data Source={DatabaseFixture.Server};Initial Catalog=postgres;Integrated Security=True"));
+    }
+
+    [Fact]
+    public async Task Lists_databases_and_creates_a_user_that_reads_and_writes()
+    {
+        var service = Service(out _);
+        var admin = new DatabaseViewModel();
+        await service.GetConfigForDatabase(admin);
+        Assert.Equal((true, "Connection Success", true, true, true, true), (admin.IsConnection, admin.ConnectionStatus, admin.IsAdmin, admin.IsOwner, admin.HasReadPermission, admin.HasWritePermission));
+        Assert.Contains(DatabaseFixture.Database, admin.Databases);
+
+        var user = "belronia_test_" + Guid.NewGuid().ToString("N")[..8];
+        _db.Logins.Add(user);
+        admin.DatabaseUser = new DatabaseUserViewModel { User = user, Password = "S3cret'pw" };
+        await service.CreateUserWithPermission(admin);
+        Assert.True(admin.DatabaseUser.Success, admin.DatabaseUser.Message);
+
+        var login = new DatabaseViewModel { ServerName = DatabaseFixture.Server, DatabaseName = DatabaseFixture.Database, UserId = user, Password = "S3cret'pw" };
+        await service.Connect(login);
+        Assert.Equal((true, false, false, true, true), (login.IsConnection, login.IsAdmin, login.IsOwner, login.HasReadPermission, login.HasWritePermission));
+        Assert.Contains(DatabaseFixture.Database, login.Databases);
+
+        admin.DatabaseUser = new DatabaseUserViewModel { User = user, Password = "other" };
+        await service.CreateUserWithPermission(admin);
+        Assert.False(admin.DatabaseUser.Success);
+
+        var wrong = new DatabaseViewModel { ServerName = DatabaseFixture.Server, DatabaseName = DatabaseFixture.Database, UserId = user, Password = "wrong" };
+        await service.Connect(wrong);
+        Assert.Equal((false, false), (wrong.IsConnection, wrong.IsAdmin));
+        Assert.Contains("password", wrong.ConnectionStatus);
+    }
 }
