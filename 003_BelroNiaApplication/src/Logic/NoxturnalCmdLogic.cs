@@ -113,6 +113,11 @@ namespace BelroNia.Application.Logic
                     errorOutput.Add("Time Out");
                     progressStatus = RecordProgress.Failed;
                 }
+                else
+                {
+                    // Only the wait without a time-out waits for the redirected output to be read.
+                    _exeProcess.WaitForExit();
+                }
 
                 // Contain 2 situation. 1. Process Close function was trigger, 2 WaitForExit on conditional Time away.
                 Tuple <RecordProgress, List<String>> noxturnalOutputMessage;

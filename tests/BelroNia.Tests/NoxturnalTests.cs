@@ -6,7 +6,7 @@ using BelroNia.Application.Services;
 
 namespace BelroNia.Tests;
 
-public class NoxturnalCLILogicTests
+public class NoxturnalTests
 {
     private readonly string _recording = NoxturnalStandIn.Recording(Directory.CreateTempSubdirectory().FullName, "Study7",
         "AHI\tAHI\t12.3\t/h\nSubjectGender\tSubjectGender\tfemale\t\n");
@@ -35,5 +35,17 @@ public class NoxturnalCLILogicTests
 
         Assert.Equal("Sleep Summary_1.pdf", Path.GetFileName(pdf));
         Assert.StartsWith("%PDF", File.ReadAllText(pdf));
+    }
+
+    [Fact]
+    public async Task Reads_the_version_from_the_help_command()
+    {
+        // NoxturnalCmdLogic runs the tool in "c:\", which the start makes where the program runs.
+        Directory.CreateDirectory("c:\\");
+
+        var result = await new NoxturnalCmdLogic(NoxturnalStandIn.ApplicationLogic()).StartProcess("help");
+
+        Assert.Equal(RecordProgress.Finished, result.Item1);
+        Assert.Equal("6.3.1.34323", result.Item2[0]);
     }
 }
