@@ -3,15 +3,21 @@
 # Installs PostgreSQL if missing, starts it, and creates the role and the database that a
 # SQL Server connection string names. Idempotent.
 #   bash stubs/SqlServer/setup-db.sh ["Data Source=localhost;Initial Catalog=BelroNia;Integrated Security=True"]
-# Without an argument the string is read from 001_BelroNiaElectron/Shared/appsettings.json
-# (ConnectionStrings:productionDB). Integrated Security gives a superuser role named as the OS
+#   bash stubs/SqlServer/setup-db.sh path/to/appsettings.json
+# The string is read from the appsettings.json given, or without an argument from the shipped
+# 001_BelroNiaElectron/Shared/appsettings.json (ConnectionStrings:productionDB). Integrated Security gives a superuser role named as the OS
 # user, reached over the local socket (peer authentication); User ID/Password give a password
 # role with CREATEDB, reached over TCP.
 set -euo pipefail
+[ -f "${1:-}" ] && set -- "$(realpath "$1")"
 cd "$(dirname "$0")/../.."
 
 cs="${1:-}"
 settings=001_BelroNiaElectron/Shared/appsettings.json
+if [ -f "$cs" ]; then
+    settings=$cs
+    cs=""
+fi
 if [ -z "$cs" ] && [ -f "$settings" ]; then
     cs=$(sed -n 's/.*"productionDB"[[:space:]]*:[[:space:]]*"\([^"]*\)".*/\1/p' "$settings" | head -n1)
 fi
@@ -61,8 +67,7 @@ if [ -n "$integrated" ] && [ "$integrated" != "false" ] && [ "$integrated" != "n
         psql_admin -c "CREATE ROLE $(ident "$role") LOGIN SUPERUSER"
     fi
 else
-    # Logins are lower-case roles, as the stand-in maps T-SQL names.
-    role=$(echo "$user" | tr '[:upper:]' '[:lower:]')
+    role="$user"
     if [ -z "$(psql_admin -c "SELECT 1 FROM pg_roles WHERE rolname = $(literal "$role")")" ]; then
         psql_admin -c "CREATE ROLE $(ident "$role") LOGIN CREATEDB PASSWORD $(literal "$password")"
     else
