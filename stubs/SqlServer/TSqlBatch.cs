@@ -279,8 +279,9 @@ namespace Microsoft.Data.SqlClient
 
         /// <summary>
         /// Logins are PostgreSQL roles (the name as written; a Windows login is a role without a
-        /// password), a database user is CONNECT on the database, and schema rights are rights
-        /// on the tables of public, now and to come. GRANT EXECUTE needs nothing: procedures are
+        /// password), a database user is CONNECT on the database (a role of its own that the login
+        /// is a member of when the names differ), and schema rights are rights on the tables of
+        /// public, now and to come. GRANT EXECUTE needs nothing: procedures are
         /// rows that the SELECT right reads.
         /// </summary>
         private string? Principals(List<Token> t)
@@ -297,7 +298,10 @@ namespace Microsoft.Data.SqlClient
             }
             if (t[0].Is("CREATE") && t[1].Is("USER"))
             {
-                return $"GRANT CONNECT ON DATABASE {TSql.Quote(_connection.Inner.Database)} TO " + (t.Any(k => k.Is("LOGIN")) ? Last("LOGIN") : TSql.Quote(t[2].Text));
+                var user = TSql.Quote(t[2].Text);
+                var login = t.Any(k => k.Is("LOGIN")) ? Last("LOGIN") : user;
+                var connect = $"GRANT CONNECT ON DATABASE {TSql.Quote(_connection.Inner.Database)} TO {user}";
+                return user == login ? connect : $"CREATE ROLE {user}; GRANT {user} TO {login}; {connect}";
             }
             if (t[0].Is("GRANT") && t.Any(k => k.Is("OBJECT")))
             {
