@@ -30,6 +30,7 @@ case "${1:-build}" in
   start)
     dotnet build BelroNia.sln
     install
+    bash stubs/SqlServer/setup-db.sh "$BELRONIA_HOME/install/Shared/appsettings.json"
     [ -d stubs/ElectronHost/node_modules ] || npm ci --prefix stubs/ElectronHost
     # The app folder is the output folder; 'c:\' in it stands in for the C: drive (NoxturnalCmdLogic).
     mkdir -p "$APP/c:\\"
@@ -38,6 +39,7 @@ case "${1:-build}" in
   autoscan)
     dotnet build 002_AutoScan
     install
+    bash stubs/SqlServer/setup-db.sh "$BELRONIA_HOME/install/Shared/appsettings.json"
     cd 002_AutoScan/bin/Debug/net10.0 && mkdir -p 'c:\'
     exec ./BelroNia.AutoScan ;;
   *) echo "usage: $0 [build|test|start|autoscan]" >&2; exit 2 ;;
