@@ -44,9 +44,10 @@ namespace BelroNia.Application.Logic
         private readonly CancellationTokenSource _timeoutCts;
         /// <summary>
         /// Filled from both the stdout and stderr callbacks, which can run on different threads, so
-        /// a concurrent collection is used instead of a list.
+        /// a concurrent queue is used instead of a list; it keeps the
+        /// lines in order for ErrorMessage2StatusCode.
         /// </summary>
-        private readonly ConcurrentBag<string> _noxturnalOutput = new ConcurrentBag<string>();
+        private readonly ConcurrentQueue<string> _noxturnalOutput = new ConcurrentQueue<string>();
         private readonly CancellationTokenSource _manualCts = new CancellationTokenSource();
 
         private Process? _process;
@@ -177,7 +178,7 @@ namespace BelroNia.Application.Logic
                 // is Failed rather than Cancelled.
                 if (_timeoutCts.IsCancellationRequested)
                 {
-                    _noxturnalOutput.Add("Time Out");
+                    _noxturnalOutput.Enqueue("Time Out");
                     Log.Warning("Process timed out for {RecordId}", _recordStatus.RecordUniqueId);
                     return RecordProgress.Failed;
                 }
@@ -225,7 +226,7 @@ namespace BelroNia.Application.Logic
             // well.
             if (string.IsNullOrWhiteSpace(e.Data)) return;
 
-            _noxturnalOutput.Add(e.Data);
+            _noxturnalOutput.Enqueue(e.Data);
             Log.Information("{RecordId}: {Line}", _recordStatus.RecordUniqueId, e.Data);
 
             // The flag stops a second matching line from raising the event again. The
@@ -241,7 +242,7 @@ namespace BelroNia.Application.Logic
         {
             if (string.IsNullOrWhiteSpace(e.Data)) return;
 
-            _noxturnalOutput.Add(e.Data);
+            _noxturnalOutput.Enqueue(e.Data);
             Log.Error("{RecordId}: {Line}", _recordStatus.RecordUniqueId, e.Data);
         }
 
