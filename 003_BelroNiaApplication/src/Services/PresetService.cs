@@ -49,8 +49,8 @@ public class PresetService : IPresetService
         return presetList;
     }
     /// <summary>
-    /// Passes null for the parameter list, unlike GetPresetList, which supplies all stored
-    /// parameters.
+    /// Parses the preset's columns and filters against all stored parameters, as GetPresetList
+    /// does.
     /// </summary>
     public async Task<PresetViewModel> GetPresetById(int id)
     {
@@ -59,7 +59,7 @@ public class PresetService : IPresetService
         {
             throw new PresetException("No Parameter found for selected Preset");
         }
-        return new PresetViewModel(preset, null);
+        return new PresetViewModel(preset, (await _parameterRepository.GetAllAsync()).ToList());
     }
 
     public async Task<Preset?> GetPresetEntityById(int id)
