@@ -11,11 +11,6 @@ namespace BelroNia.Infrastructure.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.DropIndex(
-                name: "IX_DataSets_FolderPath",
-                table: "DataSets");
-
-
             migrationBuilder.AddColumn<string>(
                 name: "Description",
                 table: "Presets",
@@ -39,32 +34,6 @@ namespace BelroNia.Infrastructure.Migrations
                 table: "Parameters",
                 type: "nvarchar(150)",
                 nullable: true);
-
-            migrationBuilder.AlterColumn<string>(
-                name: "Name",
-                table: "DataSets",
-                type: "nvarchar(50)",
-                nullable: false,
-                defaultValue: "",
-                oldClrType: typeof(string),
-                oldType: "nvarchar(50)",
-                oldNullable: true);
-
-            migrationBuilder.AlterColumn<string>(
-                name: "FolderPath",
-                table: "DataSets",
-                type: "nvarchar(450)",
-                nullable: false,
-                defaultValue: "",
-                oldClrType: typeof(string),
-                oldType: "nvarchar(450)",
-                oldNullable: true);
-
-            migrationBuilder.CreateIndex(
-                name: "IX_DataSets_FolderPath",
-                table: "DataSets",
-                column: "FolderPath",
-                unique: true);
 
             // The view and the procedures that the data access calls. Each Sql call is a batch of
             // its own, as CREATE VIEW and CREATE PROCEDURE must be. Values come in as parameters;
@@ -231,10 +200,6 @@ END");
             migrationBuilder.Sql("DROP PROCEDURE IF EXISTS [dbo].[get_min_max_values_for_parameter]");
             migrationBuilder.Sql("DROP VIEW IF EXISTS [dbo].[RecordView]");
 
-            migrationBuilder.DropIndex(
-                name: "IX_DataSets_FolderPath",
-                table: "DataSets");
-
             migrationBuilder.DropColumn(
                 name: "Description",
                 table: "Presets");
@@ -251,29 +216,6 @@ END");
                 name: "ParameterUniqueId",
                 table: "Parameters");
 
-            migrationBuilder.AlterColumn<string>(
-                name: "Name",
-                table: "DataSets",
-                type: "nvarchar(50)",
-                nullable: true,
-                oldClrType: typeof(string),
-                oldType: "nvarchar(50)");
-
-            migrationBuilder.AlterColumn<string>(
-                name: "FolderPath",
-                table: "DataSets",
-                type: "nvarchar(450)",
-                nullable: true,
-                oldClrType: typeof(string),
-                oldType: "nvarchar(450)");
-
-
-            migrationBuilder.CreateIndex(
-                name: "IX_DataSets_FolderPath",
-                table: "DataSets",
-                column: "FolderPath",
-                unique: true,
-                filter: "[FolderPath] IS NOT NULL");
         }
     }
 }

@@ -41,14 +41,12 @@ namespace BelroNia.Infrastructure.Migrations
                         .HasColumnType("int");
 
                     b.Property<string>("FolderPath")
-                        .IsRequired()
                         .HasColumnType("nvarchar(450)");
 
                     b.Property<DateTime?>("LastRun")
                         .HasColumnType("datetime2");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("nvarchar(50)");
 
                     b.Property<bool?>("NewParameter")
@@ -63,7 +61,8 @@ namespace BelroNia.Infrastructure.Migrations
                     b.HasKey("Id");
 
                     b.HasIndex("FolderPath")
-                        .IsUnique();
+                        .IsUnique()
+                        .HasFilter("[FolderPath] IS NOT NULL");
 
                     b.ToTable("DataSets");
                 });
