@@ -6,18 +6,28 @@ using Microsoft.Extensions.Hosting.Internal;
 namespace BelroNia.Tests;
 
 /// <summary>
-/// Points the registry stand-in at the Noxturnal stand-in of this checkout and makes recordings
-/// in its format.
+/// Points the registry stand-in at the Noxturnal stand-in of this checkout and at an install
+/// folder holding a copy of Shared/ whose connection string names the database BelroNiaJobs,
+/// and makes recordings in the Noxturnal stand-in's format.
 /// </summary>
 public static class NoxturnalStandIn
 {
     public static readonly string Root = FindRoot();
 
+    public static readonly string InstallLocation = Directory.CreateTempSubdirectory("belronia-install").FullName;
+
     static NoxturnalStandIn()
     {
+        Electron.Program.CopyDirectory(Path.Combine(Root, "001_BelroNiaElectron", "Shared"), Path.Combine(InstallLocation, "Shared"));
+        var settings = Path.Combine(InstallLocation, "Shared", "appsettings.json");
+        File.WriteAllText(settings, File.ReadAllText(settings).Replace("Initial Catalog=BelroNia;", "Initial Catalog=BelroNiaJobs;"));
         var registry = Path.Combine(Path.GetTempPath(), $"belronia-registry-{Environment.ProcessId}.json");
         File.WriteAllText(registry, System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, Dictionary<string, string>>
         {
+            [@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{C4A3E306-1109-480E-AE93-42F126566EB0}_is1"] = new()
+            {
+                ["InstallLocation"] = InstallLocation
+            },
             [@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Uninstall\Noxturnal_is1"] = new()
             {
                 ["InstallLocation"] = Path.Combine(Root, "stubs", "Noxturnal"),

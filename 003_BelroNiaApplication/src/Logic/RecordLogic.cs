@@ -1496,9 +1496,10 @@ namespace BelroNia.Application.Logic
             lock (_RecordsLoadingNoxturnalConfigObj)
             {
                 // first empty the processing - these keys are what is shown in the UI
-                foreach (var keyvalue in _RecordsLoadingNoxturnalConfig)
+                // A copy is walked, as clearing removes entries; the values are the dataset ids.
+                foreach (var keyvalue in _RecordsLoadingNoxturnalConfig.ToList())
                 {
-                    var key = keyvalue.Key;
+                    var key = keyvalue.Value;
                     ClearLoadingConfigDictionary(key);
                     FinishDataset(key);
                 }

@@ -361,7 +361,7 @@ namespace BelroNia.Application.Services
                 {
                     Log.Information("Get Parameters from noxturnal complete");
                     var paramFolderpath = Path.GetFileName(_pathConstants.ParameterListDir);
-                    _RecordLogic.ClearLoadingConfigDictionary(paramFolderpath);
+                    _RecordLogic.ClearLoadingConfigDictionary(_noxturnalCmdConstants.NoxturnalParameterDataset.ToString());
                     _RecordLogic.RemoveFromProcess(paramFolderpath);
                     _RecordLogic.RemoveFromFolderDicInRecordManager(_noxturnalCmdConstants.NoxturnalParameterDataset);
                     tcs.TrySetResult(SyncResult.CompletedWithoutErrors);

@@ -1,0 +1,168 @@
+using BelroNia.Application.Constants;
+using BelroNia.Application.Interfaces;
+using BelroNia.Application.Logic;
+using BelroNia.Application.Models;
+using BelroNia.Application.Services;
+using BelroNia.Application.Types;
+using BelroNia.Application.ViewModels;
+using BelroNia.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace BelroNia.Tests;
+
+/// <summary>
+/// The desktop program's host as Program builds it (its services, settings from the install
+/// folder, database BelroNiaJobs migrated), with the default data copied as at its start.
+/// </summary>
+public sealed class DesktopProgram : IAsyncLifetime
+{
+    public IHost Host = null!;
+
+    public async Task InitializeAsync()
+    {
+        _ = NoxturnalStandIn.Root;
+        Host = Electron.Program.CreateWebHostBuilder(Array.Empty<string>()).Build();
+        using var scope = Host.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<Context>().Database.EnsureDeletedAsync();
+        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().DatabaseMigrate();
+        var paths = new PathConstants();
+        Electron.Program.CopyDirectory(paths.OriginalDefaultData, paths.DefaultData);
+        var parameters = scope.ServiceProvider.GetRequiredService<IParameterService>();
+        Assert.Equal(SyncResult.Success, await parameters.GetDefaultParametersFromNoxturnal(true));
+        await parameters.ImportDefaultParametersToDatabase();
+    }
+
+    public async Task<T> Run<T>(Func<IServiceProvider, Task<T>> job)
+    {
+        using var scope = Host.Services.CreateScope();
+        return await job(scope.ServiceProvider);
+    }
+
+    public Task DisposeAsync()
+    {
+        Host.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+[CollectionDefinition("Program")]
+public class ProgramCollection : ICollectionFixture<DesktopProgram>
+{
+}
+
+[Collection("Program")]
+public class ProgramJobsTests
+{
+    private readonly DesktopProgram _program;
+
+    public ProgramJobsTests(DesktopProgram program)
+    {
+        _program = program;
+    }
+
+    private Task<List<DatastoreViewModel>> Datastores()
+        => _program.Run(s => s.GetRequiredService<IDatastoreService>().GetAllDatastoreItems(false));
+
+    private async Task<string> AddDatastore(string folder)
+    {
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().CreateDataSet(new[] { folder }, m => throw new Exception(m)); return 0; });
+        return (await Datastores()).Single(d => d.FolderPath == folder).Id;
+    }
+
+    [Fact]
+    public async Task Imports_the_default_parameters_from_Noxturnal()
+    {
+        var parameters = await _program.Run(s => s.GetRequiredService<IParameterService>().GetDefaultParameters(true));
+
+        Assert.Equal(23, parameters.Count);
+        Assert.Equal((int)UnitType.NUMBER_STRING, parameters.Single(p => p.Name == "AHI").Type);
+        Assert.Equal((int)UnitType.DATETIME_STRING, parameters.Single(p => p.Name == "RecordingStartDate").Type);
+    }
+
+    [Fact]
+    public async Task Scans_a_datastore_night_by_night_and_keeps_the_error_of_an_unreadable_recording()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        NoxturnalStandIn.Recording(folder, "P1", "AHI\tAHI\t12.3\t/h\nSubjectGender\tSubjectGender\tfemale\t\n");
+        NoxturnalStandIn.Recording(folder, "P2", "AHI\tAHI\t30.1\t/h\n", "AHI\tAHI\t25\t/h\n");
+        NoxturnalStandIn.Recording(folder, "P3", "unreadable");
+        var id = await AddDatastore(folder);
+
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = ProcessAction.RunPartOfCollection, Id = id }); return 0; });
+        var deadline = DateTime.Now.AddSeconds(60);
+        while ((await Datastores()).Single(d => d.Id == id).Status is not ((int)DatasetProgress.Finished or (int)DatasetProgress.Failed) && DateTime.Now < deadline)
+        {
+            await Task.Delay(500);
+        }
+
+        var datastore = (await Datastores()).Single(d => d.Id == id);
+        Assert.Equal((4, 1), (datastore.Done, datastore.Failed));
+        var records = await _program.Run(async s => await s.GetRequiredService<Context>().Records.Where(r => r.DatasetId == new Guid(id))
+            .Select(r => new { r.RecordUniqueName, r.ErrorStatus, AHI = s.GetRequiredService<Context>().ParametersValues.Where(v => v.RecordId == r.Id && v.Parameter.Name == "AHI").Select(v => v.ValueNumeric).FirstOrDefault() })
+            .OrderBy(r => r.RecordUniqueName).ToListAsync());
+        Assert.Equal(new[] { "P1", "P2", "P2_2", "P3" }, records.Select(r => r.RecordUniqueName));
+        Assert.Equal(new decimal?[] { 12.3m, 30.1m, 25m, null }, records.Select(r => r.AHI));
+        Assert.Equal(600, records.Single(r => r.RecordUniqueName == "P3").ErrorStatus);
+    }
+
+    [Fact]
+    public async Task Renames_deactivates_and_removes_a_datastore()
+    {
+        var id = await AddDatastore(Directory.CreateTempSubdirectory().FullName);
+        var datastore = (await Datastores()).Single(d => d.Id == id);
+        datastore.Name = "Renamed";
+        datastore.Active = false;
+
+        await _program.Run(s => s.GetRequiredService<IDatastoreService>().UpdateDatastore(datastore));
+        var active = await _program.Run(s => s.GetRequiredService<IDatastoreService>().GetAllDatastoreItems(true));
+        Assert.Equal("Renamed", (await Datastores()).Single(d => d.Id == id).Name);
+        Assert.DoesNotContain(active, d => d.Id == id);
+
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().Remove(id); return 0; });
+        Assert.DoesNotContain(await Datastores(), d => d.Id == id);
+    }
+
+    [Fact]
+    public async Task Saves_exports_imports_and_deletes_a_preset()
+    {
+        var model = new PresetModel { Name = "Respiratory", Description = "AHI over 15", Data = new() { new PresetDataModel { ParameterName = "AHI", ParameterUniqueId = "AHI", FilterType = 32, FilterModels = new() { new FilterPresetModel { UnitOptionType = UnitOptionType.After, Value = "15", ParameterUniqueIdentifier = "AHI" } } } } };
+        var id = await _program.Run(s => s.GetRequiredService<IPresetService>().SaveOrUpdatePreset(model));
+        await Assert.ThrowsAsync<DbUpdateException>(() => _program.Run(s => s.GetRequiredService<IPresetService>().SaveOrUpdatePreset(new PresetModel { Name = "Respiratory" })));
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "respiratory.belronia");
+
+        await _program.Run(async s => { await s.GetRequiredService<IPresetService>().Export(new PresetExportModel { Id = id, Path = file }); return 0; });
+        Assert.True(await _program.Run(s => s.GetRequiredService<IPresetService>().Delete(id)));
+        var imported = await _program.Run(s => s.GetRequiredService<IPresetService>().Import(file));
+        var preset = await _program.Run(s => s.GetRequiredService<IPresetService>().GetPresetById(imported));
+
+        Assert.Equal(("Respiratory", "AHI over 15"), (preset.Name, preset.Description));
+        Assert.Equal("AHI", preset.Headers.Single().ParameterName);
+        Assert.Equal(("15", UnitOptionType.After), (preset.Filters.Single().Value, preset.Filters.Single().UnitOptionType));
+    }
+
+    [Fact]
+    public async Task Changes_the_type_of_a_parameter()
+    {
+        var ahi = (await _program.Run(s => s.GetRequiredService<IParameterService>().GetDefaultParameters(true))).Single(p => p.Name == "SubjectAge");
+
+        await _program.Run(async s => { await s.GetRequiredService<IParameterService>().UpdateParameterType(ahi.Id, (int)UnitType.STRING); return 0; });
+
+        var changed = (await _program.Run(s => s.GetRequiredService<IParameterService>().GetDefaultParameters(true))).Single(p => p.Id == ahi.Id);
+        Assert.Equal((int)UnitType.STRING, changed.Type);
+    }
+
+    [Fact]
+    public async Task Process_check_passes_with_database_parameters_presets_and_Noxturnal()
+    {
+        // NoxturnalCmdLogic runs the tool in "c:\", which the start makes where the program runs.
+        Directory.CreateDirectory("c:\\");
+
+        var check = await _program.Run(s => s.GetRequiredService<ISettingsService>().ProcessCheck());
+
+        Assert.Equal((ProcessCheckErrorType)0, check.Error);
+        Assert.Equal("(6.3.1.34323)", check.NoxturnalVersion);
+        Assert.Contains(check.Presets, p => p.Name == "default");
+    }
+}
