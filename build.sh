@@ -26,7 +26,10 @@ JSON
 
 case "${1:-build}" in
   build) dotnet build BelroNia.sln ;;
-  test) dotnet test BelroNia.sln ;;
+  test)
+    # The tests' database, BelroNiaTest, on the SQL Server stand-in (PostgreSQL).
+    bash stubs/SqlServer/setup-db.sh "Data Source=localhost;Initial Catalog=BelroNiaTest;Integrated Security=True"
+    dotnet test BelroNia.sln ;;
   start)
     dotnet build BelroNia.sln
     install
