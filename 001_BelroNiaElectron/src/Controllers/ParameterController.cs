@@ -54,10 +54,11 @@ namespace BelroNia.Electron.Controllers
         {
             try
             {
+                // Waited for: the parameter service and its context belong to this request.
                 Task.Factory.StartNew(() =>
                 {
                     _parameterService.ParametersFromNoxturnalToDatabase();
-                });               
+                }).Wait();
             }
             catch (Exception ex)
             {
