@@ -48,4 +48,17 @@ public class NoxturnalTests
         Assert.Equal(RecordProgress.Finished, result.Item1);
         Assert.Equal("6.3.1.34323", result.Item2[0]);
     }
+
+    [Fact]
+    public async Task A_run_that_writes_errors_to_standard_error_fails_with_those_lines()
+    {
+        Directory.CreateDirectory("c:\\");
+        // The output folder given is a file, so the tool stops with an error on standard error.
+        var output = Path.GetTempFileName();
+
+        var result = await new NoxturnalCmdLogic(NoxturnalStandIn.ApplicationLogic()).StartProcess($"/lorvitor /recording \"{_recording}\" /statistics /output \"{output}\"");
+
+        Assert.Equal(RecordProgress.Failed, result.Item1);
+        Assert.Contains(result.Item2, line => line.Contains("FileExistsError"));
+    }
 }

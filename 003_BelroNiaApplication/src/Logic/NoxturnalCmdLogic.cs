@@ -49,8 +49,7 @@ namespace BelroNia.Application.Logic
 
         /// <summary>
         /// The result is Finished with the stdout lines, or Failed with the stderr lines plus "Time
-        /// Out" on timeout. If an exception is thrown, the task is never completed and the await
-        /// does not return.
+        /// Out" on timeout. If an exception is thrown, the task ends with that exception.
         /// </summary>
         public async Task<Tuple<RecordProgress, List<String>>> StartProcess(String command)
         {
@@ -74,14 +73,14 @@ namespace BelroNia.Application.Logic
             });
             DataReceivedEventHandler errorRecived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
             {
-                Log.Error("Record Failed: " + args.Data);
+                // Any stderr line marks the run as failed; an empty line and the null that signals
+                // end of stream do not.
                 if (!string.IsNullOrEmpty(args.Data))
                 {
+                    Log.Error("Record Failed: " + args.Data);
                     errorOutput.Add(args.Data);
+                    progressStatus = RecordProgress.Failed;
                 }
-                // Any stderr event marks the run as failed, including an empty line or the null
-                // that signals end of stream.
-                progressStatus = RecordProgress.Failed;
             });
             Process _exeProcess = new Process { StartInfo = startInfo };
             try
@@ -94,17 +93,20 @@ namespace BelroNia.Application.Logic
 
                 _exeProcess.Start();
 
-                // Only stdout is read asynchronously here.
+                // Both stdout and stderr are read asynchronously.
                 _exeProcess.BeginOutputReadLine();
+                _exeProcess.BeginErrorReadLine();
 
-                // The wait is 12 seconds. Kill(true) also ends child processes. If the process has
-                // already exited, Kill may throw, and that exception is ignored.
+                // The wait is 12 seconds. Kill(true) also ends child processes, and the wait after it
+                // lets the output events end. If the process has already exited, Kill may throw,
+                // and that exception is ignored.
                 var finished = _exeProcess.WaitForExit(12000);
 
                 if (finished == false & _exeProcess.HasExited == false)
                 {
                     try {
                         _exeProcess.Kill(true);
+                        _exeProcess.WaitForExit();
                     }catch( Exception e1 )
                     {
 
@@ -137,6 +139,7 @@ namespace BelroNia.Application.Logic
             catch (Exception e)
             {
                 Log.Error(e.Message);
+                tcs.TrySetException(e);
             }
             finally
             {
