@@ -181,7 +181,8 @@ namespace BelroNia.Application.Logic
             }
             catch (Exception ex)
             {
-                if (FinishHandler != null && RecordStatus == null)
+                // Finished is raised here only when the try body has not raised it already.
+                if (FinishHandler != null && RecordStatus != null && RecordStatus.Status == RecordProgress.InProgress)
                 {
                     RecordStatus.Status = RecordProgress.Failed;
                     var finishArgs = new FinishHandlerArgs()
@@ -204,7 +205,7 @@ namespace BelroNia.Application.Logic
                         ParentId = RecordStatus.ParentId
                     });
                 }
-                Log.Error("BuildWorkItem exception: ", ex.Message);
+                Log.Error("BuildWorkItem exception: {Message}", ex.Message);
             }
         }
 
@@ -228,17 +229,17 @@ namespace BelroNia.Application.Logic
                 // it is still unchanged after the process exits.
                 RecordProgress progressStatus = RecordProgress.WaitingForAction;
 
-                // Any stderr callback, including the final null line, marks the run as Failed.
+                // Any stderr line marks the run as Failed; the final null line does not.
                 DataReceivedEventHandler errorData = (sender, args) =>
                 {
                     try
                     {
-                        Log.Error("Record Failed: " + RecordStatus.RecordUniqueId);
                         if (!string.IsNullOrEmpty(args.Data))
                         {
+                            Log.Error("Record Failed: " + RecordStatus.RecordUniqueId);
                             NoxturnalOutputMessage.Add(args.Data);
+                            progressStatus = RecordProgress.Failed;
                         }
-                        progressStatus = RecordProgress.Failed;
                     }
                     catch (Exception ex)
                     {
@@ -296,9 +297,9 @@ namespace BelroNia.Application.Logic
                 try
                 {
                     _exeProcess.Start();
-                    // Only stdout is read asynchronously, so the errorData handler never receives
-                    // any lines.
+                    // Both stdout and stderr are read asynchronously.
                     _exeProcess.BeginOutputReadLine();
+                    _exeProcess.BeginErrorReadLine();
                     await _exeProcess.WaitForExitAsync(linkedTokenSource.Token);
                     if(progressStatus == RecordProgress.WaitingForAction)              
                        progressStatus = RecordProgress.Finished;
@@ -316,6 +317,8 @@ namespace BelroNia.Application.Logic
                     catch (Exception)
                     {
                     }
+                    // Kill(true) ends the shell and the tool it started.
+                    try { _exeProcess.Kill(true); } catch (Exception) { }
                     
                     if (_timeoutCancellationSource.IsCancellationRequested)
                     {
