@@ -111,6 +111,8 @@ namespace BelroNia.Application.Logic
             catch (Exception ex)
             {
                 Log.Error(ex, "BuildWorkItemAsync failed for {RecordId}", _recordStatus.RecordUniqueId);
+                // A Finished subscriber that throws has had the result already; it is not raised again.
+                if (_recordStatus.Status != RecordProgress.InProgress) return;
                 _recordStatus.Status = RecordProgress.Failed;
                 OnFinished(new FinishHandlerArgs
                 {
