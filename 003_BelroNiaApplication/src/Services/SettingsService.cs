@@ -47,8 +47,7 @@ public class SettingsService : ISettingsService
     public async Task<Tuple<RecordProgress, string>> NoxturnalCMDVersion()
     {
         var res = await _noxturnalLogic.StartProcess(_noxturnalCmdConstants.Help);
-        // Item2 must hold at least one line here, or indexing it throws.
-        if (res.Item1 == RecordProgress.Failed && res.Item2[0].Equals("Time Out"))
+        if (res.Item1 == RecordProgress.Failed && res.Item2.Contains("Time Out"))
         {
             res = await _noxturnalLogic.StartProcess(_noxturnalCmdConstants.Help);
         }
