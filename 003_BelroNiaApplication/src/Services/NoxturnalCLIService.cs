@@ -29,12 +29,13 @@ public class NoxturnalCLIService : INoxturnalCLIService, IDisposable
         try
         {
             // Starts the desktop application registered on this machine with the study path as its
-            // only argument; a failure to launch is only written to the console.
+            // only argument; a failure to launch is written to the console and passed to the caller.
             Process.Start(_applogic.GetNoxturnalApplicationRegisterPath, new[] { path });
         }
         catch (Exception e)
         {
             Console.WriteLine($"Error launching application: {e.Message}");
+            throw;
         }
     }
 
