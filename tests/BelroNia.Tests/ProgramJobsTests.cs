@@ -125,6 +125,25 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Folder_search_reports_its_end_and_stops_when_cancelled_or_the_callback_fails()
+    {
+        var logic = _program.Host.Services.GetRequiredService<IDataStoreLogic>();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var batches = new List<(int, bool)>();
+        Func<List<string>, bool, Task> record = (paths, finished) => { batches.Add((paths.Count, finished)); return Task.CompletedTask; };
+
+        await logic.GetLeafDirectoriesWithNdbFilesAsync(folder, record, 2);
+        NoxturnalStandIn.Recording(folder, "Search1", "AHI\tAHI\t5\t/h\n");
+        NoxturnalStandIn.Recording(folder, "Search2", "AHI\tAHI\t6\t/h\n");
+        await logic.GetLeafDirectoriesWithNdbFilesAsync(folder, record, 2);
+        Assert.Equal(new[] { (0, true), (2, false), (0, true) }, batches);
+
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => logic.GetLeafDirectoriesWithNdbFilesAsync(folder, (paths, finished) => { cts.Cancel(); return Task.CompletedTask; }, 1, cts.Token));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => logic.GetLeafDirectoriesWithNdbFilesAsync(folder, (paths, finished) => finished ? Task.CompletedTask : throw new InvalidOperationException(), 1));
+    }
+
+    [Fact]
     public async Task Saves_exports_imports_and_deletes_a_preset()
     {
         var model = new PresetModel { Name = "Respiratory", Description = "AHI over 15", Data = new() { new PresetDataModel { ParameterName = "AHI", ParameterUniqueId = "AHI", FilterType = 32, FilterModels = new() { new FilterPresetModel { UnitOptionType = UnitOptionType.After, Value = "15", ParameterUniqueIdentifier = "AHI" } } } } };

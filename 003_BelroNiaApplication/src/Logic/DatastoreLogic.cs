@@ -111,7 +111,7 @@ namespace BelroNia.Application.Logic
             // Final flush of any remaining
             async Task flushRemaining(bool isFinished)
             {
-                List<string> pathBatchToSend = null;
+                List<string> pathBatchToSend = new List<string>();
                 lock (batchLock)
                 {
                     if (batchBuffer.Count > 0)
@@ -120,11 +120,11 @@ namespace BelroNia.Application.Logic
                         batchBuffer.Clear();
                     }
                 }
-                if (pathBatchToSend != null && pathBatchToSend.Count > 0)
+                if (pathBatchToSend.Count > 0 || isFinished)
                     await progressCallback(pathBatchToSend,isFinished);
             }
-            // When the buffer is empty at the end, the callback is never called with isFinished
-            // true.
+            // Called with isFinished true even when the buffer is empty at the end, so the caller
+            // learns the search is done.
             await flushRemaining(true);
         }
 
@@ -178,7 +178,7 @@ namespace BelroNia.Application.Logic
             {
                 Console.WriteLine($"Access denied to folder: {currentDir}, skipping. {ex.Message}");
             }
-            catch (Exception ex)
+            catch (IOException ex)
             {
                 Console.WriteLine($"Error processing folder: {currentDir}. {ex.Message}");
             }
