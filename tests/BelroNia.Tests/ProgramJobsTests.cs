@@ -144,6 +144,19 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Stores_the_record_count_of_a_finished_rescan()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        NoxturnalStandIn.Recording(folder, "Rescan1", "AHI\tAHI\t5\t/h\n");
+        NoxturnalStandIn.Recording(folder, "Rescan2", "AHI\tAHI\t6\t/h\n");
+        var id = await AddDatastore(folder);
+
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().UpdateStatus(new Guid(id), (int)DatasetProgress.Finished, 0, null, null); return 0; });
+
+        Assert.Equal(2, (await Datastores()).Single(d => d.Id == id).NewCount);
+    }
+
+    [Fact]
     public async Task Saves_exports_imports_and_deletes_a_preset()
     {
         var model = new PresetModel { Name = "Respiratory", Description = "AHI over 15", Data = new() { new PresetDataModel { ParameterName = "AHI", ParameterUniqueId = "AHI", FilterType = 32, FilterModels = new() { new FilterPresetModel { UnitOptionType = UnitOptionType.After, Value = "15", ParameterUniqueIdentifier = "AHI" } } } } };

@@ -377,15 +377,15 @@ public class DatastoreService : IDatastoreService, IDisposable
     {
         var dataset = await _repository.GetByIdAsync(id);
 
-        // Without a given count the folder is rescanned; here a finished scan is stored negative
-        // and a timed-out one positive, the opposite of the sign used in CreateDataSet.
+        // Without a given count the folder is rescanned; as in CreateDataSet, a timed-out scan is
+        // stored negative, marking it as incomplete.
         if (recordCount == null)
         {
             var fileModel = _datastoreLogic.GetLeafDirectoriesWithNdbFiles(dataset.FolderPath, _noxturnalConstants.DatastoreFolderSearchTimeOut);
 
             int ndbFileCount = fileModel.Paths.Count;
 
-            if (fileModel.IsFinished)
+            if (!fileModel.IsFinished)
             {
                 recordCount = ndbFileCount * -1;
             }
