@@ -157,6 +157,14 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task A_share_whose_host_cannot_be_resolved_is_not_found()
+    {
+        var logic = _program.Host.Services.GetRequiredService<IDataStoreLogic>();
+
+        Assert.False(await logic.CheckIfDirectoryExistWithPing(@"\\no-such-host.invalid\share"));
+    }
+
+    [Fact]
     public async Task Saves_exports_imports_and_deletes_a_preset()
     {
         var model = new PresetModel { Name = "Respiratory", Description = "AHI over 15", Data = new() { new PresetDataModel { ParameterName = "AHI", ParameterUniqueId = "AHI", FilterType = 32, FilterModels = new() { new FilterPresetModel { UnitOptionType = UnitOptionType.After, Value = "15", ParameterUniqueIdentifier = "AHI" } } } } };

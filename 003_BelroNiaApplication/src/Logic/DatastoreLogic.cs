@@ -69,12 +69,20 @@ namespace BelroNia.Application.Logic
             if (path.StartsWith("\\\\"))
             {
 
-                Ping p = new Ping();
+                using Ping p = new Ping();
                 // Uri accepts "\\host\share" and exposes host as Host.
                 Uri u = new Uri(path);
                 string host = u.Host;
-                PingReply r = await p.SendPingAsync(host, 200);
-                if (r.Status == IPStatus.TimedOut)
+                PingReply r = null;
+                try
+                {
+                    r = await p.SendPingAsync(host, 200);
+                }
+                catch (PingException)
+                {
+                    // A host that cannot be resolved falls through to Directory.Exists.
+                }
+                if (r?.Status == IPStatus.TimedOut)
                 {
                     return false;
                 }
