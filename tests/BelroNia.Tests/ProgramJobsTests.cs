@@ -144,6 +144,19 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Refuses_a_drive_root_over_a_stored_datastore()
+    {
+        await AddDatastore(Directory.CreateTempSubdirectory().FullName);
+        var root = Path.GetPathRoot(Path.GetTempPath());
+        var refused = new List<string>();
+
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().CreateDataSet(new[] { root }, refused.Add); return 0; });
+
+        Assert.Contains(root, Assert.Single(refused));
+        Assert.DoesNotContain(await Datastores(), d => d.FolderPath == root);
+    }
+
+    [Fact]
     public async Task Stores_the_record_count_of_a_finished_rescan()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;

@@ -56,8 +56,9 @@ namespace BelroNia.Application.Logic
         private string NormalizePath(string path)
         {
             // The trailing separator is trimmed so "C:\a\" and "C:\a" compare equal, and so the
-            // separator added in the StartsWith checks stops "C:\ab" matching "C:\a".
-            return Path.GetFullPath(path.Trim().TrimEnd(Path.DirectorySeparatorChar)).ToLowerInvariant();
+            // separator added in the StartsWith checks stops "C:\ab" matching "C:\a". It is trimmed
+            // after GetFullPath, so a drive root "C:\" gives "c:" and not the current directory.
+            return Path.GetFullPath(path.Trim()).TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant();
         }
         /// <summary>
         /// For UNC paths, a 200 ms ping is tried first so an unreachable host returns false
