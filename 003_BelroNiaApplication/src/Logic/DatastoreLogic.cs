@@ -268,7 +268,7 @@ namespace BelroNia.Application.Logic
                 if (path.StartsWith("\\\\"))
                 {
 
-                    Ping p = new Ping();
+                    using Ping p = new Ping();
                     Uri u = new Uri(path);
                     string host = u.Host;
                     PingOptions o = new PingOptions();
@@ -305,7 +305,7 @@ namespace BelroNia.Application.Logic
 
         public bool IsComputerReachable(string ipAddress)
         {
-            Process pProcess = new Process
+            using Process pProcess = new Process
             {
                 StartInfo =
                 {
