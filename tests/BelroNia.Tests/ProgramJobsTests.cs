@@ -125,6 +125,59 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Folder_search_reports_its_end_and_stops_when_cancelled_or_the_callback_fails()
+    {
+        var logic = _program.Host.Services.GetRequiredService<IDataStoreLogic>();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var batches = new List<(int, bool)>();
+        Func<List<string>, bool, Task> record = (paths, finished) => { batches.Add((paths.Count, finished)); return Task.CompletedTask; };
+
+        await logic.GetLeafDirectoriesWithNdbFilesAsync(folder, record, 2);
+        NoxturnalStandIn.Recording(folder, "Search1", "AHI\tAHI\t5\t/h\n");
+        NoxturnalStandIn.Recording(folder, "Search2", "AHI\tAHI\t6\t/h\n");
+        await logic.GetLeafDirectoriesWithNdbFilesAsync(folder, record, 2);
+        Assert.Equal(new[] { (0, true), (2, false), (0, true) }, batches);
+
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => logic.GetLeafDirectoriesWithNdbFilesAsync(folder, (paths, finished) => { cts.Cancel(); return Task.CompletedTask; }, 1, cts.Token));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => logic.GetLeafDirectoriesWithNdbFilesAsync(folder, (paths, finished) => finished ? Task.CompletedTask : throw new InvalidOperationException(), 1));
+    }
+
+    [Fact]
+    public async Task Refuses_a_drive_root_over_a_stored_datastore()
+    {
+        await AddDatastore(Directory.CreateTempSubdirectory().FullName);
+        var root = Path.GetPathRoot(Path.GetTempPath());
+        var refused = new List<string>();
+
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().CreateDataSet(new[] { root }, refused.Add); return 0; });
+
+        Assert.Contains(root, Assert.Single(refused));
+        Assert.DoesNotContain(await Datastores(), d => d.FolderPath == root);
+    }
+
+    [Fact]
+    public async Task Stores_the_record_count_of_a_finished_rescan()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        NoxturnalStandIn.Recording(folder, "Rescan1", "AHI\tAHI\t5\t/h\n");
+        NoxturnalStandIn.Recording(folder, "Rescan2", "AHI\tAHI\t6\t/h\n");
+        var id = await AddDatastore(folder);
+
+        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().UpdateStatus(new Guid(id), (int)DatasetProgress.Finished, 0, null, null); return 0; });
+
+        Assert.Equal(2, (await Datastores()).Single(d => d.Id == id).NewCount);
+    }
+
+    [Fact]
+    public async Task A_share_whose_host_cannot_be_resolved_is_not_found()
+    {
+        var logic = _program.Host.Services.GetRequiredService<IDataStoreLogic>();
+
+        Assert.False(await logic.CheckIfDirectoryExistWithPing(@"\\no-such-host.invalid\share"));
+    }
+
+    [Fact]
     public async Task Saves_exports_imports_and_deletes_a_preset()
     {
         var model = new PresetModel { Name = "Respiratory", Description = "AHI over 15", Data = new() { new PresetDataModel { ParameterName = "AHI", ParameterUniqueId = "AHI", FilterType = 32, FilterModels = new() { new FilterPresetModel { UnitOptionType = UnitOptionType.After, Value = "15", ParameterUniqueIdentifier = "AHI" } } } } };

@@ -56,8 +56,9 @@ namespace BelroNia.Application.Logic
         private string NormalizePath(string path)
         {
             // The trailing separator is trimmed so "C:\a\" and "C:\a" compare equal, and so the
-            // separator added in the StartsWith checks stops "C:\ab" matching "C:\a".
-            return Path.GetFullPath(path.Trim().TrimEnd(Path.DirectorySeparatorChar)).ToLowerInvariant();
+            // separator added in the StartsWith checks stops "C:\ab" matching "C:\a". It is trimmed
+            // after GetFullPath, so a drive root "C:\" gives "c:" and not the current directory.
+            return Path.GetFullPath(path.Trim()).TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant();
         }
         /// <summary>
         /// For UNC paths, a 200 ms ping is tried first so an unreachable host returns false
@@ -69,12 +70,20 @@ namespace BelroNia.Application.Logic
             if (path.StartsWith("\\\\"))
             {
 
-                Ping p = new Ping();
+                using Ping p = new Ping();
                 // Uri accepts "\\host\share" and exposes host as Host.
                 Uri u = new Uri(path);
                 string host = u.Host;
-                PingReply r = await p.SendPingAsync(host, 200);
-                if (r.Status == IPStatus.TimedOut)
+                PingReply r = null;
+                try
+                {
+                    r = await p.SendPingAsync(host, 200);
+                }
+                catch (PingException)
+                {
+                    // A host that cannot be resolved falls through to Directory.Exists.
+                }
+                if (r?.Status == IPStatus.TimedOut)
                 {
                     return false;
                 }
@@ -111,7 +120,7 @@ namespace BelroNia.Application.Logic
             // Final flush of any remaining
             async Task flushRemaining(bool isFinished)
             {
-                List<string> pathBatchToSend = null;
+                List<string> pathBatchToSend = new List<string>();
                 lock (batchLock)
                 {
                     if (batchBuffer.Count > 0)
@@ -120,11 +129,11 @@ namespace BelroNia.Application.Logic
                         batchBuffer.Clear();
                     }
                 }
-                if (pathBatchToSend != null && pathBatchToSend.Count > 0)
+                if (pathBatchToSend.Count > 0 || isFinished)
                     await progressCallback(pathBatchToSend,isFinished);
             }
-            // When the buffer is empty at the end, the callback is never called with isFinished
-            // true.
+            // Called with isFinished true even when the buffer is empty at the end, so the caller
+            // learns the search is done.
             await flushRemaining(true);
         }
 
@@ -178,7 +187,7 @@ namespace BelroNia.Application.Logic
             {
                 Console.WriteLine($"Access denied to folder: {currentDir}, skipping. {ex.Message}");
             }
-            catch (Exception ex)
+            catch (IOException ex)
             {
                 Console.WriteLine($"Error processing folder: {currentDir}. {ex.Message}");
             }
@@ -259,7 +268,7 @@ namespace BelroNia.Application.Logic
                 if (path.StartsWith("\\\\"))
                 {
 
-                    Ping p = new Ping();
+                    using Ping p = new Ping();
                     Uri u = new Uri(path);
                     string host = u.Host;
                     PingOptions o = new PingOptions();
@@ -296,7 +305,7 @@ namespace BelroNia.Application.Logic
 
         public bool IsComputerReachable(string ipAddress)
         {
-            Process pProcess = new Process
+            using Process pProcess = new Process
             {
                 StartInfo =
                 {
