@@ -21,8 +21,8 @@ namespace BelroNia.Application.Constants
             get
             {
                 return @"[
-                {""ParameterUniqueId"":""SubjectNameUS"",""ParameterName"":""SubjectID"",""FilterType"":1,""IsIdentifier"":false,""FilterModels"":[]},
-                {""ParameterUniqueId"":""SubjectID"",""ParameterName"":""SubjectNameUS"",""FilterType"":2,""IsIdentifier"":false,""FilterModels"":[]},
+                {""ParameterUniqueId"":""SubjectNameUS"",""ParameterName"":""SubjectNameUS"",""FilterType"":2,""IsIdentifier"":false,""FilterModels"":[]},
+                {""ParameterUniqueId"":""SubjectID"",""ParameterName"":""SubjectID"",""FilterType"":1,""IsIdentifier"":false,""FilterModels"":[]},
                 {""ParameterUniqueId"":""OximetryODI"",""ParameterName"":""OximetryODI"",""FilterType"":3,""IsIdentifier"":false,""FilterModels"":[]},
                 {""ParameterUniqueId"":""AHI"",""ParameterName"":""AHI"",""FilterType"":3,""IsIdentifier"":false,""FilterModels"":[]},
                 {""ParameterUniqueId"":""SubjectHeight"",""ParameterName"":""SubjectHeight"",""FilterType"":1,""IsIdentifier"":false,""FilterModels"":[]},
