@@ -25,7 +25,7 @@ public class DatabaseExportTests
         _db = db;
     }
 
-    private async Task<string> Export(ExportReportType type, ExportType what, FilterModel? filter = null)
+    private async Task<string> Export(ExportReportType type, ExportType what, params FilterModel[] filters)
     {
         var path = Path.Combine(Path.GetTempPath(), $"belronia-export-{Guid.NewGuid():N}" + (type == ExportReportType.CSV ? ".csv" : ".xlsx"));
         var logic = new ParameterValueLogic(new ParamerterTypeParser());
@@ -36,8 +36,8 @@ public class DatabaseExportTests
             OutputPath = path,
             ExportReportType = type,
             Type = what,
-            IsAllRecords = filter is null,
-            Filters = filter is null ? new List<FilterModel>() : new List<FilterModel> { filter },
+            IsAllRecords = filters.Length == 0,
+            Filters = filters.ToList(),
             RecordHeaders = new List<RecordHeaderModel>
             {
                 new() { Id = _db.Number.Id, Name = "AHI", FilterType = 3 },
@@ -82,5 +82,16 @@ public class DatabaseExportTests
         Assert.Equal("Study Id,AHI,RecordingStartDate,SubjectGender", lines[0]);
         Assert.Equal(new[] { "R2,12.25,2024-02-20 22:15:00,F", "R3,30.00,2024-03-05 21:30:00,F" }, lines.Skip(1));
         Assert.Equal(lines, Xlsx(await Export(ExportReportType.Excel, ExportType.All, filter)));
+    }
+
+    [Fact]
+    public async Task Exports_by_day_strictly_between_and_past_a_range_without_two_values()
+    {
+        async Task<string> Names(params FilterModel[] filters)
+            => string.Join(",", Csv(await Export(ExportReportType.CSV, ExportType.SelectedParameters, filters)).Skip(1).Select(l => l[..2]));
+
+        Assert.Equal("R1,R2", await Names(new FilterModel { Id = _db.Date.Id, UnitOptionType = UnitOptionType.IsOnOrBefore, Value = new DateTime(2024, 2, 20).Ticks.ToString() }));
+        Assert.Equal("R2,R3", await Names(new FilterModel { Id = _db.Date.Id, UnitOptionType = UnitOptionType.IsOnOrAfter, Value = new DateTime(2024, 2, 20, 22, 15, 0).Ticks.ToString() }));
+        Assert.Equal("R2", await Names(new FilterModel { Id = _db.Number.Id, UnitOptionType = UnitOptionType.IsBetweenNotInclusive, Value = "5.5,30" }));
     }
 }

@@ -79,6 +79,8 @@ public class DatabaseRecordsTests
         Assert.Equal("R2,R3", await Names(UnitOptionType.After, _db.Number.Id, "12.25"));
         Assert.Equal("R1,R4", await Names(UnitOptionType.Interval, _db.Number.Id, "1,6"));
         Assert.Equal("R2,R3", await Names(UnitOptionType.ExactDateTimeAfter, _db.Date.Id, DatabaseFixture.Day.Ticks.ToString()));
+        Assert.Equal("R1,R2", await Names(UnitOptionType.ExactDateTimeBefore, _db.Date.Id, new DateTime(2024, 2, 20).Ticks.ToString()));
+        Assert.Equal("R2", await Names(UnitOptionType.DateTimeInterval, _db.Number.Id, "5.5,30"));
         Assert.Equal("R1", await Names(UnitOptionType.DateTimeBefore, _db.Date.Id, "2024-02-01"));
         Assert.Equal("R2,R3", await Names(UnitOptionType.Equals, _db.Text.Id, "F"));
         Assert.Equal("R1,R4", await Names(UnitOptionType.Contains, _db.Text.Id, "m"));

@@ -28,7 +28,7 @@ public class RecordDataAccessTests
         Assert.Equal("[7] >= NULL", Constraints(UnitOptionType.After, "5,5", 3));
         Assert.Equal("[7] BETWEEN 1.5 AND 9", Constraints(UnitOptionType.Interval, "1.5,9", 3));
         Assert.Equal("[7] < 3600", Constraints(UnitOptionType.DateTimeBefore, "3600", 52));
-        Assert.Equal("[7] > '2024-01-15 08:30:00'", Constraints(UnitOptionType.ExactDateTimeAfter, Day.Ticks.ToString(), 42));
+        Assert.Equal("CAST([7] AS DATE) >= CAST('2024-01-15 08:30:00' AS DATE)", Constraints(UnitOptionType.ExactDateTimeAfter, Day.Ticks.ToString(), 42));
         Assert.Equal("[7] BETWEEN '2024-01-15 08:30:00' AND '2024-01-16 08:30:00'",
             Constraints(UnitOptionType.ExactDateTImeInterval, $"{Day.Ticks},{Day.AddDays(1).Ticks}", 4));
         Assert.Equal("[7] LIKE '%O''Neil%'", Constraints(UnitOptionType.Contains, "O'Neil", 2));

@@ -294,7 +294,7 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
 
                         case UnitOptionType.IsOnOrBefore:
-                            builder.AppendFormat("{0} < {1}", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
+                            builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
                             break;
 
                         case UnitOptionType.IsAfter:
@@ -302,7 +302,7 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
 
                         case UnitOptionType.IsOnOrAfter:
-                            builder.AppendFormat("{0} > {1}", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
+                            builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
                             break;
 
                         case UnitOptionType.IsBetweenNotInclusive:
@@ -310,7 +310,7 @@ namespace BelroNia.Infrastructure.DataAccess
                             if (btRange.Length != 2) 
                                 continue;
 
-                            builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpression, QuoteIfStringNumber(model, btRange[0].Trim()), QuoteIfStringNumber(model, btRange[1].Trim())); 
+                            builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpression, QuoteIfStringNumber(model, btRange[0].Trim()), QuoteIfStringNumber(model, btRange[1].Trim())); 
                             break;
 
                         case UnitOptionType.IsBetweenDate:

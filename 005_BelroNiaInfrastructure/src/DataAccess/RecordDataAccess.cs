@@ -256,19 +256,19 @@ namespace BelroNia.Infrastructure.DataAccess
                             builder.AppendFormat("{0} < {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.ExactDateTimeBefore:
-                            builder.AppendFormat("{0} < {1}", valueAsString, QuoteIfString(recordHeader, dateValue));
+                            builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", valueAsString, QuoteIfString(recordHeader, dateValue));
                             break;
                         case UnitOptionType.DateTimeAfter:
                             builder.AppendFormat("{0} > {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.ExactDateTimeAfter:
-                            builder.AppendFormat("{0} > {1}", valueAsString, QuoteIfString(recordHeader, dateValue));
+                            builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", valueAsString, QuoteIfString(recordHeader, dateValue));
                             break;
                         case UnitOptionType.DateTimeInterval:
                             var dateParts = filter.Value.Split(',');
                             if (dateParts.Length == 2)
                             {
-                                builder.AppendFormat("{0} BETWEEN {1} AND {2}", valueAsString, QuoteIfString(recordHeader, dateParts[0]), QuoteIfString(recordHeader, dateParts[1]));
+                                builder.AppendFormat("{0} > {1} AND {0} < {2}", valueAsString, QuoteIfString(recordHeader, dateParts[0]), QuoteIfString(recordHeader, dateParts[1]));
                             }
                             break;
                         case UnitOptionType.ExactDateTImeInterval:

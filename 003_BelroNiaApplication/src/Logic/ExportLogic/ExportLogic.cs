@@ -111,18 +111,18 @@ public class ExportLogic
                         builder.AppendFormat("{0} < {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
                         break;
                     case UnitOptionType.DateBefore:
-                        builder.AppendFormat("{0} < {1}", pivotExpr, QuoteIfStringNumber(model, dateFilter));
+                        builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", pivotExpr, QuoteIfStringNumber(model, dateFilter));
                         break;
                     case UnitOptionType.TimeSpanAfter:
                         builder.AppendFormat("{0} > {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
                         break;
                     case UnitOptionType.DateAfter:
-                        builder.AppendFormat("{0} > {1}", pivotExpr, QuoteIfStringNumber(model, dateFilter));
+                        builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", pivotExpr, QuoteIfStringNumber(model, dateFilter));
                         break;
                     case UnitOptionType.TimespanRange:
                         var timespanParts = filter.Value.Split(',');
                         if (timespanParts.Length != 2) continue;
-                        builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr,  QuoteIfStringNumber(model, timespanParts[0].Trim()),  QuoteIfStringNumber(model, timespanParts[1].Trim()));
+                        builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpr,  QuoteIfStringNumber(model, timespanParts[0].Trim()),  QuoteIfStringNumber(model, timespanParts[1].Trim()));
                         break;
                     case UnitOptionType.DateRange:
                         var dateRangeParts = filter.Value.Split(',');
