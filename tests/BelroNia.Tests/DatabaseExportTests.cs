@@ -93,5 +93,7 @@ public class DatabaseExportTests
         Assert.Equal("R1,R2", await Names(new FilterModel { Id = _db.Date.Id, UnitOptionType = UnitOptionType.IsOnOrBefore, Value = new DateTime(2024, 2, 20).Ticks.ToString() }));
         Assert.Equal("R2,R3", await Names(new FilterModel { Id = _db.Date.Id, UnitOptionType = UnitOptionType.IsOnOrAfter, Value = new DateTime(2024, 2, 20, 22, 15, 0).Ticks.ToString() }));
         Assert.Equal("R2", await Names(new FilterModel { Id = _db.Number.Id, UnitOptionType = UnitOptionType.IsBetweenNotInclusive, Value = "5.5,30" }));
+        Assert.Equal("R2,R3", await Names(new FilterModel { Id = _db.Number.Id, UnitOptionType = UnitOptionType.IsGreaterThanOrEqual, Value = "12.25" },
+            new FilterModel { Id = _db.Number.Id, UnitOptionType = UnitOptionType.IsBetween, Value = "10" }));
     }
 }

@@ -38,6 +38,23 @@ public class RecordDataAccessTests
     }
 
     [Fact]
+    public void Joins_a_filter_that_writes_no_condition_with_a_true_term()
+    {
+        string Two(UnitOptionType option, string value) => new RecordDataAccess(null!, null!).LoadConstraints(new RecordModel()
+        {
+            RecordHeaders = new List<RecordHeaderModel> { new RecordHeaderModel { Id = 7, FilterType = 3 } },
+            Filters = new List<FilterModel>
+            {
+                new FilterModel { Id = 7, UnitOptionType = UnitOptionType.Before, Value = "5" },
+                new FilterModel { Id = 7, UnitOptionType = option, Value = value }
+            }
+        });
+
+        Assert.Equal("[7] <= 5 AND 1=1", Two(UnitOptionType.Interval, "5"));
+        Assert.Equal("[7] <= 5 AND 1=1", Two((UnitOptionType)99, "5"));
+    }
+
+    [Fact]
     public void Matches_no_record_when_no_filter_refers_to_a_column()
     {
         var model = new RecordModel()

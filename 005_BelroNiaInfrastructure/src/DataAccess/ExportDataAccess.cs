@@ -267,6 +267,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         builder.Append(" AND ");
 
                     var pivotExpression = GetPivotExpression(model);
+                    var conditionStart = builder.Length;
 
                     switch (filter.UnitOptionType)
                     {
@@ -281,7 +282,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.IsBetween:
                             var range = filter.Value.Split(',');
                             if (range.Length != 2) 
-                                continue;
+                                break;
 
                             var from = QuoteIfStringNumber(model, range[0].Trim());
                             var to = QuoteIfStringNumber(model, range[1].Trim());
@@ -308,7 +309,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.IsBetweenNotInclusive:
                             var btRange = filter.Value.Split(',');
                             if (btRange.Length != 2) 
-                                continue;
+                                break;
 
                             builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpression, QuoteIfStringNumber(model, btRange[0].Trim()), QuoteIfStringNumber(model, btRange[1].Trim())); 
                             break;
@@ -316,7 +317,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.IsBetweenDate:
                             var bt2Range = filter.Value.Split(',');
                             if (bt2Range.Length != 2) 
-                                continue;
+                                break;
 
                             var bt2FirstVal = long.Parse(bt2Range[0].Trim());
                             DateTime bt2FirstDate = new DateTime(bt2FirstVal);
@@ -345,6 +346,11 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.DoesNotContain:
                             builder.AppendFormat("{0} NOT LIKE '%{1}%'", pivotExpression, filter.Value.Replace("'", "''")); break;
                     }
+
+                    // A filter that wrote no condition (a range without exactly two parts, an
+                    // unknown option) restricts nothing, so the " AND " before it still joins a term.
+                    if (builder.Length == conditionStart)
+                        builder.Append("1=1");
                 }
             }
         }

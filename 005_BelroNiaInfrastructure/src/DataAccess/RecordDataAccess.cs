@@ -234,6 +234,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         }
                     }
 
+                    int conditionStart = builder.Length;
                     switch (filter.UnitOptionType)
                     {
                         case UnitOptionType.Before:
@@ -244,8 +245,8 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
                         case UnitOptionType.Interval:
                             // Interval values are "low,high". Any other number of parts writes
-                            // nothing for this filter, even though " AND " has already been
-                            // written.
+                            // no condition for this filter, so 1=1 follows the " AND " written
+                            // before it.
                             var parts = filter.Value.Split(',');
                             if (parts.Length == 2)
                             {
@@ -305,6 +306,13 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.NotContain:
                             builder.AppendFormat("{0} NOT LIKE '%{1}%'", valueAsString, EscapeLiteral(filter.Value));
                             break;
+                    }
+
+                    // A filter that wrote no condition (an interval without exactly two parts, an
+                    // unknown option) restricts nothing.
+                    if (builder.Length == conditionStart)
+                    {
+                        builder.Append("1=1");
                     }
                 }
             }

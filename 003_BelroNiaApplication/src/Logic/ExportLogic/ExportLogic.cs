@@ -83,6 +83,7 @@ public class ExportLogic
                 // The MAX(CASE ...) form picks one parameter's value out of the pivoted rows.
                 // Comparing against it needs a grouped query over pv.
                 var pivotExpr = GetPivotExpression(model);
+                var conditionStart = builder.Length;
                 switch (filter.UnitOptionType)
                 {
                     case UnitOptionType.LessThanOrEqual:
@@ -100,9 +101,9 @@ public class ExportLogic
                     case UnitOptionType.RangeXY:
                         var rangeParts = filter.Value.Split(',');
                         // A range needs exactly two comma-separated parts, for example "10,20"
-                        // gives BETWEEN 10 AND 20. Any other count skips the condition, but the "
-                        // AND " for it has already been appended.
-                        if (rangeParts.Length != 2) continue;
+                        // gives BETWEEN 10 AND 20. Any other count writes no condition, so 1=1
+                        // stands after the " AND " already appended for it.
+                        if (rangeParts.Length != 2) break;
                         var xValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[0].Trim()) : QuoteIfStringNumber(model, rangeParts[0].Trim());
                         var yValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[1].Trim()) : QuoteIfStringNumber(model, rangeParts[1].Trim());
                         builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr, xValue, yValue);
@@ -121,12 +122,12 @@ public class ExportLogic
                         break;
                     case UnitOptionType.TimespanRange:
                         var timespanParts = filter.Value.Split(',');
-                        if (timespanParts.Length != 2) continue;
+                        if (timespanParts.Length != 2) break;
                         builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpr,  QuoteIfStringNumber(model, timespanParts[0].Trim()),  QuoteIfStringNumber(model, timespanParts[1].Trim()));
                         break;
                     case UnitOptionType.DateRange:
                         var dateRangeParts = filter.Value.Split(',');
-                        if (dateRangeParts.Length != 2) continue;
+                        if (dateRangeParts.Length != 2) break;
 
                         // Unlike the single-date cases, a bad tick value here is not caught and
                         // makes the whole call throw.
@@ -157,6 +158,13 @@ public class ExportLogic
                     case UnitOptionType.DoesNotContain:
                         builder.AppendFormat("{0} NOT LIKE '%{1}%'", pivotExpr, EscapeQuotes(filter.Value));
                         break;
+                }
+
+                // A filter that wrote no condition (a range without exactly two parts, an unknown
+                // option) restricts nothing.
+                if (builder.Length == conditionStart)
+                {
+                    builder.Append("1=1");
                 }
             }
         }
