@@ -404,16 +404,16 @@ namespace BelroNia.Infrastructure.DataAccess
                     selectList.Append(", ");
 
                 // Each parameter becomes one pivoted column. MAX picks the single non-null value
-                // per record under GROUP BY. Filter types not listed here add no column.
-                if (recordHeader.FilterType == 3 || recordHeader.FilterType == 5)  // Numeric
+                // per record under GROUP BY. Any other filter type reads the text column.
+                if (recordHeader.FilterType == 3 || recordHeader.FilterType == 5 || recordHeader.FilterType == 32 || recordHeader.FilterType == 52)  // Numeric
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.ValueNumeric END) AS [{0}]", recordHeader.Id);
                 }
-                else if (recordHeader.FilterType == 4)  // DateTime
+                else if (recordHeader.FilterType == 4 || recordHeader.FilterType == 42)  // DateTime
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.ValueDateTime END) AS [{0}]", recordHeader.Id);
                 }
-                else if (recordHeader.FilterType == 1 || recordHeader.FilterType == 2) // string
+                else // string
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.Value END) AS [{0}]", recordHeader.Id);
                 }
