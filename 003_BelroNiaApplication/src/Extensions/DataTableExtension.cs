@@ -7,8 +7,8 @@ public static class DataTableExtension
     public static string SEPERATE_SYMBOL = ";";
 
     /// <summary>
-    /// Fields are separated with SEPERATE_SYMBOL, not commas. Values that contain a comma are
-    /// quoted, but any inner quotes are not doubled.
+    /// Fields are separated with SEPERATE_SYMBOL, not commas. Values that contain a comma or
+    /// SEPERATE_SYMBOL are quoted, with any inner quotes doubled.
     /// </summary>
     public static void ToCSV(this DataTable dtDataTable, string strFilePath)
     {
@@ -33,9 +33,9 @@ public static class DataTableExtension
                 if (!Convert.IsDBNull(dr[i]))
                 {
                     var strValue = dr[i].ToString();
-                    if (strValue.Contains(','))
+                    if (strValue.Contains(',') || strValue.Contains(SEPERATE_SYMBOL))
                     {
-                        strValue = string.Format("\"{0}\"", strValue);
+                        strValue = string.Format("\"{0}\"", strValue.Replace("\"", "\"\""));
                         sw.Write(strValue);
                     }
                     else

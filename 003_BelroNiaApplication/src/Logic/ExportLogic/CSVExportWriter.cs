@@ -42,8 +42,7 @@ namespace BelroNia.Application.Logic.ExportLogic
             if (string.IsNullOrEmpty(input))
                 return string.Empty;
 
-            // A lone carriage return does not trigger quoting.
-            if (input.Contains(",") || input.Contains("\"") || input.Contains("\n"))
+            if (input.Contains(",") || input.Contains("\"") || input.Contains("\n") || input.Contains("\r"))
             {
                 input = input.Replace("\"", "\"\"");
                 return $"\"{input}\"";
