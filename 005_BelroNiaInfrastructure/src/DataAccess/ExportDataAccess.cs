@@ -254,6 +254,7 @@ namespace BelroNia.Infrastructure.DataAccess
                     catch (Exception exception)
                     {
                         Console.WriteLine("Parse Date Constraint" + exception.Message);
+                        throw;
                     }
                 }
 

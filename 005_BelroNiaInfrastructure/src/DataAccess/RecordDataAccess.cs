@@ -219,7 +219,7 @@ namespace BelroNia.Infrastructure.DataAccess
                     string dateValue = "";
                     // Exact date filters carry DateTime ticks as text. For example,
                     // 638000000000000000 ticks formats as an invariant "yyyy-MM-dd HH:mm:ss"
-                    // string. A parse failure is logged and leaves dateValue as "".
+                    // string. A parse failure is logged and rethrown.
                     if (filter.UnitOptionType == UnitOptionType.ExactDateTimeAfter || filter.UnitOptionType == UnitOptionType.ExactDateTimeBefore)
                     {
                         try
@@ -231,6 +231,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         catch (Exception e)
                         {
                             Serilog.Log.Error("Parse Date Constraint", e.Message);
+                            throw;
                         }
                     }
 
@@ -276,8 +277,8 @@ namespace BelroNia.Infrastructure.DataAccess
                             var exDateParts = filter.Value.Split(',');
                             if (exDateParts.Length == 2)
                             {
-                                // Unlike the single exact-date cases, these parses have no catch,
-                                // so malformed ticks throw out of the whole constraint build.
+                                // As in the single exact-date cases, malformed ticks throw out of
+                                // the whole constraint build.
                                 long exTick1 = long.Parse(exDateParts[0].Trim());
                                 DateTime dd1 = new DateTime(exTick1);
                                 var exDate1 = dd1.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);

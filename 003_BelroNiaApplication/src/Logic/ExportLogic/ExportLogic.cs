@@ -54,8 +54,8 @@ public class ExportLogic
                 try
                 {
                     // Date filters carry DateTime ticks as text. They are formatted invariantly so
-                    // the text does not depend on the machine culture; if parsing fails,
-                    // dateFilter stays empty.
+                    // the text does not depend on the machine culture; if parsing fails, the
+                    // error is written out and rethrown.
                     var dateInTicksAsLong = long.Parse(filter.Value);
                     var date = new DateTime(dateInTicksAsLong);
                     dateFilter = date.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); 
@@ -63,6 +63,7 @@ public class ExportLogic
                 catch (Exception e)
                 {
                     Console.WriteLine("Parse Date Constraint" +e.Message);
+                    throw;
                 }
             }
             
@@ -129,8 +130,8 @@ public class ExportLogic
                         var dateRangeParts = filter.Value.Split(',');
                         if (dateRangeParts.Length != 2) break;
 
-                        // Unlike the single-date cases, a bad tick value here is not caught and
-                        // makes the whole call throw.
+                        // As in the single-date cases, a bad tick value makes the whole call
+                        // throw.
                         long lowerDateTicks = long.Parse(dateRangeParts[0].Trim());
                         var lowerDateTime = new DateTime(lowerDateTicks);
                         var lowerDate = lowerDateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); 
