@@ -203,23 +203,23 @@ public class ExportLogic
     private static string EscapeQuotes(string value) => value?.Replace("'", "''");
 
     /// <summary>
-    /// FilterType 3 reads pv.ValueNumeric and 4 reads pv.ValueDateTime. Type 5 and any other type
-    /// read the text column pv.Value.
+    /// FilterTypes 3, 32, 5 and 52 read pv.ValueNumeric, 4 and 42 read pv.ValueDateTime. Any other
+    /// type reads the text column pv.Value.
     /// </summary>
     private string GetPivotExpression(RecordHeaderModel model)
     {
         // Map FilterType to correct SQL expression
-        if (model.FilterType == 3)
+        if (model.FilterType == 3 || model.FilterType == 32)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
-        else if (model.FilterType == 4)
+        else if (model.FilterType == 4 || model.FilterType == 42)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueDateTime END)";
         }
-        else if (model.FilterType == 5)
+        else if (model.FilterType == 5 || model.FilterType == 52)
         {
-            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)";
+            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
 
         return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)"; // default to text
