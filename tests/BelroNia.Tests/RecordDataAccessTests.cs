@@ -28,13 +28,30 @@ public class RecordDataAccessTests
         Assert.Equal("[7] >= NULL", Constraints(UnitOptionType.After, "5,5", 3));
         Assert.Equal("[7] BETWEEN 1.5 AND 9", Constraints(UnitOptionType.Interval, "1.5,9", 3));
         Assert.Equal("[7] < 3600", Constraints(UnitOptionType.DateTimeBefore, "3600", 52));
-        Assert.Equal("[7] > '2024-01-15 08:30:00'", Constraints(UnitOptionType.ExactDateTimeAfter, Day.Ticks.ToString(), 42));
+        Assert.Equal("CAST([7] AS DATE) >= CAST('2024-01-15 08:30:00' AS DATE)", Constraints(UnitOptionType.ExactDateTimeAfter, Day.Ticks.ToString(), 42));
         Assert.Equal("[7] BETWEEN '2024-01-15 08:30:00' AND '2024-01-16 08:30:00'",
             Constraints(UnitOptionType.ExactDateTImeInterval, $"{Day.Ticks},{Day.AddDays(1).Ticks}", 4));
         Assert.Equal("[7] LIKE '%O''Neil%'", Constraints(UnitOptionType.Contains, "O'Neil", 2));
         Assert.Equal("[7] = 'M'", Constraints(UnitOptionType.Equals, "M", 2));
         Assert.Equal("[7] LIKE 'A%'", Constraints(UnitOptionType.StartsWith, "A", 2));
         Assert.Equal("[7] NOT LIKE '%x%'", Constraints(UnitOptionType.NotContain, "x", 1));
+    }
+
+    [Fact]
+    public void Joins_a_filter_that_writes_no_condition_with_a_true_term()
+    {
+        string Two(UnitOptionType option, string value) => new RecordDataAccess(null!, null!).LoadConstraints(new RecordModel()
+        {
+            RecordHeaders = new List<RecordHeaderModel> { new RecordHeaderModel { Id = 7, FilterType = 3 } },
+            Filters = new List<FilterModel>
+            {
+                new FilterModel { Id = 7, UnitOptionType = UnitOptionType.Before, Value = "5" },
+                new FilterModel { Id = 7, UnitOptionType = option, Value = value }
+            }
+        });
+
+        Assert.Equal("[7] <= 5 AND 1=1", Two(UnitOptionType.Interval, "5"));
+        Assert.Equal("[7] <= 5 AND 1=1", Two((UnitOptionType)99, "5"));
     }
 
     [Fact]

@@ -254,6 +254,7 @@ namespace BelroNia.Infrastructure.DataAccess
                     catch (Exception exception)
                     {
                         Console.WriteLine("Parse Date Constraint" + exception.Message);
+                        throw;
                     }
                 }
 
@@ -267,6 +268,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         builder.Append(" AND ");
 
                     var pivotExpression = GetPivotExpression(model);
+                    var conditionStart = builder.Length;
 
                     switch (filter.UnitOptionType)
                     {
@@ -281,7 +283,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.IsBetween:
                             var range = filter.Value.Split(',');
                             if (range.Length != 2) 
-                                continue;
+                                break;
 
                             var from = QuoteIfStringNumber(model, range[0].Trim());
                             var to = QuoteIfStringNumber(model, range[1].Trim());
@@ -294,7 +296,7 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
 
                         case UnitOptionType.IsOnOrBefore:
-                            builder.AppendFormat("{0} < {1}", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
+                            builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
                             break;
 
                         case UnitOptionType.IsAfter:
@@ -302,21 +304,21 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
 
                         case UnitOptionType.IsOnOrAfter:
-                            builder.AppendFormat("{0} > {1}", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
+                            builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", pivotExpression, QuoteIfStringNumber(model, transformedValue)); 
                             break;
 
                         case UnitOptionType.IsBetweenNotInclusive:
                             var btRange = filter.Value.Split(',');
                             if (btRange.Length != 2) 
-                                continue;
+                                break;
 
-                            builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpression, QuoteIfStringNumber(model, btRange[0].Trim()), QuoteIfStringNumber(model, btRange[1].Trim())); 
+                            builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpression, QuoteIfStringNumber(model, btRange[0].Trim()), QuoteIfStringNumber(model, btRange[1].Trim())); 
                             break;
 
                         case UnitOptionType.IsBetweenDate:
                             var bt2Range = filter.Value.Split(',');
                             if (bt2Range.Length != 2) 
-                                continue;
+                                break;
 
                             var bt2FirstVal = long.Parse(bt2Range[0].Trim());
                             DateTime bt2FirstDate = new DateTime(bt2FirstVal);
@@ -345,6 +347,11 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.DoesNotContain:
                             builder.AppendFormat("{0} NOT LIKE '%{1}%'", pivotExpression, filter.Value.Replace("'", "''")); break;
                     }
+
+                    // A filter that wrote no condition (a range without exactly two parts, an
+                    // unknown option) restricts nothing, so the " AND " before it still joins a term.
+                    if (builder.Length == conditionStart)
+                        builder.Append("1=1");
                 }
             }
         }

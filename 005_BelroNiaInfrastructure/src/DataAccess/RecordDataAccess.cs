@@ -219,7 +219,7 @@ namespace BelroNia.Infrastructure.DataAccess
                     string dateValue = "";
                     // Exact date filters carry DateTime ticks as text. For example,
                     // 638000000000000000 ticks formats as an invariant "yyyy-MM-dd HH:mm:ss"
-                    // string. A parse failure is logged and leaves dateValue as "".
+                    // string. A parse failure is logged and rethrown.
                     if (filter.UnitOptionType == UnitOptionType.ExactDateTimeAfter || filter.UnitOptionType == UnitOptionType.ExactDateTimeBefore)
                     {
                         try
@@ -231,9 +231,11 @@ namespace BelroNia.Infrastructure.DataAccess
                         catch (Exception e)
                         {
                             Serilog.Log.Error("Parse Date Constraint", e.Message);
+                            throw;
                         }
                     }
 
+                    int conditionStart = builder.Length;
                     switch (filter.UnitOptionType)
                     {
                         case UnitOptionType.Before:
@@ -244,8 +246,8 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
                         case UnitOptionType.Interval:
                             // Interval values are "low,high". Any other number of parts writes
-                            // nothing for this filter, even though " AND " has already been
-                            // written.
+                            // no condition for this filter, so 1=1 follows the " AND " written
+                            // before it.
                             var parts = filter.Value.Split(',');
                             if (parts.Length == 2)
                             {
@@ -256,27 +258,27 @@ namespace BelroNia.Infrastructure.DataAccess
                             builder.AppendFormat("{0} < {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.ExactDateTimeBefore:
-                            builder.AppendFormat("{0} < {1}", valueAsString, QuoteIfString(recordHeader, dateValue));
+                            builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", valueAsString, QuoteIfString(recordHeader, dateValue));
                             break;
                         case UnitOptionType.DateTimeAfter:
                             builder.AppendFormat("{0} > {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.ExactDateTimeAfter:
-                            builder.AppendFormat("{0} > {1}", valueAsString, QuoteIfString(recordHeader, dateValue));
+                            builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", valueAsString, QuoteIfString(recordHeader, dateValue));
                             break;
                         case UnitOptionType.DateTimeInterval:
                             var dateParts = filter.Value.Split(',');
                             if (dateParts.Length == 2)
                             {
-                                builder.AppendFormat("{0} BETWEEN {1} AND {2}", valueAsString, QuoteIfString(recordHeader, dateParts[0]), QuoteIfString(recordHeader, dateParts[1]));
+                                builder.AppendFormat("{0} > {1} AND {0} < {2}", valueAsString, QuoteIfString(recordHeader, dateParts[0]), QuoteIfString(recordHeader, dateParts[1]));
                             }
                             break;
                         case UnitOptionType.ExactDateTImeInterval:
                             var exDateParts = filter.Value.Split(',');
                             if (exDateParts.Length == 2)
                             {
-                                // Unlike the single exact-date cases, these parses have no catch,
-                                // so malformed ticks throw out of the whole constraint build.
+                                // As in the single exact-date cases, malformed ticks throw out of
+                                // the whole constraint build.
                                 long exTick1 = long.Parse(exDateParts[0].Trim());
                                 DateTime dd1 = new DateTime(exTick1);
                                 var exDate1 = dd1.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -305,6 +307,13 @@ namespace BelroNia.Infrastructure.DataAccess
                         case UnitOptionType.NotContain:
                             builder.AppendFormat("{0} NOT LIKE '%{1}%'", valueAsString, EscapeLiteral(filter.Value));
                             break;
+                    }
+
+                    // A filter that wrote no condition (an interval without exactly two parts, an
+                    // unknown option) restricts nothing.
+                    if (builder.Length == conditionStart)
+                    {
+                        builder.Append("1=1");
                     }
                 }
             }
@@ -396,16 +405,16 @@ namespace BelroNia.Infrastructure.DataAccess
                     selectList.Append(", ");
 
                 // Each parameter becomes one pivoted column. MAX picks the single non-null value
-                // per record under GROUP BY. Filter types not listed here add no column.
-                if (recordHeader.FilterType == 3 || recordHeader.FilterType == 5)  // Numeric
+                // per record under GROUP BY. Any other filter type reads the text column.
+                if (recordHeader.FilterType == 3 || recordHeader.FilterType == 5 || recordHeader.FilterType == 32 || recordHeader.FilterType == 52)  // Numeric
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.ValueNumeric END) AS [{0}]", recordHeader.Id);
                 }
-                else if (recordHeader.FilterType == 4)  // DateTime
+                else if (recordHeader.FilterType == 4 || recordHeader.FilterType == 42)  // DateTime
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.ValueDateTime END) AS [{0}]", recordHeader.Id);
                 }
-                else if (recordHeader.FilterType == 1 || recordHeader.FilterType == 2) // string
+                else // string
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.Value END) AS [{0}]", recordHeader.Id);
                 }

@@ -54,8 +54,8 @@ public class ExportLogic
                 try
                 {
                     // Date filters carry DateTime ticks as text. They are formatted invariantly so
-                    // the text does not depend on the machine culture; if parsing fails,
-                    // dateFilter stays empty.
+                    // the text does not depend on the machine culture; if parsing fails, the
+                    // error is written out and rethrown.
                     var dateInTicksAsLong = long.Parse(filter.Value);
                     var date = new DateTime(dateInTicksAsLong);
                     dateFilter = date.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); 
@@ -63,6 +63,7 @@ public class ExportLogic
                 catch (Exception e)
                 {
                     Console.WriteLine("Parse Date Constraint" +e.Message);
+                    throw;
                 }
             }
             
@@ -83,6 +84,7 @@ public class ExportLogic
                 // The MAX(CASE ...) form picks one parameter's value out of the pivoted rows.
                 // Comparing against it needs a grouped query over pv.
                 var pivotExpr = GetPivotExpression(model);
+                var conditionStart = builder.Length;
                 switch (filter.UnitOptionType)
                 {
                     case UnitOptionType.LessThanOrEqual:
@@ -100,9 +102,9 @@ public class ExportLogic
                     case UnitOptionType.RangeXY:
                         var rangeParts = filter.Value.Split(',');
                         // A range needs exactly two comma-separated parts, for example "10,20"
-                        // gives BETWEEN 10 AND 20. Any other count skips the condition, but the "
-                        // AND " for it has already been appended.
-                        if (rangeParts.Length != 2) continue;
+                        // gives BETWEEN 10 AND 20. Any other count writes no condition, so 1=1
+                        // stands after the " AND " already appended for it.
+                        if (rangeParts.Length != 2) break;
                         var xValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[0].Trim()) : QuoteIfStringNumber(model, rangeParts[0].Trim());
                         var yValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[1].Trim()) : QuoteIfStringNumber(model, rangeParts[1].Trim());
                         builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr, xValue, yValue);
@@ -111,25 +113,25 @@ public class ExportLogic
                         builder.AppendFormat("{0} < {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
                         break;
                     case UnitOptionType.DateBefore:
-                        builder.AppendFormat("{0} < {1}", pivotExpr, QuoteIfStringNumber(model, dateFilter));
+                        builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", pivotExpr, QuoteIfStringNumber(model, dateFilter));
                         break;
                     case UnitOptionType.TimeSpanAfter:
                         builder.AppendFormat("{0} > {1}", pivotExpr, QuoteIfStringNumber(model, filter.Value));
                         break;
                     case UnitOptionType.DateAfter:
-                        builder.AppendFormat("{0} > {1}", pivotExpr, QuoteIfStringNumber(model, dateFilter));
+                        builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", pivotExpr, QuoteIfStringNumber(model, dateFilter));
                         break;
                     case UnitOptionType.TimespanRange:
                         var timespanParts = filter.Value.Split(',');
-                        if (timespanParts.Length != 2) continue;
-                        builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr,  QuoteIfStringNumber(model, timespanParts[0].Trim()),  QuoteIfStringNumber(model, timespanParts[1].Trim()));
+                        if (timespanParts.Length != 2) break;
+                        builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpr,  QuoteIfStringNumber(model, timespanParts[0].Trim()),  QuoteIfStringNumber(model, timespanParts[1].Trim()));
                         break;
                     case UnitOptionType.DateRange:
                         var dateRangeParts = filter.Value.Split(',');
-                        if (dateRangeParts.Length != 2) continue;
+                        if (dateRangeParts.Length != 2) break;
 
-                        // Unlike the single-date cases, a bad tick value here is not caught and
-                        // makes the whole call throw.
+                        // As in the single-date cases, a bad tick value makes the whole call
+                        // throw.
                         long lowerDateTicks = long.Parse(dateRangeParts[0].Trim());
                         var lowerDateTime = new DateTime(lowerDateTicks);
                         var lowerDate = lowerDateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); 
@@ -157,6 +159,13 @@ public class ExportLogic
                     case UnitOptionType.DoesNotContain:
                         builder.AppendFormat("{0} NOT LIKE '%{1}%'", pivotExpr, EscapeQuotes(filter.Value));
                         break;
+                }
+
+                // A filter that wrote no condition (a range without exactly two parts, an unknown
+                // option) restricts nothing.
+                if (builder.Length == conditionStart)
+                {
+                    builder.Append("1=1");
                 }
             }
         }
@@ -194,23 +203,23 @@ public class ExportLogic
     private static string EscapeQuotes(string value) => value?.Replace("'", "''");
 
     /// <summary>
-    /// FilterType 3 reads pv.ValueNumeric and 4 reads pv.ValueDateTime. Type 5 and any other type
-    /// read the text column pv.Value.
+    /// FilterTypes 3, 32, 5 and 52 read pv.ValueNumeric, 4 and 42 read pv.ValueDateTime. Any other
+    /// type reads the text column pv.Value.
     /// </summary>
     private string GetPivotExpression(RecordHeaderModel model)
     {
         // Map FilterType to correct SQL expression
-        if (model.FilterType == 3)
+        if (model.FilterType == 3 || model.FilterType == 32)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
-        else if (model.FilterType == 4)
+        else if (model.FilterType == 4 || model.FilterType == 42)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueDateTime END)";
         }
-        else if (model.FilterType == 5)
+        else if (model.FilterType == 5 || model.FilterType == 52)
         {
-            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)";
+            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
 
         return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)"; // default to text
