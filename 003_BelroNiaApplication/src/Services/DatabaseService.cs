@@ -202,7 +202,8 @@ namespace BelroNia.Application.Services
              "r.name role_principal_name, m.name AS member_principal_name " +
              "FROM sys.database_role_members rm " +
              "JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id " +
-             "JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id";
+             "JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id " +
+             "WHERE m.name = CURRENT_USER";
 
                 var result = await _databaseConfigurationAndModification.GetDataFromCustomQuery(viewModel, new string[] { roleQueryCommand });
 
@@ -214,8 +215,8 @@ namespace BelroNia.Application.Services
                     viewModel.HasWritePermission = false;
                     return;
                 }
-                // The role check looks across every role membership in the database, not only the
-                // current user's. A db_owner row for any member sets IsOwner.
+                // Only the current user's role memberships are read, so the db_owner membership of
+                // dbo or of another user does not set IsOwner.
                 viewModel.IsOwner = result.FindIndex(m => m.Equals("db_owner")) == -1 ? false : true;
 
                 if (viewModel.IsOwner == true)
