@@ -116,11 +116,13 @@ public class DatabaseTests
         _db = db;
     }
 
-    private DatabaseService Service(out UnitOfWork unitOfWork)
+    private DatabaseService Service(out UnitOfWork unitOfWork, string? connectionString = null)
     {
         unitOfWork = new UnitOfWork(_db.NewContext());
         var configuration = new DatabaseConfigurationAndModification(_db.ApplicationLogic, unitOfWork);
-        return new DatabaseService(_db.Configuration, _db.Environment, configuration, unitOfWork, null!, _db.ApplicationLogic, new PathConstants());
+        var settings = connectionString is null ? _db.Configuration : new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:productionDB"] = connectionString }).Build();
+        return new DatabaseService(settings, _db.Environment, configuration, unitOfWork, null!, _db.ApplicationLogic, new PathConstants());
     }
 
     [Fact]
@@ -164,5 +166,25 @@ public class DatabaseTests
         await service.Connect(wrong);
         Assert.Equal((false, false), (wrong.IsConnection, wrong.IsAdmin));
         Assert.Contains("password", wrong.ConnectionStatus);
+    }
+
+    [Fact]
+    public async Task Reads_the_stored_connection_string_of_a_SQL_login_whose_password_holds_an_equals_sign()
+    {
+        var admin = new DatabaseViewModel();
+        await Service(out _).GetConfigForDatabase(admin);
+        var user = "belronia_test_" + Guid.NewGuid().ToString("N")[..8];
+        _db.Logins.Add(user);
+        admin.DatabaseUser = new DatabaseUserViewModel { User = user, Password = "Sleep=2024" };
+        await Service(out _).CreateUserWithPermission(admin);
+        Assert.True(admin.DatabaseUser.Success, admin.DatabaseUser.Message);
+
+        var saved = new DatabaseViewModel { ServerName = DatabaseFixture.Server, DatabaseName = DatabaseFixture.Database, UserId = user, Password = "Sleep=2024" }.CreateConnectionString();
+        foreach (var connectionString in new[] { saved, $"Data Source={DatabaseFixture.Server};Initial Catalog={DatabaseFixture.Database};Integrated Security=False;User ID={user};Password=Sleep=2024" })
+        {
+            var login = new DatabaseViewModel();
+            await Service(out _, connectionString).GetConfigForDatabase(login);
+            Assert.Equal((false, "Sleep=2024", true, false, true, true), (login.IsWindowsAuthentication, login.Password, login.IsConnection, login.IsAdmin, login.HasReadPermission, login.HasWritePermission));
+        }
     }
 }

@@ -303,9 +303,9 @@ namespace BelroNia.Application.Services
             // The length is taken from the parsed password. A missing Password segment gives ""
             // and a length of 0, never null.
             databaseViewModel.PasswordLength = pass.Length;
-            // Any non-empty Integrated Security value counts as Windows authentication, including
-            // "False".
-            databaseViewModel.IsWindowsAuthentication = string.IsNullOrEmpty(ParseSingleField(_IntegratedSecurity, connStringsList)) ? false : true;
+            // Integrated Security counts as Windows authentication only with the values that turn
+            // it on: "True", "SSPI" or "Yes"; "False" or "No" is a SQL login.
+            databaseViewModel.IsWindowsAuthentication = new[] { "true", "sspi", "yes" }.Contains(ParseSingleField(_IntegratedSecurity, connStringsList).ToLowerInvariant());
             databaseViewModel.CommandText = "SELECT name FROM master.sys.databases";
         }
         public void CheckIfUserIsAdmin()
@@ -325,9 +325,11 @@ namespace BelroNia.Application.Services
                 // This keeps the text after the field name. For "User Id = sa", that is " = sa",
                 // which line 283 trims to "sa".
                 field = field.Substring(indexOfFieldName + fieldName.Length, field.Length - (indexOfFieldName + fieldName.Length));
-                // Every "=" is removed, not only the separator. A password such as "a=b" comes
-                // back as "ab".
-                return field.Replace("=", "").TrimStart().TrimEnd();
+                // Only the "=" that separates name and value is removed, so a password such as
+                // "a=b" stays "a=b". SqlConnectionStringBuilder writes such a value in quotes,
+                // which are taken off again.
+                field = field.Substring(field.IndexOf('=') + 1).TrimStart().TrimEnd();
+                return field.Length > 1 && (field[0] == '"' || field[0] == '\'') && field[^1] == field[0] ? field[1..^1].Replace(new string(field[0], 2), field[0].ToString()) : field;
             }
             return "";
         }
