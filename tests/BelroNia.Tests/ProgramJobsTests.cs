@@ -108,6 +108,34 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Scanning_a_changed_recording_again_stores_its_new_numbers_and_dates()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var recording = NoxturnalStandIn.Recording(folder, "Q1", "AHI\tAHI\t12.3\t/h\nRecordingStartDate\tRecordingStartDate\t2024-05-01T23:05\t\n");
+        var id = await AddDatastore(folder);
+        Task<List<(string? Value, decimal? ValueNumeric, DateTime? ValueDateTime)>> Values() => _program.Run(async s => (await s.GetRequiredService<Context>().ParametersValues
+            .Where(v => s.GetRequiredService<Context>().Records.Any(r => r.Id == v.RecordId && r.DatasetId == new Guid(id))).OrderBy(v => v.Parameter.Name)
+            .Select(v => new { v.Value, v.ValueNumeric, v.ValueDateTime }).ToListAsync()).Select(v => (v.Value, v.ValueNumeric, v.ValueDateTime)).ToList());
+        async Task Scan(ProcessAction action, string ahi)
+        {
+            await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = action, Id = id }); return 0; });
+            var deadline = DateTime.Now.AddSeconds(60);
+            while (!(await Values()).Any(v => v.Value == ahi) && DateTime.Now < deadline)
+            {
+                await Task.Delay(500);
+            }
+        }
+
+        await Scan(ProcessAction.RunPartOfCollection, "12,3");
+        File.WriteAllText(Path.Combine(recording, "night1.ndb"), "AHI\tAHI\t20.5\t/h\nRecordingStartDate\tRecordingStartDate\t2024-06-02T22:10\t\n");
+        await Scan(ProcessAction.RunAllCollection, "20,5");
+
+        var values = await Values();
+        Assert.Equal((20.5m, "20,5"), (values[0].ValueNumeric, values[0].Value));
+        Assert.Equal(new DateTime(2024, 6, 2, 22, 10, 0), values[1].ValueDateTime);
+    }
+
+    [Fact]
     public async Task Renames_deactivates_and_removes_a_datastore()
     {
         var id = await AddDatastore(Directory.CreateTempSubdirectory().FullName);

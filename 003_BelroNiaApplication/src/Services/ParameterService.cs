@@ -383,8 +383,8 @@ namespace BelroNia.Application.Services
         }
 
         /// <summary>
-        /// Existing rows only get Value updated. ValueNumeric and ValueDateTime keep their old
-        /// contents, and new rows are added whole. One commit covers the whole list.
+        /// Existing rows get Value, ValueNumeric and ValueDateTime updated, and new rows are added
+        /// whole. One commit covers the whole list.
         /// </summary>
         public async Task UpdateParameterValueFieldsIfExist(List<ParametersValue> parameterValues)
         {
@@ -398,6 +398,8 @@ namespace BelroNia.Application.Services
                 else
                 {
                     paramValues.Value = parameterValues[i].Value;
+                    paramValues.ValueNumeric = parameterValues[i].ValueNumeric;
+                    paramValues.ValueDateTime = parameterValues[i].ValueDateTime;
                 }
             }
 
