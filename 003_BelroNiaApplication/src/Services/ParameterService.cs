@@ -189,7 +189,7 @@ namespace BelroNia.Application.Services
 
         /// <summary>
         /// An empty input list returns without touching the data layer. Exceptions are logged and
-        /// swallowed, so callers cannot tell a failed save from a successful one.
+        /// passed on, so callers see a failed save.
         /// </summary>
         public async Task CreateParameter(List<ParameterViewModel> paramsViewModels,Action<bool> isModifiedCallback)
         {
@@ -209,6 +209,7 @@ namespace BelroNia.Application.Services
             {
                 Console.WriteLine(ex.Message);
                 Serilog.Log.Error(ex, "Parameter CreateParameter");
+                throw;
             }
         }
 

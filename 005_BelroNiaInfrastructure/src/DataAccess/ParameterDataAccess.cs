@@ -129,6 +129,7 @@ namespace BelroNia.Infrastructure.DataAccess
             catch (Exception exception)
             {
                 Log.Error(exception.Message);
+                throw;
             }
         }
 
