@@ -147,14 +147,13 @@ public class RecordService : IRecordService
             return viewModel;
         }
         List<RecordsWithSelectedParametersModel>? res = null;
-        // When Force is set together with IsAllRecords or filters, the pivot runs twice and the
-        // second result replaces the first. Force alone gets overwritten by the empty list in the
-        // else branch.
+        // With Force set the pivot runs once and its result is kept, whatever IsAllRecords and
+        // the filters say.
         if (model.Force.GetValueOrDefault(false))
         {
             res = await _recordDataAccess.PivotParameterValues(model);
         }
-        if (model.IsAllRecords.GetValueOrDefault())
+        else if (model.IsAllRecords.GetValueOrDefault())
         {
             res = await _recordDataAccess.PivotParameterValues(model);
         }
