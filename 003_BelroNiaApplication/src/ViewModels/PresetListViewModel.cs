@@ -7,15 +7,14 @@ namespace BelroNia.Application.ViewModels
     public class PresetListViewModel
     {
         /// <summary>
-        /// Builds each preset with no parameters list, so only presets with empty Data can get
-        /// through without an exception.
+        /// Builds each preset against the stored parameters, as PresetService does.
         /// </summary>
-        public PresetListViewModel(List<Preset> presets)
+        public PresetListViewModel(List<Preset> presets, List<Parameter> parameters)
         {
             this.PresetDataModels = new List<PresetViewModel>();
             for (int i = 0; i < presets.Count; i++)
             {
-                this.PresetDataModels.Add(new PresetViewModel(presets[i]));
+                this.PresetDataModels.Add(new PresetViewModel(presets[i], parameters));
             }
         }
         public List<PresetViewModel> PresetDataModels { get; set; }
