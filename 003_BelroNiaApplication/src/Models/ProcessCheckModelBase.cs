@@ -62,14 +62,17 @@ public class ProcessCheckModelBase
                 {
                     return "Could not get parameters from Noxturnal";
                 }
-            // Uses the same text as NoParametersFromNoxturnal.
             case ProcessCheckErrorType.PresetListMissingDefault:
                 {
-                    return "Could not get parameters from Noxturnal";
+                    return "Default preset does not exist in the database";
                 }
             case ProcessCheckErrorType.NoxturnalCLINotWorking:
                 {
                     return "Noxturnal CLI not working";
+                }
+            case ProcessCheckErrorType.MimimumVersionNotFulfilled:
+                {
+                    return "The minimum required version of Noxturnal is not satisfied";
                 }
             case ProcessCheckErrorType.UnknownError:
                 {
