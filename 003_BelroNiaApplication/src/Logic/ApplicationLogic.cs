@@ -401,6 +401,11 @@ namespace BelroNia.Application.Logic
                         UpdateJsonValue(property.Value, key, newValue);
                     }
                 }
+                // Elements of an array are objects or arrays, not properties.
+                else if (child.Type == JTokenType.Object || child.Type == JTokenType.Array)
+                {
+                    UpdateJsonValue(child, key, newValue);
+                }
             }
         }
         public void SaveJsonToFile(JObject json, string filePath)
@@ -518,6 +523,7 @@ namespace BelroNia.Application.Logic
             {
                 Console.WriteLine("Error updating app settings: " + ex.Message);
                 Serilog.Log.Error(ex.Message, "Error updating app settings");
+                throw;
             }
         }
 
