@@ -11,7 +11,7 @@ namespace Microsoft.Win32
         public static readonly RegistryKey LocalMachine = new RegistryKey("HKEY_LOCAL_MACHINE");
     }
 
-    public sealed class RegistryKey
+    public sealed class RegistryKey : IDisposable
     {
         private readonly string _name;
 
@@ -34,6 +34,11 @@ namespace Microsoft.Win32
         {
             var key = ReadKeys().FirstOrDefault(k => k.Key.Equals(_name, StringComparison.OrdinalIgnoreCase)).Value;
             return key != null && key.TryGetValue(name, out var value) ? value : null;
+        }
+
+        /// <summary>Nothing to release: the file is read on each call.</summary>
+        public void Dispose()
+        {
         }
 
         private static Dictionary<string, Dictionary<string, string>> ReadKeys()

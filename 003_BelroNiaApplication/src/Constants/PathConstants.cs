@@ -66,11 +66,11 @@ namespace BelroNia.Application.Constants
         {
             get
             {
-                var localMachine = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\");
+                using var localMachine = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\");
                 try
                 {
 
-                    var lorvitor64Key = localMachine.OpenSubKey("{C4A3E306-1109-480E-AE93-42F126566EB0}_is1");
+                    using var lorvitor64Key = localMachine.OpenSubKey("{C4A3E306-1109-480E-AE93-42F126566EB0}_is1");
                     if (lorvitor64Key == null)
                     {
                         throw new KeyNotFoundException("Key nout found in registry, Please check if BelroNia is installed on the machine");

@@ -88,13 +88,14 @@ namespace BelroNia.Application.Logic
         {
             // OpenSubKey returns null when the uninstall path is missing; the resulting
             // NullReferenceException is caught and rethrown as KeyNotFoundException.
-            var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
-                if (key.OpenSubKey("Noxturnal_is1") == null)
+                using var registryKey = key.OpenSubKey("Noxturnal_is1");
+                if (registryKey == null)
                 {
                     IsUsVersion = true;
-                    var temp = key.OpenSubKey("Noxturnal US_is1");
+                    using var temp = key.OpenSubKey("Noxturnal US_is1");
                 }
                 else
                 {
@@ -115,7 +116,7 @@ namespace BelroNia.Application.Logic
         /// </summary>
         public string GetNoxturnalApplicationPath()
         {
-            var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
                 // The non-US key is tried first; the US key is only a fallback, so when both exist
@@ -131,6 +132,9 @@ namespace BelroNia.Application.Logic
                     IsUsVersion = false;
 
                 }
+                // registryKey is reassigned above, so the key it ends up with is disposed through
+                // this alias.
+                using var openedKey = registryKey;
                 // A missing InstallLocation value, or a missing US key, throws
                 // NullReferenceException here, which becomes KeyNotFoundException.
                 string InstallPath = registryKey.GetValue("InstallLocation").ToString();
@@ -159,7 +163,7 @@ namespace BelroNia.Application.Logic
         {
             get
             {
-                var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+                using var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
 
                 try
                 {
@@ -174,6 +178,9 @@ namespace BelroNia.Application.Logic
                         IsUsVersion = false;
 
                     }
+                    // registryKey is reassigned above, so the key it ends up with is disposed
+                    // through this alias.
+                    using var openedKey = registryKey;
                     string InstallPath = registryKey.GetValue("InstallLocation").ToString();
                     Log.Information("InstallPath: " + InstallPath);
                     string noxturnalApplicationPath = Path.Combine(InstallPath, "Noxturnal.exe");
@@ -197,7 +204,7 @@ namespace BelroNia.Application.Logic
         /// </summary>
         public string GetNoxturnalApplicationVersion()
         {
-            var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using var key = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
 
             try
             {
@@ -212,6 +219,9 @@ namespace BelroNia.Application.Logic
                     IsUsVersion = false;
 
                 }
+                // registryKey is reassigned above, so the key it ends up with is disposed through
+                // this alias.
+                using var openedKey = registryKey;
 
                 string noxturnalApplicationVersion = "";
 
