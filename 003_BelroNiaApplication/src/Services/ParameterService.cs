@@ -189,7 +189,7 @@ namespace BelroNia.Application.Services
 
         /// <summary>
         /// An empty input list returns without touching the data layer. Exceptions are logged and
-        /// swallowed, so callers cannot tell a failed save from a successful one.
+        /// passed on, so callers see a failed save.
         /// </summary>
         public async Task CreateParameter(List<ParameterViewModel> paramsViewModels,Action<bool> isModifiedCallback)
         {
@@ -209,6 +209,7 @@ namespace BelroNia.Application.Services
             {
                 Console.WriteLine(ex.Message);
                 Serilog.Log.Error(ex, "Parameter CreateParameter");
+                throw;
             }
         }
 
@@ -383,8 +384,8 @@ namespace BelroNia.Application.Services
         }
 
         /// <summary>
-        /// Existing rows only get Value updated. ValueNumeric and ValueDateTime keep their old
-        /// contents, and new rows are added whole. One commit covers the whole list.
+        /// Existing rows get Value, ValueNumeric and ValueDateTime updated, and new rows are added
+        /// whole. One commit covers the whole list.
         /// </summary>
         public async Task UpdateParameterValueFieldsIfExist(List<ParametersValue> parameterValues)
         {
@@ -398,6 +399,8 @@ namespace BelroNia.Application.Services
                 else
                 {
                     paramValues.Value = parameterValues[i].Value;
+                    paramValues.ValueNumeric = parameterValues[i].ValueNumeric;
+                    paramValues.ValueDateTime = parameterValues[i].ValueDateTime;
                 }
             }
 
