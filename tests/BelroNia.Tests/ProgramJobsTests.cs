@@ -108,6 +108,18 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Gives_the_next_waiting_record_when_records_were_added_in_the_same_tick()
+    {
+        var manager = await _program.Run(s => Task.FromResult(s.GetRequiredService<IRecordManager>()));
+        var id = Guid.NewGuid();
+        var added = manager.AddDataSet(id, new List<string> { "/data/Tick1", "/data/Tick2", "/data/Tick3" }, null, 1, true, true);
+        added.ForEach(r => r.DateAdded = added[0].DateAdded);
+        manager.RecordFinished("/data/Tick1", RecordProgress.Finished, id);
+
+        Assert.Contains(manager.NextRecord.RecordUniqueId, new[] { "Tick2", "Tick3" });
+    }
+
+    [Fact]
     public async Task Renames_deactivates_and_removes_a_datastore()
     {
         var id = await AddDatastore(Directory.CreateTempSubdirectory().FullName);

@@ -185,8 +185,8 @@ namespace BelroNia.Application.Models
         }
 
         /// <summary>
-        /// Oldest waiting record by DateAdded; SingleOrDefault throws if two records share the same
-        /// tick, including non-waiting ones.
+        /// Oldest waiting record by DateAdded; of waiting records that share that tick, the first is
+        /// given.
         /// </summary>
         public RecordStatus NextRecord
         {
@@ -200,7 +200,7 @@ namespace BelroNia.Application.Models
                 }
 
                 var minDate = minDateList.Min(m => m.DateAdded.Ticks);
-                return FolderList.SingleOrDefault(m => m.DateAdded.Ticks == minDate);
+                return minDateList.FirstOrDefault(m => m.DateAdded.Ticks == minDate);
             }
         }
 
