@@ -108,6 +108,26 @@ public class ProgramJobsTests
     }
 
     [Fact]
+    public async Task Scans_a_datastore_again_after_a_scan_that_found_no_recording()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var id = await AddDatastore(folder);
+        Task Sync() => _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = ProcessAction.RunPartOfCollection, Id = id }); return 0; });
+
+        await Sync();
+        NoxturnalStandIn.Recording(folder, "Rescanned1", "AHI\tAHI\t12.3\t/h\n");
+        await Sync();
+
+        var deadline = DateTime.Now.AddSeconds(60);
+        List<string> names;
+        while ((names = await _program.Run(s => s.GetRequiredService<Context>().Records.Where(r => r.DatasetId == new Guid(id)).Select(r => r.RecordUniqueName).ToListAsync())).Count == 0 && DateTime.Now < deadline)
+        {
+            await Task.Delay(500);
+        }
+        Assert.Equal(new[] { "Rescanned1" }, names);
+    }
+
+    [Fact]
     public async Task Gives_the_next_waiting_record_when_records_were_added_in_the_same_tick()
     {
         var manager = await _program.Run(s => Task.FromResult(s.GetRequiredService<IRecordManager>()));

@@ -484,14 +484,10 @@ namespace BelroNia.Application.Logic
         public async Task SyncFolder(SyncProcessModel model)
         {
             var syncId = new Guid(model.Id);
+            // Create or retrieve a cancellation token source for this sync operation
+            var cts = new CancellationTokenSource();
             try
             {
-                // Create or retrieve a cancellation token source for this sync operation
-                var cts = new CancellationTokenSource();
-                // Registered before any await so StopSync can cancel the directory search right
-                // away.
-                _syncCancellationSources[syncId] = cts;
-
                 lock (_IsCancelledObj)
                 {
                     _IsCancelled = false;
@@ -520,12 +516,17 @@ namespace BelroNia.Application.Logic
                             Log.Error("The Sync has already begun");
                             return;
                         }
+                        _DirectorySearchFinished[syncId] = false;
                     }
                     else
                     {
                         _DirectorySearchFinished.Add(syncId, false);
                     }
                 }
+
+                // Registered before any await so StopSync can cancel the directory search right
+                // away. A call refused above leaves the running sync's source in place.
+                _syncCancellationSources[syncId] = cts;
 
                 // making sure we are clear of the keys
                 lock (_recordManagerObj)
@@ -571,7 +572,10 @@ namespace BelroNia.Application.Logic
                 {
                     // Marks this search as finished after the last batch. From then on a new
                     // SyncFolder for the same id is allowed.
-                    _DirectorySearchFinished[syncId] = isDirectorySearchFinished;
+                    lock (_DirectorySearchFinishedObj)
+                    {
+                        _DirectorySearchFinished[syncId] = isDirectorySearchFinished;
+                    }
                     Console.WriteLine("model ID: " + syncId.ToString() + " Directory Callback: " + directoriesCallback.Count.ToString());
 
                     var fileNames = directoriesCallback.Select(m => Path.GetFileName(m)).ToList();
@@ -621,10 +625,16 @@ namespace BelroNia.Application.Logic
             finally
             {
                 // Removing and disposing in finally keeps a finished or failed sync from leaving a
-                // source that StopSync could cancel later.
-                if (_syncCancellationSources.TryRemove(syncId, out var removedCts))
+                // source that StopSync could cancel later. Only this call's own source is removed,
+                // and its search is then marked finished, so a search that was cancelled or failed
+                // before its last batch does not refuse later syncs.
+                if (_syncCancellationSources.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(syncId, cts)))
                 {
-                    removedCts.Dispose();
+                    cts.Dispose();
+                    lock (_DirectorySearchFinishedObj)
+                    {
+                        _DirectorySearchFinished[syncId] = true;
+                    }
                 }
             }
         }
