@@ -142,7 +142,7 @@ namespace BelroNia.Application.Logic
                 catch (Exception ex)
                 {
                     Log.Error("Failed reading Appsettings", ex.Message);
-                    return 10;
+                    return 360000;
                 }
             }
         }
