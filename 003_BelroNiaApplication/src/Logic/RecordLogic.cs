@@ -1205,6 +1205,16 @@ namespace BelroNia.Application.Logic
                         Console.WriteLine("errorMessage:" + errorMessage);
                         Log.Error("Error Message: ", errorMessage);
 
+                        lock (_CurrentKeyObj)
+                        {
+                            // Both paths below remove this record's key; a run loop waiting on it
+                            // is pointed at the seed key again, as StopSync does.
+                            if (_CurrentKey == args.RecordStatus.RecordUniqueId)
+                            {
+                                _CurrentKey = "First";
+                            }
+                        }
+
                         // A failed record gets exactly one retry. On the first failure (count 0)
                         // it goes back into the queue as WaitingForAction. A second failure falls
                         // through and is recorded as failed in the record manager.
