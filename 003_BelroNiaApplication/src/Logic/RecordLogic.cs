@@ -1016,8 +1016,9 @@ namespace BelroNia.Application.Logic
             IEnumerable<ProcessRecordsLogic> records = null;
             lock (_processesObj)
             {
-                // The filter runs when ToList is called below, outside the lock.
-                records = _processes.Where(m => m.RecordStatus != null && m.RecordStatus.ParentId == id);
+                // The filter runs here, under the lock, so workers adding or removing processes
+                // cannot change the list while it is read.
+                records = _processes.Where(m => m.RecordStatus != null && m.RecordStatus.ParentId == id).ToList();
             }
             if (records == null)
             {
