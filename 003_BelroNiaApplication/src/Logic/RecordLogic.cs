@@ -1295,11 +1295,14 @@ namespace BelroNia.Application.Logic
 
             // Matching keys are collected first because a Dictionary cannot be changed while it is
             // being enumerated.
-            foreach (var item in _RecordsLoadingNoxturnalConfig)
+            lock (_RecordsLoadingNoxturnalConfigObj)
             {
-                if (item.Value.Equals(parentId))
+                foreach (var item in _RecordsLoadingNoxturnalConfig)
                 {
-                    keys.Add(item.Key);
+                    if (item.Value.Equals(parentId))
+                    {
+                        keys.Add(item.Key);
+                    }
                 }
             }
 
