@@ -792,8 +792,14 @@ namespace BelroNia.Application.Logic
                             _IsRecordProcessRunning = true;
                         }
 
+                        bool isConfigLoaded;
+                        lock (_RecordsLoadingNoxturnalConfigObj)
+                        {
+                            isConfigLoaded = _RecordsLoadingNoxturnalConfig.ContainsKey(_CurrentKey);
+                        }
+
                         // There is a Loading Config Task Running
-                        if (_RecordsLoadingNoxturnalConfig.ContainsKey(_CurrentKey))
+                        if (isConfigLoaded)
                         {
                             RecordStatus recStatus = null;
 
