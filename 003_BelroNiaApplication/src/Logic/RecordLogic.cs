@@ -862,24 +862,25 @@ namespace BelroNia.Application.Logic
                     {
                         // The loop ends only when the queue is empty and every started task has
                         // completed. A retry added by RecordProcessFinish before this point keeps
-                        // the loop going.
+                        // the loop going; one added after it finds the flag cleared here, under
+                        // the queue's lock, and starts a new loop.
                         if (_RecordStatusList.Count == 0 && tasks.Count == completedTasks.Count)
                         {
                             // blocks the main queue until all the child tasks are completed
                             Task.WaitAll(tasks.ToArray());
                             WorkItemCount = 0;
+                            lock (_IsRecordProcessRunningObj)
+                            {
+                                // Clearing this flag lets SyncOneFolder,
+                                // ConfigureAndStartProcessing and the retry path in
+                                // RecordProcessFinish start a fresh RunRecordProcesses.
+                                _IsRecordProcessRunning = false;
+                            }
                             break;
                         }
                     }
                     // increase sleep between cycle so that it is not overstressing the system
                     Thread.Sleep(20);
-                }
-
-                lock (_IsRecordProcessRunningObj)
-                {
-                    // Clearing this flag lets SyncOneFolder, ConfigureAndStartProcessing and the
-                    // retry path in RecordProcessFinish start a fresh RunRecordProcesses.
-                    _IsRecordProcessRunning = false;
                 }
 
             }
