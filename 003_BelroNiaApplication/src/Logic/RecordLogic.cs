@@ -1194,7 +1194,11 @@ namespace BelroNia.Application.Logic
 
                 // Read before the status checks, so the percentage reflects this record being
                 // counted by RecordFinished just above.
-                var percentage = _recordManager.GetCurrentProcess(recStatus.ParentId);
+                int percentage;
+                lock (_recordManagerObj)
+                {
+                    percentage = _recordManager.GetCurrentProcess(recStatus.ParentId);
+                }
 
                 Console.WriteLine("Record Status: " + (int)recStatus.Status);
                 if (recStatus.Status != RecordProgress.Finished)
@@ -1276,7 +1280,11 @@ namespace BelroNia.Application.Logic
                 }
 
                 // obj variable, sent via callback is of type DatasetStatus
-                var statusModel = _recordManager.GetStatus(new Guid(recStatus.ParentId));
+                StatusModel statusModel = null;
+                lock (_recordManagerObj)
+                {
+                    statusModel = _recordManager.GetStatus(new Guid(recStatus.ParentId));
+                }
                 dsStatus.AddStatusModel(statusModel);
 
                 // send status to the bg process callback/UI 
