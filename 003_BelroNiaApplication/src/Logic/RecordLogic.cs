@@ -142,7 +142,7 @@ namespace BelroNia.Application.Logic
                 catch (Exception ex)
                 {
                     Log.Error("Failed reading Appsettings", ex.Message);
-                    return 10;
+                    return 360000;
                 }
             }
         }
@@ -484,14 +484,10 @@ namespace BelroNia.Application.Logic
         public async Task SyncFolder(SyncProcessModel model)
         {
             var syncId = new Guid(model.Id);
+            // Create or retrieve a cancellation token source for this sync operation
+            var cts = new CancellationTokenSource();
             try
             {
-                // Create or retrieve a cancellation token source for this sync operation
-                var cts = new CancellationTokenSource();
-                // Registered before any await so StopSync can cancel the directory search right
-                // away.
-                _syncCancellationSources[syncId] = cts;
-
                 lock (_IsCancelledObj)
                 {
                     _IsCancelled = false;
@@ -520,12 +516,17 @@ namespace BelroNia.Application.Logic
                             Log.Error("The Sync has already begun");
                             return;
                         }
+                        _DirectorySearchFinished[syncId] = false;
                     }
                     else
                     {
                         _DirectorySearchFinished.Add(syncId, false);
                     }
                 }
+
+                // Registered before any await so StopSync can cancel the directory search right
+                // away. A call refused above leaves the running sync's source in place.
+                _syncCancellationSources[syncId] = cts;
 
                 // making sure we are clear of the keys
                 lock (_recordManagerObj)
@@ -571,7 +572,10 @@ namespace BelroNia.Application.Logic
                 {
                     // Marks this search as finished after the last batch. From then on a new
                     // SyncFolder for the same id is allowed.
-                    _DirectorySearchFinished[syncId] = isDirectorySearchFinished;
+                    lock (_DirectorySearchFinishedObj)
+                    {
+                        _DirectorySearchFinished[syncId] = isDirectorySearchFinished;
+                    }
                     Console.WriteLine("model ID: " + syncId.ToString() + " Directory Callback: " + directoriesCallback.Count.ToString());
 
                     var fileNames = directoriesCallback.Select(m => Path.GetFileName(m)).ToList();
@@ -621,10 +625,16 @@ namespace BelroNia.Application.Logic
             finally
             {
                 // Removing and disposing in finally keeps a finished or failed sync from leaving a
-                // source that StopSync could cancel later.
-                if (_syncCancellationSources.TryRemove(syncId, out var removedCts))
+                // source that StopSync could cancel later. Only this call's own source is removed,
+                // and its search is then marked finished, so a search that was cancelled or failed
+                // before its last batch does not refuse later syncs.
+                if (_syncCancellationSources.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(syncId, cts)))
                 {
-                    removedCts.Dispose();
+                    cts.Dispose();
+                    lock (_DirectorySearchFinishedObj)
+                    {
+                        _DirectorySearchFinished[syncId] = true;
+                    }
                 }
             }
         }
@@ -782,8 +792,14 @@ namespace BelroNia.Application.Logic
                             _IsRecordProcessRunning = true;
                         }
 
+                        bool isConfigLoaded;
+                        lock (_RecordsLoadingNoxturnalConfigObj)
+                        {
+                            isConfigLoaded = _RecordsLoadingNoxturnalConfig.ContainsKey(_CurrentKey);
+                        }
+
                         // There is a Loading Config Task Running
-                        if (_RecordsLoadingNoxturnalConfig.ContainsKey(_CurrentKey))
+                        if (isConfigLoaded)
                         {
                             RecordStatus recStatus = null;
 
@@ -846,24 +862,25 @@ namespace BelroNia.Application.Logic
                     {
                         // The loop ends only when the queue is empty and every started task has
                         // completed. A retry added by RecordProcessFinish before this point keeps
-                        // the loop going.
+                        // the loop going; one added after it finds the flag cleared here, under
+                        // the queue's lock, and starts a new loop.
                         if (_RecordStatusList.Count == 0 && tasks.Count == completedTasks.Count)
                         {
                             // blocks the main queue until all the child tasks are completed
                             Task.WaitAll(tasks.ToArray());
                             WorkItemCount = 0;
+                            lock (_IsRecordProcessRunningObj)
+                            {
+                                // Clearing this flag lets SyncOneFolder,
+                                // ConfigureAndStartProcessing and the retry path in
+                                // RecordProcessFinish start a fresh RunRecordProcesses.
+                                _IsRecordProcessRunning = false;
+                            }
                             break;
                         }
                     }
                     // increase sleep between cycle so that it is not overstressing the system
                     Thread.Sleep(20);
-                }
-
-                lock (_IsRecordProcessRunningObj)
-                {
-                    // Clearing this flag lets SyncOneFolder, ConfigureAndStartProcessing and the
-                    // retry path in RecordProcessFinish start a fresh RunRecordProcesses.
-                    _IsRecordProcessRunning = false;
                 }
 
             }
@@ -1006,8 +1023,9 @@ namespace BelroNia.Application.Logic
             IEnumerable<ProcessRecordsLogic> records = null;
             lock (_processesObj)
             {
-                // The filter runs when ToList is called below, outside the lock.
-                records = _processes.Where(m => m.RecordStatus != null && m.RecordStatus.ParentId == id);
+                // The filter runs here, under the lock, so workers adding or removing processes
+                // cannot change the list while it is read.
+                records = _processes.Where(m => m.RecordStatus != null && m.RecordStatus.ParentId == id).ToList();
             }
             if (records == null)
             {
@@ -1176,7 +1194,11 @@ namespace BelroNia.Application.Logic
 
                 // Read before the status checks, so the percentage reflects this record being
                 // counted by RecordFinished just above.
-                var percentage = _recordManager.GetCurrentProcess(recStatus.ParentId);
+                int percentage;
+                lock (_recordManagerObj)
+                {
+                    percentage = _recordManager.GetCurrentProcess(recStatus.ParentId);
+                }
 
                 Console.WriteLine("Record Status: " + (int)recStatus.Status);
                 if (recStatus.Status != RecordProgress.Finished)
@@ -1194,6 +1216,16 @@ namespace BelroNia.Application.Logic
                         var errorMessage = string.Join("|", args.OutputMessage.ToArray());
                         Console.WriteLine("errorMessage:" + errorMessage);
                         Log.Error("Error Message: ", errorMessage);
+
+                        lock (_CurrentKeyObj)
+                        {
+                            // Both paths below remove this record's key; a run loop waiting on it
+                            // is pointed at the seed key again, as StopSync does.
+                            if (_CurrentKey == args.RecordStatus.RecordUniqueId)
+                            {
+                                _CurrentKey = "First";
+                            }
+                        }
 
                         // A failed record gets exactly one retry. On the first failure (count 0)
                         // it goes back into the queue as WaitingForAction. A second failure falls
@@ -1248,7 +1280,11 @@ namespace BelroNia.Application.Logic
                 }
 
                 // obj variable, sent via callback is of type DatasetStatus
-                var statusModel = _recordManager.GetStatus(new Guid(recStatus.ParentId));
+                StatusModel statusModel = null;
+                lock (_recordManagerObj)
+                {
+                    statusModel = _recordManager.GetStatus(new Guid(recStatus.ParentId));
+                }
                 dsStatus.AddStatusModel(statusModel);
 
                 // send status to the bg process callback/UI 
@@ -1274,11 +1310,14 @@ namespace BelroNia.Application.Logic
 
             // Matching keys are collected first because a Dictionary cannot be changed while it is
             // being enumerated.
-            foreach (var item in _RecordsLoadingNoxturnalConfig)
+            lock (_RecordsLoadingNoxturnalConfigObj)
             {
-                if (item.Value.Equals(parentId))
+                foreach (var item in _RecordsLoadingNoxturnalConfig)
                 {
-                    keys.Add(item.Key);
+                    if (item.Value.Equals(parentId))
+                    {
+                        keys.Add(item.Key);
+                    }
                 }
             }
 
