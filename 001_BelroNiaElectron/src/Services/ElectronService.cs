@@ -602,8 +602,8 @@ public sealed class ElectronService : IElectronService, IDisposable
                 var mainWindow = Electron.WindowManager.BrowserWindows.First();
                 var filePath = await SaveDialog(dialog, mainWindow);
                 // Case-insensitive extension check. For example, "study.PDF" with Ext "pdf" is
-                // kept, and "study" becomes "study.pdf".
-                if (!filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
+                // kept, and "study" becomes "study.pdf". A cancelled dialog's empty path stays empty.
+                if (!string.IsNullOrEmpty(filePath) && !filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
                 {
                     filePath += "." + dialog.Ext;
                 }
@@ -618,14 +618,14 @@ public sealed class ElectronService : IElectronService, IDisposable
                 var dialog = JsonSerializer.Deserialize<OpenSaveDialogModel>(args.ToString());
                 var mainWindow = Electron.WindowManager.BrowserWindows.First();
                 var filePath = await SaveDialog(dialog, mainWindow);
-                if (!filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
+                if (!string.IsNullOrEmpty(filePath) && !filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
                 {
                     filePath += "." + dialog.Ext;
                 }
 
                 // File.Create overwrites an existing file. The payload is base64 in Buffer and is
-                // decoded before writing.
-                using (var stream = File.Create(filePath))
+                // decoded before writing. A cancelled dialog gives an empty path: nothing is written.
+                using (var stream = string.IsNullOrEmpty(filePath) ? Stream.Null : File.Create(filePath))
                 {
                     byte[] data = Convert.FromBase64String(dialog.Buffer);
                     stream.Write(data, 0, data.Length);
