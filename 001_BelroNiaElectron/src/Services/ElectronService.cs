@@ -585,13 +585,20 @@ public sealed class ElectronService : IElectronService, IDisposable
                 var result = await Electron.Dialog.ShowOpenDialogAsync(mainWindow, options);
                 _isSelectFileWindowOpen = false;
 
-                // An empty string is the reply when the dialog is cancelled. Otherwise the reply
-                // is {"Id": importedId}.
+                // An empty string is the reply when the dialog is cancelled or the import fails
+                // (the failure is shown as an error). Otherwise the reply is {"Id": importedId}.
                 string jsonString = "";
                 if (result.Length > 0)
                 {
-                    var importResult = await ImportPreset(result[0]);
-                    jsonString = JsonSerializer.Serialize(new { Id = importResult });
+                    try
+                    {
+                        var importResult = await ImportPreset(result[0]);
+                        jsonString = JsonSerializer.Serialize(new { Id = importResult });
+                    }
+                    catch (Exception ex)
+                    {
+                        HandlingError(ex);
+                    }
                 }
 
                 Electron.IpcMain.Send(mainWindow, "select-file-reply", jsonString);
