@@ -210,7 +210,7 @@ namespace BelroNia.Electron
             // successful lookup the stored value stops further lookups.
             if ((string.IsNullOrEmpty(country) || country == "Unknown"))
             {
-                using var amplitudeLoggerService = serviceScope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
+                var amplitudeLoggerService = serviceScope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
 
                 var geoAsync = await amplitudeLoggerService.GetCountryAsync();
                 // A null result leaves the stored settings unchanged, so the lookup is tried again
