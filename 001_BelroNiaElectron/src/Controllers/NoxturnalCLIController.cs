@@ -31,7 +31,7 @@ namespace BelroNia.Electron.Controllers
         }
 
         [HttpGet("{path}")]
-        public async Task Get([FromBody] string path)
+        public async Task Get([FromRoute] string path)
         {
             try
             {
