@@ -186,7 +186,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         Show(result);
         while (_queue.TryDequeue(out var ex))
         {
-            Log.Error(ex.GetType().Name, ex.Message);
+            Log.Error(ex, "{ExceptionType}", ex.GetType().Name);
         }
     }
 
@@ -922,7 +922,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         {
             var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             var result = await settingsService.ProcessCheck();
-            if (result.Error.HasFlag(ProcessCheckErrorType.NoxturnalNotRunning) && !forced)
+            if (result.Error == ProcessCheckErrorType.NoxturnalNotRunning && !forced)
                 return;
             jsonStr = JsonSerializer.Serialize(result);
             // The result travels as base64 UTF-8 JSON in the query string. Base64 can contain '+',
@@ -972,9 +972,9 @@ public sealed class ElectronService : IElectronService, IDisposable
         var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
 
         var filenameEncoded = Uri.EscapeDataString(reportPath);
-        // The path is escaped because file paths contain '\', ':' and spaces. The report name is
-        // placed in the query as given.
-        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={filenameEncoded}&name={reportName}";;
+        // The path and the report name are escaped because they can contain '\', ':', '&', '#' and
+        // spaces.
+        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={filenameEncoded}&name={Uri.EscapeDataString(reportName)}";;
         var options = new BrowserWindowOptions
         {
             Frame = true,
@@ -1231,7 +1231,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         }
         catch (Exception ex)
         {
-            Console.WriteLine("Error", ex);
+            Console.WriteLine("Error: " + ex);
         }
     }
     /// <summary>
