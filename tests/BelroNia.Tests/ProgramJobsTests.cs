@@ -6,6 +6,11 @@ using BelroNia.Application.Services;
 using BelroNia.Application.Types;
 using BelroNia.Application.ViewModels;
 using BelroNia.Infrastructure.Persistence;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -43,6 +48,83 @@ public sealed class DesktopProgram : IAsyncLifetime
     public Task DisposeAsync()
     {
         Host.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// The desktop program of this build started through the Electron host stand-in, as `./build.sh
+/// start` does (in the output folder, with its 'c:\'); Control is the stand-in's control endpoint,
+/// which plays the window, and Web the program's own port.
+/// </summary>
+public sealed class DesktopProgramInElectronHost : IAsyncLifetime
+{
+    public HttpClient Control = null!, Web = null!;
+    private Process _host = null!;
+
+    public async Task InitializeAsync()
+    {
+        var stub = Path.Combine(NoxturnalStandIn.Root, "stubs", "ElectronHost");
+        if (!Directory.Exists(Path.Combine(stub, "node_modules")))
+        {
+            Process.Start("npm", new[] { "ci", "--prefix", stub })!.WaitForExit();
+        }
+        Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "c:\\"));
+        var (control, web) = (FreePort(), FreePort());
+        Control = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{control}") };
+        Web = new HttpClient { BaseAddress = new Uri($"http://localhost:{web}") };
+        var start = new ProcessStartInfo("node") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { Path.Combine(stub, "main.js"), "--cwd", AppContext.BaseDirectory, "--control-port", $"{control}", "--web-port", $"{web}", "--", "dotnet", "BelroNia.Electron.dll" })
+        {
+            start.ArgumentList.Add(arg);
+        }
+        _host = Process.Start(start)!;
+        _host.BeginOutputReadLine();
+        _host.BeginErrorReadLine();
+        // Ready once the program has registered its channels and opened its main window.
+        for (var deadline = DateTime.Now.AddSeconds(60); DateTime.Now < deadline; await Task.Delay(500))
+        {
+            try
+            {
+                var state = await Control.GetFromJsonAsync<JsonElement>("/state");
+                if (state.GetProperty("channels").EnumerateArray().Any(c => c.GetString() == "select-file")
+                    && (await Control.GetFromJsonAsync<JsonElement>("/windows")).GetArrayLength() > 0)
+                {
+                    return;
+                }
+            }
+            catch (HttpRequestException)
+            {
+            }
+        }
+        throw new TimeoutException("The desktop program did not start in the Electron host stand-in");
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// The window sends payload on channel, and gets the program's reply on replyChannel (null
+    /// when none comes within 15 s).
+    /// </summary>
+    public async Task<JsonElement?> Ipc(string channel, object payload, string replyChannel)
+    {
+        // The renderer's payloads are PascalCase, as the program reads them.
+        (await Control.PostAsJsonAsync("/ipc", new { channel, payload }, JsonSerializerOptions.Default)).EnsureSuccessStatusCode();
+        var sent = await Control.GetFromJsonAsync<JsonElement>($"/sent?channel={replyChannel}&wait=15000");
+        return sent.GetArrayLength() > 0 ? sent[0].GetProperty("payload") : null;
+    }
+
+    public Task DisposeAsync()
+    {
+        _host.Kill(entireProcessTree: true);
+        _host.WaitForExit();
         return Task.CompletedTask;
     }
 }
@@ -164,5 +246,59 @@ public class ProgramJobsTests
         Assert.Equal((ProcessCheckErrorType)0, check.Error);
         Assert.Equal("(6.3.1.34323)", check.NoxturnalVersion);
         Assert.Contains(check.Presets, p => p.Name == "default");
+    }
+}
+
+[Collection("Program")]
+public class ProgramWindowTests : IClassFixture<DesktopProgramInElectronHost>
+{
+    private readonly DesktopProgramInElectronHost _program;
+
+    public ProgramWindowTests(DesktopProgramInElectronHost program)
+    {
+        _program = program;
+    }
+
+    [Fact]
+    public async Task Cancelling_a_save_dialog_saves_nothing()
+    {
+        // No answer queued: the person cancels the dialog.
+        var nameless = Path.Combine(AppContext.BaseDirectory, ".csv");
+        File.Delete(nameless);
+
+        Assert.NotNull(await _program.Ipc("save-dialog", new { Title = "Save", Ext = "csv", Buffer = Convert.ToBase64String("AHI;12.3"u8.ToArray()) }, "save-dialog-reply"));
+        var saveFile = await _program.Ipc("save-file", new { Title = "Save", Ext = "csv" }, "save-file-reply");
+
+        Assert.False(File.Exists(nameless));
+        Assert.Equal("", JsonDocument.Parse(saveFile!.Value.GetString()!).RootElement.GetProperty("FilePath").GetString());
+    }
+
+    [Fact]
+    public async Task A_preset_file_that_does_not_import_gets_the_empty_reply()
+    {
+        // A preset named as one that exists: the name is unique.
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "default.belronia");
+        File.WriteAllText(file, JsonSerializer.Serialize(new PresetImportModel { Name = "default", Data = "[]" }));
+        (await _program.Control.PostAsJsonAsync("/dialog", new { kind = "open", answer = new[] { file } })).EnsureSuccessStatusCode();
+
+        var reply = await _program.Ipc("select-file", new { }, "select-file-reply");
+
+        Assert.Equal("", reply?.GetString());
+    }
+
+    [Fact]
+    public async Task Opens_the_study_named_in_the_route_in_Noxturnal()
+    {
+        var study = $@"C:\Studies\Patient{Environment.TickCount64}";
+        var log = Path.Combine(NoxturnalStandIn.Root, "stubs", "Noxturnal", "opened-studies.log");
+
+        await _program.Web.GetAsync("api/NoxturnalCLI/" + Uri.EscapeDataString(study));
+
+        var deadline = DateTime.Now.AddSeconds(10);
+        while (!(File.Exists(log) && File.ReadLines(log).Any(l => l.EndsWith("\t" + study))) && DateTime.Now < deadline)
+        {
+            await Task.Delay(200);
+        }
+        Assert.Contains(File.ReadLines(log), l => l.EndsWith("\t" + study));
     }
 }
