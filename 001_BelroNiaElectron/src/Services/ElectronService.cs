@@ -186,7 +186,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         Show(result);
         while (_queue.TryDequeue(out var ex))
         {
-            Log.Error(ex.GetType().Name, ex.Message);
+            Log.Error(ex, "{ExceptionType}", ex.GetType().Name);
         }
     }
 
@@ -585,13 +585,20 @@ public sealed class ElectronService : IElectronService, IDisposable
                 var result = await Electron.Dialog.ShowOpenDialogAsync(mainWindow, options);
                 _isSelectFileWindowOpen = false;
 
-                // An empty string is the reply when the dialog is cancelled. Otherwise the reply
-                // is {"Id": importedId}.
+                // An empty string is the reply when the dialog is cancelled or the import fails
+                // (the failure is shown as an error). Otherwise the reply is {"Id": importedId}.
                 string jsonString = "";
                 if (result.Length > 0)
                 {
-                    var importResult = await ImportPreset(result[0]);
-                    jsonString = JsonSerializer.Serialize(new { Id = importResult });
+                    try
+                    {
+                        var importResult = await ImportPreset(result[0]);
+                        jsonString = JsonSerializer.Serialize(new { Id = importResult });
+                    }
+                    catch (Exception ex)
+                    {
+                        HandlingError(ex);
+                    }
                 }
 
                 Electron.IpcMain.Send(mainWindow, "select-file-reply", jsonString);
@@ -602,8 +609,8 @@ public sealed class ElectronService : IElectronService, IDisposable
                 var mainWindow = Electron.WindowManager.BrowserWindows.First();
                 var filePath = await SaveDialog(dialog, mainWindow);
                 // Case-insensitive extension check. For example, "study.PDF" with Ext "pdf" is
-                // kept, and "study" becomes "study.pdf".
-                if (!filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
+                // kept, and "study" becomes "study.pdf". A cancelled dialog's empty path stays empty.
+                if (!string.IsNullOrEmpty(filePath) && !filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
                 {
                     filePath += "." + dialog.Ext;
                 }
@@ -618,14 +625,14 @@ public sealed class ElectronService : IElectronService, IDisposable
                 var dialog = JsonSerializer.Deserialize<OpenSaveDialogModel>(args.ToString());
                 var mainWindow = Electron.WindowManager.BrowserWindows.First();
                 var filePath = await SaveDialog(dialog, mainWindow);
-                if (!filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
+                if (!string.IsNullOrEmpty(filePath) && !filePath.ToUpper().EndsWith(("." + dialog.Ext).ToUpper()))
                 {
                     filePath += "." + dialog.Ext;
                 }
 
                 // File.Create overwrites an existing file. The payload is base64 in Buffer and is
-                // decoded before writing.
-                using (var stream = File.Create(filePath))
+                // decoded before writing. A cancelled dialog gives an empty path: nothing is written.
+                using (var stream = string.IsNullOrEmpty(filePath) ? Stream.Null : File.Create(filePath))
                 {
                     byte[] data = Convert.FromBase64String(dialog.Buffer);
                     stream.Write(data, 0, data.Length);
@@ -915,7 +922,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         {
             var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             var result = await settingsService.ProcessCheck();
-            if (result.Error.HasFlag(ProcessCheckErrorType.NoxturnalNotRunning) && !forced)
+            if (result.Error == ProcessCheckErrorType.NoxturnalNotRunning && !forced)
                 return;
             jsonStr = JsonSerializer.Serialize(result);
             // The result travels as base64 UTF-8 JSON in the query string. Base64 can contain '+',
@@ -965,9 +972,9 @@ public sealed class ElectronService : IElectronService, IDisposable
         var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
 
         var filenameEncoded = Uri.EscapeDataString(reportPath);
-        // The path is escaped because file paths contain '\', ':' and spaces. The report name is
-        // placed in the query as given.
-        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={filenameEncoded}&name={reportName}";;
+        // The path and the report name are escaped because they can contain '\', ':', '&', '#' and
+        // spaces.
+        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={filenameEncoded}&name={Uri.EscapeDataString(reportName)}";;
         var options = new BrowserWindowOptions
         {
             Frame = true,
@@ -1224,7 +1231,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         }
         catch (Exception ex)
         {
-            Console.WriteLine("Error", ex);
+            Console.WriteLine("Error: " + ex);
         }
     }
     /// <summary>
