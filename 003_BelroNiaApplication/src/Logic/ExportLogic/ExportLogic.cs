@@ -209,17 +209,13 @@ public class ExportLogic
     private string GetPivotExpression(RecordHeaderModel model)
     {
         // Map FilterType to correct SQL expression
-        if (model.FilterType == 3 || model.FilterType == 32)
+        if (model.FilterType == 3 || model.FilterType == 32 || model.FilterType == 5 || model.FilterType == 52)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
         else if (model.FilterType == 4 || model.FilterType == 42)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueDateTime END)";
-        }
-        else if (model.FilterType == 5 || model.FilterType == 52)
-        {
-            return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
 
         return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.Value END)"; // default to text
