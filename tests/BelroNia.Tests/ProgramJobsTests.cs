@@ -153,6 +153,18 @@ public class ProgramJobsTests
         return (await Datastores()).Single(d => d.FolderPath == folder).Id;
     }
 
+    private Task Sync(string id, ProcessAction action = ProcessAction.RunPartOfCollection)
+        => _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = action, Id = id }); return 0; });
+
+    /// <summary>Waits for what a scan does in the background: until done holds, or the time is up.</summary>
+    internal static async Task WaitUntil(Func<Task<bool>> done, int seconds = 60)
+    {
+        for (var deadline = DateTime.Now.AddSeconds(seconds); !await done() && DateTime.Now < deadline;)
+        {
+            await Task.Delay(500);
+        }
+    }
+
     [Fact]
     public async Task Imports_the_default_parameters_from_Noxturnal()
     {
@@ -172,12 +184,8 @@ public class ProgramJobsTests
         NoxturnalStandIn.Recording(folder, "P3", "unreadable");
         var id = await AddDatastore(folder);
 
-        await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = ProcessAction.RunPartOfCollection, Id = id }); return 0; });
-        var deadline = DateTime.Now.AddSeconds(60);
-        while ((await Datastores()).Single(d => d.Id == id).Status is not ((int)DatasetProgress.Finished or (int)DatasetProgress.Failed) && DateTime.Now < deadline)
-        {
-            await Task.Delay(500);
-        }
+        await Sync(id);
+        await WaitUntil(async () => (await Datastores()).Single(d => d.Id == id).Status is (int)DatasetProgress.Finished or (int)DatasetProgress.Failed);
 
         var datastore = (await Datastores()).Single(d => d.Id == id);
         Assert.Equal((4, 1), (datastore.Done, datastore.Failed));
@@ -200,12 +208,8 @@ public class ProgramJobsTests
             .Select(v => new { v.Value, v.ValueNumeric, v.ValueDateTime }).ToListAsync()).Select(v => (v.Value, v.ValueNumeric, v.ValueDateTime)).ToList());
         async Task Scan(ProcessAction action, string ahi)
         {
-            await _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = action, Id = id }); return 0; });
-            var deadline = DateTime.Now.AddSeconds(60);
-            while (!(await Values()).Any(v => v.Value == ahi) && DateTime.Now < deadline)
-            {
-                await Task.Delay(500);
-            }
+            await Sync(id, action);
+            await WaitUntil(async () => (await Values()).Any(v => v.Value == ahi));
         }
 
         await Scan(ProcessAction.RunPartOfCollection, "12,3");
@@ -222,18 +226,13 @@ public class ProgramJobsTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var id = await AddDatastore(folder);
-        Task Sync() => _program.Run(async s => { await s.GetRequiredService<IDatastoreService>().FolderSync(new SyncProcessModel { Action = ProcessAction.RunPartOfCollection, Id = id }); return 0; });
 
-        await Sync();
+        await Sync(id);
         NoxturnalStandIn.Recording(folder, "Rescanned1", "AHI\tAHI\t12.3\t/h\n");
-        await Sync();
+        await Sync(id);
 
-        var deadline = DateTime.Now.AddSeconds(60);
-        List<string> names;
-        while ((names = await _program.Run(s => s.GetRequiredService<Context>().Records.Where(r => r.DatasetId == new Guid(id)).Select(r => r.RecordUniqueName).ToListAsync())).Count == 0 && DateTime.Now < deadline)
-        {
-            await Task.Delay(500);
-        }
+        List<string> names = null!;
+        await WaitUntil(async () => (names = await _program.Run(s => s.GetRequiredService<Context>().Records.Where(r => r.DatasetId == new Guid(id)).Select(r => r.RecordUniqueName).ToListAsync())).Count > 0);
         Assert.Equal(new[] { "Rescanned1" }, names);
     }
 
@@ -407,11 +406,7 @@ public class ProgramWindowTests : IClassFixture<DesktopProgramInElectronHost>
 
         await _program.Web.GetAsync("api/NoxturnalCLI/" + Uri.EscapeDataString(study));
 
-        var deadline = DateTime.Now.AddSeconds(10);
-        while (!(File.Exists(log) && File.ReadLines(log).Any(l => l.EndsWith("\t" + study))) && DateTime.Now < deadline)
-        {
-            await Task.Delay(200);
-        }
+        await ProgramJobsTests.WaitUntil(() => Task.FromResult(File.Exists(log) && File.ReadLines(log).Any(l => l.EndsWith("\t" + study))), 10);
         Assert.Contains(File.ReadLines(log), l => l.EndsWith("\t" + study));
     }
 }
