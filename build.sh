@@ -9,13 +9,13 @@ cd "$(dirname "$0")"
 ROOT=$PWD
 BELRONIA_HOME=${BELRONIA_HOME:-$HOME/.belronia}
 export WINDOWS_REGISTRY_FILE=$BELRONIA_HOME/registry.json
-APP=$ROOT/001_BelroNiaElectron/bin/Debug/net10.0
+APP=$ROOT/BelroNia.Electron/bin/Debug/net10.0
 
 # What an installer does on Windows: the install folder with Shared/, and the registry keys
 # (stubs/WindowsRegistry) that point at it and at the Noxturnal stand-in (stubs/Noxturnal).
 install() {
   mkdir -p "$BELRONIA_HOME/install" "/usr/share/Lorvitor Medical/BelroNia"
-  [ -d "$BELRONIA_HOME/install/Shared" ] || cp -r "$ROOT/001_BelroNiaElectron/Shared" "$BELRONIA_HOME/install/"
+  [ -d "$BELRONIA_HOME/install/Shared" ] || cp -r "$ROOT/BelroNia.Electron/Shared" "$BELRONIA_HOME/install/"
   cat > "$WINDOWS_REGISTRY_FILE" <<JSON
 {
   "HKEY_LOCAL_MACHINE\\\\SOFTWARE\\\\WOW6432Node\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Uninstall\\\\{C4A3E306-1109-480E-AE93-42F126566EB0}_is1": { "InstallLocation": "$BELRONIA_HOME/install" },
@@ -40,10 +40,10 @@ case "${1:-build}" in
     exec node stubs/ElectronHost/main.js --cwd "$APP" --web-port "${BELRONIA_WEB_PORT:-5000}" \
       --control-port "${BELRONIA_CONTROL_PORT:-5001}" -- dotnet BelroNia.Electron.dll ;;
   autoscan)
-    dotnet build 002_AutoScan
+    dotnet build BelroNia.AutoScan
     install
     bash stubs/SqlServer/setup-db.sh "$BELRONIA_HOME/install/Shared/appsettings.json"
-    cd 002_AutoScan/bin/Debug/net10.0 && mkdir -p 'c:\'
+    cd BelroNia.AutoScan/bin/Debug/net10.0 && mkdir -p 'c:\'
     exec ./BelroNia.AutoScan ;;
   *) echo "usage: $0 [build|test|start|autoscan]" >&2; exit 2 ;;
 esac

@@ -5,7 +5,7 @@
 #   bash stubs/SqlServer/setup-db.sh ["Data Source=localhost;Initial Catalog=BelroNia;Integrated Security=True"]
 #   bash stubs/SqlServer/setup-db.sh path/to/appsettings.json
 # The string is read from the appsettings.json given, or without an argument from the shipped
-# 001_BelroNiaElectron/Shared/appsettings.json (ConnectionStrings:productionDB). Integrated Security gives a superuser role named as the OS
+# BelroNia.Electron/Shared/appsettings.json (ConnectionStrings:productionDB). Integrated Security gives a superuser role named as the OS
 # user, reached over the local socket (peer authentication); User ID/Password give a password
 # role with CREATEDB, reached over TCP.
 set -euo pipefail
@@ -13,7 +13,7 @@ set -euo pipefail
 cd "$(dirname "$0")/../.."
 
 cs="${1:-}"
-settings=001_BelroNiaElectron/Shared/appsettings.json
+settings=BelroNia.Electron/Shared/appsettings.json
 if [ -f "$cs" ]; then
     settings=$cs
     cs=""

@@ -18,7 +18,7 @@ public static class NoxturnalStandIn
 
     static NoxturnalStandIn()
     {
-        Electron.Program.CopyDirectory(Path.Combine(Root, "001_BelroNiaElectron", "Shared"), Path.Combine(InstallLocation, "Shared"));
+        Electron.Program.CopyDirectory(Path.Combine(Root, "BelroNia.Electron", "Shared"), Path.Combine(InstallLocation, "Shared"));
         var settings = Path.Combine(InstallLocation, "Shared", "appsettings.json");
         File.WriteAllText(settings, File.ReadAllText(settings).Replace("Initial Catalog=BelroNia;", "Initial Catalog=BelroNiaJobs;"));
         var registry = Path.Combine(Path.GetTempPath(), $"belronia-registry-{Environment.ProcessId}.json");
