@@ -2,6 +2,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using BelroNia.Application.Interfaces;
 using BelroNia.Application.Logic;
+using BelroNia.Application.Types;
 using BelroNia.Domain.Entities;
 using Serilog;
 using System.Data;
@@ -11,14 +12,14 @@ namespace BelroNia.Infrastructure.DataAccess
 {
     public class ParameterDataAccess : IParameterDataAccess
     {
-        private IRepository<Parameter> _pRepository;
+        private IRepository<Parameter> _parameterRepository;
         private IUnitOfWork _unitOfWork;
         private string _connectionString;
 
-        public ParameterDataAccess(IRepository<Parameter> pRepository, IUnitOfWork unitOfWork,
+        public ParameterDataAccess(IRepository<Parameter> parameterRepository, IUnitOfWork unitOfWork,
             IApplicationLogic applicationLogic)
         {
-            _pRepository = pRepository;
+            _parameterRepository = parameterRepository;
             _unitOfWork = unitOfWork;
             _connectionString = applicationLogic.GetConnectionString;
         }
@@ -32,7 +33,7 @@ namespace BelroNia.Infrastructure.DataAccess
                 bool isModified = false;
                 Dictionary<string, Parameter> updateToDatabase = new Dictionary<string, Parameter>();
                 Dictionary<string, Parameter> addToDatabase = new Dictionary<string, Parameter>();
-                var dbParameters = _pRepository.GetAllQueryable().ToList();
+                var dbParameters = _parameterRepository.GetAllQueryable().ToList();
 
                 foreach (var parameter in parameters)
                 {
@@ -40,7 +41,7 @@ namespace BelroNia.Infrastructure.DataAccess
                     {
                         var dbParameter = dbParameters.SingleOrDefault(m => m.ParameterUniqueId is not null && m.ParameterUniqueId.ToUpper().Equals(parameter.ParameterUniqueId.ToUpper(), StringComparison.CurrentCulture));
 
-                        if (dbParameter is not null && dbParameter.Type == 1 && dbParameter.Type != parameter.Type)
+                        if (dbParameter is not null && dbParameter.Type == (int)UnitType.NONE && dbParameter.Type != parameter.Type)
                         {
                             isModified = true;
                             isModifiedCallback.Invoke(true);
@@ -102,10 +103,10 @@ namespace BelroNia.Infrastructure.DataAccess
                             }
                         }
 
-                        if (dbParameter.Type != parameter.Type && dbParameter.Type != 2)
+                        if (dbParameter.Type != parameter.Type && dbParameter.Type != (int)UnitType.STRING)
                         {
                             dbParameter.Type = parameter.Type;
-                            _pRepository.SetState(dbParameter, EntityState.Modified);
+                            _parameterRepository.SetState(dbParameter, EntityState.Modified);
                         }
                     }
 
@@ -118,9 +119,7 @@ namespace BelroNia.Infrastructure.DataAccess
                 {
                     #region Add Data to Database
 
-                    var parameter = addToDatabase.Values.ToList();
-
-                    await Flush(parameter, "Parameters", addToDatabase.Count);
+                    await Flush(addToDatabase.Values.ToList(), "Parameters", addToDatabase.Count);
 
                     #endregion
                 }
@@ -166,9 +165,7 @@ namespace BelroNia.Infrastructure.DataAccess
 
         private async Task WriteToDatabase(string tableName, DataTable dataTable)
         {
-            var connectionString = _connectionString;
-
-            using (var connection = new SqlConnection(connectionString))
+            using (var connection = new SqlConnection(_connectionString))
             {
                 await connection.OpenAsync();
 
@@ -198,19 +195,18 @@ namespace BelroNia.Infrastructure.DataAccess
 
                     if (underlyingType.IsPrimitive || underlyingType == typeof(decimal) || underlyingType == typeof(string) || underlyingType == typeof(DateTime))
                     {
-                        var columnName = property.Name;
-                        dataTable.Columns.Add(columnName, underlyingType);
+                        dataTable.Columns.Add(property.Name, underlyingType);
                     }
                 }
             }
         }
 
-        private void PopulateDataTable<T>(T pmValue, DataTable dataTable, ref int recordCount) where T : class
+        private void PopulateDataTable<T>(T item, DataTable dataTable, ref int recordCount) where T : class
         {
-            DataRow lmRow = dataTable.NewRow();
+            DataRow row = dataTable.NewRow();
             int index = 0;
 
-            PropertyInfo[] properties = pmValue.GetType().GetProperties();
+            PropertyInfo[] properties = item.GetType().GetProperties();
 
             foreach (PropertyInfo property in properties)
             {
@@ -222,15 +218,14 @@ namespace BelroNia.Infrastructure.DataAccess
 
                     if (underlyingType.IsPrimitive || underlyingType == typeof(decimal) || underlyingType == typeof(string) || underlyingType == typeof(DateTime))
                     {
-                        object value = property.GetValue(pmValue);
-                        lmRow[index] = value ?? DBNull.Value;
+                        row[index] = property.GetValue(item) ?? DBNull.Value;
 
                         index++;
                     }
                 }
             }
 
-            dataTable.Rows.Add(lmRow);
+            dataTable.Rows.Add(row);
             recordCount++;
         }
 
