@@ -47,8 +47,8 @@ namespace BelroNia.Infrastructure.DataAccess
                 }
                 else
                 {
-                    var min = reader["min"] as object;
-                    var max = reader["max"] as object;
+                    var min = reader["min"];
+                    var max = reader["max"];
                     // Min is checked for null and DBNull, max only for DBNull. When either is
                     // missing, Min and Max keep whatever MinMaxViewModel(id) set.
                     if (min != null && min != DBNull.Value && max != DBNull.Value)
@@ -71,7 +71,7 @@ namespace BelroNia.Infrastructure.DataAccess
             // Constraints, column ids and order are built as SQL text, not as typed parameters, so
             // the procedure must splice them into dynamic SQL. The escaping in the helpers below
             // is what keeps user values inside literals.
-            var Param = new Dictionary<string, object>
+            var procedureParameters = new Dictionary<string, object>
             {
                 { "@Constraints", LoadConstraints(model) },
                 { "@ParameterIds", LoadParameters(model) },
@@ -111,12 +111,12 @@ namespace BelroNia.Infrastructure.DataAccess
                                 // Filter types 4 and 42 carry dates, and 3, 5, 32 and 52 carry
                                 // decimals. Any other type is kept as text in Value, with Value
                                 // left as "" when the cell is null.
-                                if (recordHeaderModels[i].FilterType == 4 || recordHeaderModels[i].FilterType == 42)
+                                if (recordHeaderModels[i].FilterType == (int)UnitType.DATETIME || recordHeaderModels[i].FilterType == (int)UnitType.DATETIME_STRING)
                                 {
                                     valueDateTime = obj as DateTime?;
                                 }
-                                else if (recordHeaderModels[i].FilterType == 3 || recordHeaderModels[i].FilterType == 5 ||
-                                    recordHeaderModels[i].FilterType == 32 || recordHeaderModels[i].FilterType == 52)
+                                else if (recordHeaderModels[i].FilterType == (int)UnitType.NUMBER || recordHeaderModels[i].FilterType == (int)UnitType.TIMESPAN ||
+                                    recordHeaderModels[i].FilterType == (int)UnitType.NUMBER_STRING || recordHeaderModels[i].FilterType == (int)UnitType.TIMESPAN_STRING)
                                 {
                                     valueNumeric = obj as decimal?;
                                 }
@@ -160,7 +160,7 @@ namespace BelroNia.Infrastructure.DataAccess
                 {
                     tcs.TrySetResult(res);
                 }
-            }, _dbConstants.GetOrRefreshPivotedParameterValues, Param);
+            }, _dbConstants.GetOrRefreshPivotedParameterValues, procedureParameters);
 
             return await tcs.Task;
 
@@ -215,7 +215,7 @@ namespace BelroNia.Infrastructure.DataAccess
                         firstFilter = false;
                     }
 
-                    string valueAsString = $"[{recordHeader.Id}]";
+                    string columnReference = $"[{recordHeader.Id}]";
                     string dateValue = "";
                     // Exact date filters carry DateTime ticks as text. For example,
                     // 638000000000000000 ticks formats as an invariant "yyyy-MM-dd HH:mm:ss"
@@ -239,10 +239,10 @@ namespace BelroNia.Infrastructure.DataAccess
                     switch (filter.UnitOptionType)
                     {
                         case UnitOptionType.Before:
-                            builder.AppendFormat("{0} <= {1}", valueAsString, SqlNumber(filter.Value));
+                            builder.AppendFormat("{0} <= {1}", columnReference, SqlNumber(filter.Value));
                             break;
                         case UnitOptionType.After:
-                            builder.AppendFormat("{0} >= {1}", valueAsString, SqlNumber(filter.Value));
+                            builder.AppendFormat("{0} >= {1}", columnReference, SqlNumber(filter.Value));
                             break;
                         case UnitOptionType.Interval:
                             // Interval values are "low,high". Any other number of parts writes
@@ -251,26 +251,26 @@ namespace BelroNia.Infrastructure.DataAccess
                             var parts = filter.Value.Split(',');
                             if (parts.Length == 2)
                             {
-                                builder.AppendFormat("{0} BETWEEN {1} AND {2}", valueAsString, SqlNumber(parts[0]), SqlNumber(parts[1]));
+                                builder.AppendFormat("{0} BETWEEN {1} AND {2}", columnReference, SqlNumber(parts[0]), SqlNumber(parts[1]));
                             }
                             break;
                         case UnitOptionType.DateTimeBefore:
-                            builder.AppendFormat("{0} < {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
+                            builder.AppendFormat("{0} < {1}", columnReference, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.ExactDateTimeBefore:
-                            builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", valueAsString, QuoteIfString(recordHeader, dateValue));
+                            builder.AppendFormat("CAST({0} AS DATE) <= CAST({1} AS DATE)", columnReference, QuoteIfString(recordHeader, dateValue));
                             break;
                         case UnitOptionType.DateTimeAfter:
-                            builder.AppendFormat("{0} > {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
+                            builder.AppendFormat("{0} > {1}", columnReference, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.ExactDateTimeAfter:
-                            builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", valueAsString, QuoteIfString(recordHeader, dateValue));
+                            builder.AppendFormat("CAST({0} AS DATE) >= CAST({1} AS DATE)", columnReference, QuoteIfString(recordHeader, dateValue));
                             break;
                         case UnitOptionType.DateTimeInterval:
                             var dateParts = filter.Value.Split(',');
                             if (dateParts.Length == 2)
                             {
-                                builder.AppendFormat("{0} > {1} AND {0} < {2}", valueAsString, QuoteIfString(recordHeader, dateParts[0]), QuoteIfString(recordHeader, dateParts[1]));
+                                builder.AppendFormat("{0} > {1} AND {0} < {2}", columnReference, QuoteIfString(recordHeader, dateParts[0]), QuoteIfString(recordHeader, dateParts[1]));
                             }
                             break;
                         case UnitOptionType.ExactDateTImeInterval:
@@ -280,32 +280,32 @@ namespace BelroNia.Infrastructure.DataAccess
                                 // As in the single exact-date cases, malformed ticks throw out of
                                 // the whole constraint build.
                                 long exTick1 = long.Parse(exDateParts[0].Trim());
-                                DateTime dd1 = new DateTime(exTick1);
-                                var exDate1 = dd1.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                DateTime exDateTime1 = new DateTime(exTick1);
+                                var exDate1 = exDateTime1.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
                                 long exTick2 = long.Parse(exDateParts[1].Trim());
-                                DateTime dd2 = new DateTime(exTick2);
-                                var exDate2 = dd2.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                DateTime exDateTime2 = new DateTime(exTick2);
+                                var exDate2 = exDateTime2.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-                                builder.AppendFormat("{0} BETWEEN {1} AND {2}", valueAsString, QuoteIfStringNumber(recordHeader, exDate1), QuoteIfStringNumber(recordHeader, exDate2));
+                                builder.AppendFormat("{0} BETWEEN {1} AND {2}", columnReference, QuoteIfStringNumber(recordHeader, exDate1), QuoteIfStringNumber(recordHeader, exDate2));
                             }
                             break;
                         case UnitOptionType.Contains:
                             // Only quotes are doubled. LIKE wildcards such as % and _ in the value
                             // still act as wildcards.
-                            builder.AppendFormat("{0} LIKE '%{1}%'", valueAsString, EscapeLiteral(filter.Value));
+                            builder.AppendFormat("{0} LIKE '%{1}%'", columnReference, EscapeLiteral(filter.Value));
                             break;
                         case UnitOptionType.Equals:
-                            builder.AppendFormat("{0} = {1}", valueAsString, QuoteIfString(recordHeader, filter.Value));
+                            builder.AppendFormat("{0} = {1}", columnReference, QuoteIfString(recordHeader, filter.Value));
                             break;
                         case UnitOptionType.StartsWith:
-                            builder.AppendFormat("{0} LIKE '{1}%'", valueAsString, EscapeLiteral(filter.Value));
+                            builder.AppendFormat("{0} LIKE '{1}%'", columnReference, EscapeLiteral(filter.Value));
                             break;
                         case UnitOptionType.EndsWith:
-                            builder.AppendFormat("{0} LIKE '%{1}'", valueAsString, EscapeLiteral(filter.Value));
+                            builder.AppendFormat("{0} LIKE '%{1}'", columnReference, EscapeLiteral(filter.Value));
                             break;
                         case UnitOptionType.NotContain:
-                            builder.AppendFormat("{0} NOT LIKE '%{1}%'", valueAsString, EscapeLiteral(filter.Value));
+                            builder.AppendFormat("{0} NOT LIKE '%{1}%'", columnReference, EscapeLiteral(filter.Value));
                             break;
                     }
 
@@ -342,7 +342,7 @@ namespace BelroNia.Infrastructure.DataAccess
         {
             // Type 3 values are written unquoted. Every other type is written as a quoted,
             // quote-doubled literal.
-            if (model.FilterType == 3)
+            if (model.FilterType == (int)UnitType.NUMBER)
             {
                 return value;
             }
@@ -353,7 +353,7 @@ namespace BelroNia.Infrastructure.DataAccess
         {
             // Types 1, 2, 4, 24 and 42 compare as quoted text or dates. All others go through
             // SqlNumber, which writes NULL for any value that is not numeric.
-            if ((recordHeader.FilterType == 42) || (recordHeader.FilterType == 4) || (recordHeader.FilterType == 2) || (recordHeader.FilterType == 24) || (recordHeader.FilterType == 1))
+            if ((recordHeader.FilterType == (int)UnitType.DATETIME_STRING) || (recordHeader.FilterType == (int)UnitType.DATETIME) || (recordHeader.FilterType == (int)UnitType.STRING) || (recordHeader.FilterType == (int)UnitType.STRING_DATETIME) || (recordHeader.FilterType == (int)UnitType.NONE))
             {
                 return "'" + rawValue.Replace("'", "''") + "'";
             }
@@ -406,11 +406,11 @@ namespace BelroNia.Infrastructure.DataAccess
 
                 // Each parameter becomes one pivoted column. MAX picks the single non-null value
                 // per record under GROUP BY. Any other filter type reads the text column.
-                if (recordHeader.FilterType == 3 || recordHeader.FilterType == 5 || recordHeader.FilterType == 32 || recordHeader.FilterType == 52)  // Numeric
+                if (recordHeader.FilterType == (int)UnitType.NUMBER || recordHeader.FilterType == (int)UnitType.TIMESPAN || recordHeader.FilterType == (int)UnitType.NUMBER_STRING || recordHeader.FilterType == (int)UnitType.TIMESPAN_STRING)  // Numeric
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.ValueNumeric END) AS [{0}]", recordHeader.Id);
                 }
-                else if (recordHeader.FilterType == 4 || recordHeader.FilterType == 42)  // DateTime
+                else if (recordHeader.FilterType == (int)UnitType.DATETIME || recordHeader.FilterType == (int)UnitType.DATETIME_STRING)  // DateTime
                 {
                     selectList.AppendFormat("MAX(CASE WHEN pv.ParameterId = {0} THEN pv.ValueDateTime END) AS [{0}]", recordHeader.Id);
                 }
