@@ -112,7 +112,7 @@ namespace BelroNia.Infrastructure.DataAccess
 
                                             if (currentParameters.TryGetValue(pName, out var extracted))
                                             {
-                                                if (extracted.numVal != null && ( (headerDictionary[pName].ParameterType == 5) || (headerDictionary[pName].ParameterType == 52) ))
+                                                if (extracted.numVal != null && ( (headerDictionary[pName].ParameterType == (int)UnitType.TIMESPAN) || (headerDictionary[pName].ParameterType == (int)UnitType.TIMESPAN_STRING) ))
                                                 {
                                                     dataValue = _parameterValueLogic.ConvertFromTimeSpanSecondsToString(extracted.numVal);
                                                 } 
@@ -156,7 +156,7 @@ namespace BelroNia.Infrastructure.DataAccess
 
                                     if (currentParameters.TryGetValue(pName, out var extracted))
                                     {
-                                        if (extracted.numVal != null && ((headerDictionary[pName].ParameterType == 5) || (headerDictionary[pName].ParameterType == 52)))
+                                        if (extracted.numVal != null && ((headerDictionary[pName].ParameterType == (int)UnitType.TIMESPAN) || (headerDictionary[pName].ParameterType == (int)UnitType.TIMESPAN_STRING)))
                                         {
                                             dataValue = _parameterValueLogic.ConvertFromTimeSpanSecondsToString(extracted.numVal);
                                         }
@@ -248,8 +248,8 @@ namespace BelroNia.Infrastructure.DataAccess
                     try
                     {
                         var ticks = long.Parse(filter.Value);
-                        DateTime dateTkicks = new DateTime(ticks);
-                        transformedValue = dateTkicks.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                        DateTime dateTime = new DateTime(ticks);
+                        transformedValue = dateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     }
                     catch (Exception exception)
                     {
@@ -308,27 +308,27 @@ namespace BelroNia.Infrastructure.DataAccess
                             break;
 
                         case UnitOptionType.IsBetweenNotInclusive:
-                            var btRange = filter.Value.Split(',');
-                            if (btRange.Length != 2) 
+                            var exclusiveRange = filter.Value.Split(',');
+                            if (exclusiveRange.Length != 2) 
                                 break;
 
-                            builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpression, QuoteIfStringNumber(model, btRange[0].Trim()), QuoteIfStringNumber(model, btRange[1].Trim())); 
+                            builder.AppendFormat("{0} > {1} AND {0} < {2}", pivotExpression, QuoteIfStringNumber(model, exclusiveRange[0].Trim()), QuoteIfStringNumber(model, exclusiveRange[1].Trim())); 
                             break;
 
                         case UnitOptionType.IsBetweenDate:
-                            var bt2Range = filter.Value.Split(',');
-                            if (bt2Range.Length != 2) 
+                            var dateRange = filter.Value.Split(',');
+                            if (dateRange.Length != 2) 
                                 break;
 
-                            var bt2FirstVal = long.Parse(bt2Range[0].Trim());
-                            DateTime bt2FirstDate = new DateTime(bt2FirstVal);
-                            var bt2Fromvalue = bt2FirstDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                            var fromTicks = long.Parse(dateRange[0].Trim());
+                            DateTime fromDate = new DateTime(fromTicks);
+                            var fromDateText = fromDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-                            var bt2SecondVal = long.Parse(bt2Range[1].Trim());
-                            DateTime bt2SecondDate = new DateTime(bt2SecondVal);
-                            var bt2Tovalue = bt2SecondDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                            var toTicks = long.Parse(dateRange[1].Trim());
+                            DateTime toDate = new DateTime(toTicks);
+                            var toDateText = toDate.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-                            builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpression, QuoteIfStringNumber(model, bt2Fromvalue), QuoteIfStringNumber(model, bt2Tovalue)); 
+                            builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpression, QuoteIfStringNumber(model, fromDateText), QuoteIfStringNumber(model, toDateText)); 
 
                             break;
 
@@ -358,7 +358,7 @@ namespace BelroNia.Infrastructure.DataAccess
 
         private string QuoteIfStringNumber(RecordHeaderModel model, string value)
         {
-            if (model.FilterType == 3 || model.FilterType == 32 || model.FilterType == 5 || model.FilterType == 52)
+            if (model.FilterType == (int)UnitType.NUMBER || model.FilterType == (int)UnitType.NUMBER_STRING || model.FilterType == (int)UnitType.TIMESPAN || model.FilterType == (int)UnitType.TIMESPAN_STRING)
             {
                 var normalized = value.Replace(',', '.');
                 if (decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out _))
@@ -371,15 +371,15 @@ namespace BelroNia.Infrastructure.DataAccess
 
         private string GetPivotExpression(RecordHeaderModel model)
         {
-            if (model.FilterType == 3 || model.FilterType == 32)
+            if (model.FilterType == (int)UnitType.NUMBER || model.FilterType == (int)UnitType.NUMBER_STRING)
             {
                 return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
             }
-            else if (model.FilterType == 4 || model.FilterType == 42)
+            else if (model.FilterType == (int)UnitType.DATETIME || model.FilterType == (int)UnitType.DATETIME_STRING)
             {
                 return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueDateTime END)";
             }
-            else if (model.FilterType == 5 || model.FilterType == 52)
+            else if (model.FilterType == (int)UnitType.TIMESPAN || model.FilterType == (int)UnitType.TIMESPAN_STRING)
             {
                 return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
             }
