@@ -23,15 +23,14 @@ namespace BelroNia.Infrastructure.Repositories
 
         public IRepository<T> Repository<T>() where T : class
         {
-            var type = typeof(T).Name;
+            var typeName = typeof(T).Name;
             // Check then set is not atomic; concurrent first calls may build two repositories, and
             // the last one stored wins.
-            if (!_repositories.ContainsKey(type))
+            if (!_repositories.ContainsKey(typeName))
             {
-                var repository = new Repository<T>(_context);
-                _repositories[type] = repository;
+                _repositories[typeName] = new Repository<T>(_context);
             }
-            return (IRepository<T>)_repositories[type];
+            return (IRepository<T>)_repositories[typeName];
         }
 
         public async Task<int> CommitAsync()
