@@ -36,8 +36,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         IPathConstants pathConstants,
         IEventBusService eventBus)
     {
-        this.scopeFactory = scopeFactory;
-        _RecordLogic = recordLogic;
+        _scopeFactory = scopeFactory;
+        _recordLogic = recordLogic;
         _applicationLogic = applicationLogic;
         _isBrowseWindowOpen = false;
         _isSelectDirectoryOpen = false;
@@ -45,7 +45,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         _configuration = configuration;
         _isBelroNiaWindowOpen = false;
         _pathConstants = pathConstants;
-        ReportWindowIds = new ();
+        _reportWindowIds = new ();
         _eventBusService = eventBus;
 
         // The timer fires immediately and then every three seconds. Each tick shows at most one
@@ -53,8 +53,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         // dialogs.
         _errorTimer = new Timer(ProcessQueue, null, TimeSpan.Zero, ErrorWindowTimeSpan);
     }
-    private readonly IServiceScopeFactory scopeFactory;
-    private readonly IRecordLogic _RecordLogic;
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly IRecordLogic _recordLogic;
     private readonly IApplicationLogic _applicationLogic;
     private readonly IPathConstants _pathConstants;
     private readonly IEventBusService _eventBusService;
@@ -69,9 +69,9 @@ public sealed class ElectronService : IElectronService, IDisposable
     private static readonly TimeSpan ErrorWindowTimeSpan = TimeSpan.FromSeconds(3);
     private readonly Timer _errorTimer;
     private readonly ConcurrentQueue<Exception> _queue = new();
-    private int? processCheckWindowId;
-    private int? documentationWindowId;
-    private List<int> ReportWindowIds;
+    private int? _processCheckWindowId;
+    private int? _documentationWindowId;
+    private List<int> _reportWindowIds;
     private int? _mainWindowId;
 
     /// <summary>
@@ -88,7 +88,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             // Lets the datastore service raise an "Add Folder" error box per message without
             // depending on Electron.
@@ -110,7 +110,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IExportService>();
             await service.Export(model);
         }
@@ -124,7 +124,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
             using var recordService = scope.ServiceProvider.GetRequiredService<IRecordService>();
             var record = await recordService.GetRecord(recordId);
@@ -143,7 +143,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var dataStoreService = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             await dataStoreService.AddSingleDataset(data);
         }
@@ -161,7 +161,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var presetService = scope.ServiceProvider.GetRequiredService<IPresetService>();
             return await presetService.Import(file);
         }
@@ -232,7 +232,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var aLogging = scope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
             var err = ex.GetType().Name;
             var stackTraceLines = ex.StackTrace?.Split('\n') ?? new string[] { "No stack trace available" };
@@ -258,7 +258,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Treats a missing or empty FirstRun setting as a first run. GetDefaultParameters writes
     /// "false" after a successful pass.
     /// </summary>
-    private bool _IsFirstTimeRunning{
+    private bool IsFirstTimeRunning{
         get{
             var firstRun =_applicationLogic.ReadFromAppSettings("FirstRun");
             return string.IsNullOrEmpty(firstRun) || firstRun == "true";
@@ -277,8 +277,8 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Reads the scan schedule where the automatic scan writes it (scan_state.json). A
     /// notification is shown only when automatic scanning is on and a last-scan value exists.
     /// </summary>
-    private void _AutomaticScanLastScanNotify(){
-        using var scope = scopeFactory.CreateScope();
+    private void NotifyLastAutomaticScan(){
+        using var scope = _scopeFactory.CreateScope();
         var scanSchedule = scope.ServiceProvider.GetRequiredService<ISettingsService>().GetScanSchedule();
         if(scanSchedule.IsAutomaticScanning){
             var lastTimeString = scanSchedule.LastAutomaticScanning?.ToString();
@@ -332,7 +332,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         window.SetTitle("BelroNia");
         // Closing the main window calls Dispose, which exits the whole application.
         window.OnClose += Window_OnClosed;
-        _AutomaticScanLastScanNotify();
+        NotifyLastAutomaticScan();
         // Button index 0 is "Reload". Any other response, including dismissal, closes the window.
         window.WebContents.OnCrashed += async (killed) =>
         {
@@ -681,7 +681,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                     // && binds before ||, so this reads ("first" and first run) or "force". A
                     // "first" command after setup has finished replies with Success false and
                     // leaves the window as it is.
-                    if (updateModel.Command.Equals("first") && this._IsFirstTimeRunning || (updateModel.Command.Equals("force"))){
+                    if (updateModel.Command.Equals("first") && this.IsFirstTimeRunning || (updateModel.Command.Equals("force"))){
                         await GetDefaultParameters();
                         updateModel.Success=true;
                         Log.Information("update parameter Finished GetDefaultParameters");
@@ -723,7 +723,7 @@ public sealed class ElectronService : IElectronService, IDisposable
 
             // Forwards each progress event to the renderer. Null success and failed counts are
             // sent as 0, and every event also feeds the automatic scan counter.
-            _RecordLogic.SendProcess += (sender, args) =>
+            _recordLogic.SendProcess += (sender, args) =>
             {
             
                 var retObj = new 
@@ -732,20 +732,20 @@ public sealed class ElectronService : IElectronService, IDisposable
                         status=args.Status, total=args.Total, success =args.Success??0, 
                         failed = args.Failed??0, timeElapsed = args.TimeElapsed
                     };
-                _AutomaticScanCountSuccessRecords(args.RecordProgress);
+                CountAutomaticScanRecord(args.RecordProgress);
                 var json = JsonSerializer.Serialize(retObj);
                 Electron.IpcMain.Send(Electron.WindowManager.BrowserWindows.First(), "process-change", json);
             };
             // Runs when the logic layer signals exit. It records the time and the new-study count,
             // then exits the app. Example: "03/14/2025 02:05:09 PM with 12 new studies".
-            _RecordLogic.ExitHandler +=(sender,args)=>{
+            _recordLogic.ExitHandler +=(sender,args)=>{
                 var datetime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt");
                 var scanSummary = $"{datetime} with {_automaticCounter} new studies";
                 _applicationLogic.WriteToAppsettings<string>("LastAutomaticScanning",scanSummary);
                 ExitApplication();
             };
 
-            _RecordLogic.UpdateParameters += (sender, args) =>
+            _recordLogic.UpdateParameters += (sender, args) =>
             {
                 Electron.IpcMain.Send(
                     Electron.WindowManager.BrowserWindows.First(), "update-parameters-after-scan", new { }
@@ -754,7 +754,7 @@ public sealed class ElectronService : IElectronService, IDisposable
 
             // Errors raised by the record logic take the same queued dialog and logging path as
             // local errors.
-            _RecordLogic.MessageHandler += (sender, args) =>
+            _recordLogic.MessageHandler += (sender, args) =>
             {
                 HandlingError(args.Exception);
             };
@@ -793,7 +793,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// <summary>
     /// Only the AnalyzingFolder stage increments the counter. Other progress stages are ignored.
     /// </summary>
-    public void _AutomaticScanCountSuccessRecords(RecordProgress progress){
+    public void CountAutomaticScanRecord(RecordProgress progress){
         if(progress ==RecordProgress.AnalyzingFolder){
             _automaticCounter++;
         }
@@ -918,7 +918,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     public async Task ProcessCheck(bool forced)
     {
         var jsonStr = "";
-        using(var scope = scopeFactory.CreateScope())
+        using(var scope = _scopeFactory.CreateScope())
         {
             var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             var result = await settingsService.ProcessCheck();
@@ -943,7 +943,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         processCheckWindow.OnReadyToShow += () =>
         {
             processCheckWindow.SetAlwaysOnTop(true);
-            processCheckWindowId = processCheckWindow.Id;
+            _processCheckWindowId = processCheckWindow.Id;
         };
 
     }
@@ -964,7 +964,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         documentationCheckWindow.RemoveMenu();
         documentationCheckWindow.OnReadyToShow += () =>
         {
-            documentationWindowId = documentationCheckWindow.Id;
+            _documentationWindowId = documentationCheckWindow.Id;
         };
     
     }
@@ -989,14 +989,14 @@ public sealed class ElectronService : IElectronService, IDisposable
         // the list.
         ReportWindow.OnReadyToShow += () =>
         {
-            ReportWindowIds.Add(ReportWindow.Id);
+            _reportWindowIds.Add(ReportWindow.Id);
         };
     
     }
     public  void CloseProcessCheckWindow()
     {
-        if(processCheckWindowId.HasValue)
-            Electron.WindowManager.BrowserWindows.SingleOrDefault(m=>m.Id==processCheckWindowId.Value).Close();
+        if(_processCheckWindowId.HasValue)
+            Electron.WindowManager.BrowserWindows.SingleOrDefault(m=>m.Id==_processCheckWindowId.Value).Close();
     }
 
     /// <summary>
@@ -1006,7 +1006,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// </summary>
     public async Task GetDefaultParameters()
     {
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var parameterService = scope.ServiceProvider.GetRequiredService<IParameterService>();
         var result = await parameterService.GetDefaultParametersFromNoxturnal(true);
         if (result == SyncResult.Success)
@@ -1023,7 +1023,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// </summary>
     public async Task FolderSync(SyncProcessModel syncProcessModel)
     {
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
         var scanSchedule = settingsService.GetScanSchedule();
         if (scanSchedule.IsAutomaticScanning)
@@ -1051,7 +1051,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// path of the PDF.
     /// </summary>
     public async Task<string> GetCLIReport(CLIReportModel model){
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
         var m = new NoxturnalCLIModel{
             RecordId = model.Id.GetValueOrDefault(-1),
@@ -1062,7 +1062,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         return report.PDFPath;
     }
     public async Task<NoxturnalCLIViewModel> GetReportList(CLIReportListModel reportList){
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
         var m = new NoxturnalCLIModel{
             RecordId = reportList.Id.GetValueOrDefault(-1),
@@ -1224,7 +1224,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IAutomaticScanService>();
             Log.Information($"SyncAllDatastoreAndExit: ");
             await service.SyncAllDatastoreAndExit();
