@@ -92,8 +92,8 @@ public sealed class ElectronService : IElectronService, IDisposable
             using var service = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             // Lets the datastore service raise an "Add Folder" error box per message without
             // depending on Electron.
-            Action<string> func = (message) => { ErrorBox("Add Folder", message); };
-            await service.CreateDataSet(files, func);
+            Action<string> showErrorBox = (message) => { ErrorBox("Add Folder", message); };
+            await service.CreateDataSet(files, showErrorBox);
         }
         catch (Exception ex)
         {
@@ -233,12 +233,12 @@ public sealed class ElectronService : IElectronService, IDisposable
         try
         {
             using var scope = _scopeFactory.CreateScope();
-            using var aLogging = scope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
+            using var amplitudeLoggerService = scope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
             var err = ex.GetType().Name;
             var stackTraceLines = ex.StackTrace?.Split('\n') ?? new string[] { "No stack trace available" };
             var stackTrace = string.Join("\n", stackTraceLines.Take(5));
             var errorProperties = $"{ex.Message}\nStack Trace:\n{stackTrace}";
-            await aLogging.TrackEvent(err, errorProperties);
+            await amplitudeLoggerService.TrackEvent(err, errorProperties);
         }
         catch (Exception amplitudeEx)
         {
@@ -929,13 +929,13 @@ public sealed class ElectronService : IElectronService, IDisposable
             // '/' and '=', which the receiving page must read back correctly.
             jsonStr = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonStr));
         }
-        var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_green.ico");
+        var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_green.ico");
         var startUrl = $"http://localhost:{BridgeSettings.WebPort}/window/processcheck?data="+jsonStr;
         Console.WriteLine(startUrl);
         var options = new BrowserWindowOptions
         {
             Frame = false,
-            Icon = icostart,
+            Icon = iconPath,
         };
         var processCheckWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
         // The window stays on top, and its id is kept so that CloseProcessCheckWindow can find it
@@ -950,46 +950,46 @@ public sealed class ElectronService : IElectronService, IDisposable
 
     public async Task Documentation(){
         
-        var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
+        var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
         var startUrl="http://localhost:"+BridgeSettings.WebPort+"/window/documentation";;
         var options = new BrowserWindowOptions
         {
             Frame = true,
-            Icon = icostart,
+            Icon = iconPath,
             Title="Documentation",
             Width = 1280,
             Height = 720,
         };
-        var documentationCheckWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
-        documentationCheckWindow.RemoveMenu();
-        documentationCheckWindow.OnReadyToShow += () =>
+        var documentationWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
+        documentationWindow.RemoveMenu();
+        documentationWindow.OnReadyToShow += () =>
         {
-            _documentationWindowId = documentationCheckWindow.Id;
+            _documentationWindowId = documentationWindow.Id;
         };
     
     }
     public async Task OpenNewWindowWithPDF(string reportPath, string reportName){
-        var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
+        var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
 
-        var filenameEncoded = Uri.EscapeDataString(reportPath);
+        var encodedPath = Uri.EscapeDataString(reportPath);
         // The path and the report name are escaped because they can contain '\', ':', '&', '#' and
         // spaces.
-        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={filenameEncoded}&name={Uri.EscapeDataString(reportName)}";;
+        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={encodedPath}&name={Uri.EscapeDataString(reportName)}";;
         var options = new BrowserWindowOptions
         {
             Frame = true,
-            Icon = icostart,
+            Icon = iconPath,
             Title=reportName,
             Width = 1280,
             Height = 720,
         };
-        var ReportWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
-        ReportWindow.RemoveMenu();
+        var reportWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
+        reportWindow.RemoveMenu();
         // Each report window id is added once it is ready. Nothing in this class removes ids from
         // the list.
-        ReportWindow.OnReadyToShow += () =>
+        reportWindow.OnReadyToShow += () =>
         {
-            _reportWindowIds.Add(ReportWindow.Id);
+            _reportWindowIds.Add(reportWindow.Id);
         };
     
     }
@@ -1035,15 +1035,15 @@ public sealed class ElectronService : IElectronService, IDisposable
                 return;
             }
         }
-        var service = scope.ServiceProvider.GetRequiredService<IRecordService>();
+        var recordService = scope.ServiceProvider.GetRequiredService<IRecordService>();
         // Reload first marks every record of this datastore as unsynced, so the following sync
         // processes all of them again. Id must be a GUID string, otherwise the Guid constructor
         // throws.
         if(syncProcessModel.ProcessAction==ProcessAction.Reload)
-            await service.SetAllRecordSync(new Guid(syncProcessModel.Id), false);
+            await recordService.SetAllRecordSync(new Guid(syncProcessModel.Id), false);
 
-        var service2 = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
-        await service2.FolderSync(syncProcessModel);
+        var datastoreService = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
+        await datastoreService.FolderSync(syncProcessModel);
     }
 
     /// <summary>
@@ -1053,23 +1053,23 @@ public sealed class ElectronService : IElectronService, IDisposable
     public async Task<string> GetCLIReport(CLIReportModel model){
         using var scope = _scopeFactory.CreateScope();
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
-        var m = new NoxturnalCLIModel{
+        var cliModel = new NoxturnalCLIModel{
             RecordId = model.Id.GetValueOrDefault(-1),
             Type=2,
             Arg= model.Name
         };
-        var report = await noxturnalCLIservice.CommandCLIHandler(m);
+        var report = await noxturnalCLIservice.CommandCLIHandler(cliModel);
         return report.PDFPath;
     }
     public async Task<NoxturnalCLIViewModel> GetReportList(CLIReportListModel reportList){
         using var scope = _scopeFactory.CreateScope();
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
-        var m = new NoxturnalCLIModel{
+        var cliModel = new NoxturnalCLIModel{
             RecordId = reportList.Id.GetValueOrDefault(-1),
             Type=reportList.Type,
             Arg= reportList.Arg
         };
-        return await noxturnalCLIservice.CommandCLIHandler(m);
+        return await noxturnalCLIservice.CommandCLIHandler(cliModel);
     }
 
     public void CreateMenu()
