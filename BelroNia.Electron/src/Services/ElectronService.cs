@@ -470,8 +470,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                     return;
                 // The id arrives as a string or a number. A non-numeric value throws from int.Parse
                 // inside this handler.
-                var recordid2 = int.Parse(recordId.ToString());
-                await OpenStudyInNoxturnal(recordid2);
+                await OpenStudyInNoxturnal(int.Parse(recordId.ToString()));
             });
 
             // Stores the renderer's browser versions for the About dialog. Until this message
@@ -773,8 +772,8 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Forwards export progress to the main window on "export-progress-update".
     /// </summary>
     public void OnExportProgress(object sender, int progress){
-        ElectronNET.API.BrowserWindow browserWindow = ElectronNET.API.Electron.WindowManager.BrowserWindows.First();
-        ElectronNET.API.Electron.IpcMain.Send(browserWindow, "export-progress-update", progress);
+        var browserWindow = Electron.WindowManager.BrowserWindows.First();
+        Electron.IpcMain.Send(browserWindow, "export-progress-update", progress);
     }
     /// <summary>
     /// Pushes a generated report list, together with its study id, to the renderer on
@@ -826,8 +825,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             },
             DefaultPath = dialog.DefaultPath
         };
-        var filePath = await Electron.Dialog.ShowSaveDialogAsync(mainWindow, options);
-        return filePath;
+        return await Electron.Dialog.ShowSaveDialogAsync(mainWindow, options);
     }
 
     public async Task WarningWithoutWindow(string title, string message, MessageBoxType type)
@@ -893,20 +891,17 @@ public sealed class ElectronService : IElectronService, IDisposable
     public Task<ReleasedModel> GetDateAndVersion()
     {
         var currentOS = RuntimeInformation.OSDescription;
-        var chromeVersion = _chromeVersion;
-        var v8 = _v8Engine;
-        var electronVersion = _electronVersion;
-        var version = _configuration.GetValue(typeof(string), "Released:version") as string;
-        var date = _configuration.GetValue(typeof(string), $"Released:date") as string;
+        var version = _configuration.GetValue<string>("Released:version");
+        var date = _configuration.GetValue<string>("Released:date");
 
         var result = new ReleasedModel
         {
             Version = version,
             Date = date,
-            ElectronVersion = electronVersion,
+            ElectronVersion = _electronVersion,
             CurrentOS = currentOS,
-            ChromeVersion = chromeVersion,
-            V8 = v8
+            ChromeVersion = _chromeVersion,
+            V8 = _v8Engine
         };
 
         return Task.FromResult(result);
@@ -951,7 +946,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     public async Task Documentation(){
         
         var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
-        var startUrl="http://localhost:"+BridgeSettings.WebPort+"/window/documentation";;
+        var startUrl="http://localhost:"+BridgeSettings.WebPort+"/window/documentation";
         var options = new BrowserWindowOptions
         {
             Frame = true,
@@ -974,7 +969,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         var encodedPath = Uri.EscapeDataString(reportPath);
         // The path and the report name are escaped because they can contain '\', ':', '&', '#' and
         // spaces.
-        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={encodedPath}&name={Uri.EscapeDataString(reportName)}";;
+        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={encodedPath}&name={Uri.EscapeDataString(reportName)}";
         var options = new BrowserWindowOptions
         {
             Frame = true,
@@ -1055,7 +1050,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
         var cliModel = new NoxturnalCLIModel{
             RecordId = model.Id.GetValueOrDefault(-1),
-            Type=2,
+            Type=(int)NoxturnalCLIType.Report,
             Arg= model.Name
         };
         var report = await noxturnalCLIservice.CommandCLIHandler(cliModel);
