@@ -42,7 +42,7 @@ namespace BelroNia.Electron.Controllers
         {
             try
             {
-                return _electronService.GetWindowOpen;
+                return _electronService.IsWindowOpen;
             }
             catch (Exception ex)
             {

@@ -400,7 +400,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             }
         }
     }
-    public bool GetWindowOpen => _isBelroNiaWindowOpen;
+    public bool IsWindowOpen => _isBelroNiaWindowOpen;
 
     /// <summary>
     /// Registers all IPC channels and logic events. Each registration adds another handler, so

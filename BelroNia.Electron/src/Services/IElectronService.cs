@@ -15,7 +15,7 @@ namespace BelroNia.Electron.Services
         Task<bool> CheckForSyncArg();
         Task SyncDatastoreHeadless();
         void AddToDataSets(DataSet data);
-        Task<int> ImportPreset(string reports);
+        Task<int> ImportPreset(string file);
         void HandlingError(Exception ex);
         Task RunElectron();
         void Events();
@@ -34,6 +34,6 @@ namespace BelroNia.Electron.Services
         ReleasedModel GetDateAndVersion();
         void CloseProcessCheckWindow();
         void ExitApplication();
-        bool GetWindowOpen { get; }
+        bool IsWindowOpen { get; }
     }
 }
