@@ -212,15 +212,15 @@ namespace BelroNia.Electron
             {
                 var amplitudeLoggerService = serviceScope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
 
-                var geoAsync = await amplitudeLoggerService.GetCountryAsync();
+                var geoLocation = await amplitudeLoggerService.GetCountryAsync();
                 // A null result leaves the stored settings unchanged, so the lookup is tried again
                 // on the next start.
-                if (geoAsync != null)
+                if (geoLocation != null)
                 {
-                    applicationLogic.AddOrUpdateAppSetting("Country", geoAsync.country, applicationLogic.GetBelroNiaAppsettingsPath);
-                    applicationLogic.AddOrUpdateAppSetting("Latitude", geoAsync.lat, applicationLogic.GetBelroNiaAppsettingsPath);
-                    applicationLogic.AddOrUpdateAppSetting("Longitude", geoAsync.lon, applicationLogic.GetBelroNiaAppsettingsPath);
-                    applicationLogic.AddOrUpdateAppSetting("City", geoAsync.city, applicationLogic.GetBelroNiaAppsettingsPath);
+                    applicationLogic.AddOrUpdateAppSetting("Country", geoLocation.country, applicationLogic.GetBelroNiaAppsettingsPath);
+                    applicationLogic.AddOrUpdateAppSetting("Latitude", geoLocation.lat, applicationLogic.GetBelroNiaAppsettingsPath);
+                    applicationLogic.AddOrUpdateAppSetting("Longitude", geoLocation.lon, applicationLogic.GetBelroNiaAppsettingsPath);
+                    applicationLogic.AddOrUpdateAppSetting("City", geoLocation.city, applicationLogic.GetBelroNiaAppsettingsPath);
                 }
             }
 
