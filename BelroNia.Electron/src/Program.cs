@@ -37,7 +37,7 @@ namespace BelroNia.Electron
                 // The default-data folder is seeded only when it does not exist yet, so a partly
                 // copied folder left by an earlier failed run is never completed; delete it to
                 // force a fresh copy.
-                if (!Path.Exists(Path.Combine(pathConstants.DefaultData)))
+                if (!Path.Exists(pathConstants.DefaultData))
                 {
                     Directory.CreateDirectory(pathConstants.DefaultData);
                     CopyDirectory(pathConstants.OriginalDefaultData, pathConstants.DefaultData);
@@ -62,7 +62,7 @@ namespace BelroNia.Electron
 
         private static void SetupLogging(PathConstants pathConstants)
         {
-            string logFolder = Path.Combine(pathConstants.AppDataRoamingPath);
+            string logFolder = pathConstants.AppDataRoamingPath;
             string logFilePath = Path.Combine(logFolder, "log.txt");
 
             if (!Directory.Exists(logFolder))

@@ -16,8 +16,7 @@ namespace BelroNia.Electron.Controllers
                 return NotFound();
             }
 
-            var fileBytes = System.IO.File.ReadAllBytes(path);
-            return File(fileBytes, "application/pdf");
+            return File(System.IO.File.ReadAllBytes(path), "application/pdf");
         }
     }
 }
