@@ -36,8 +36,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         IPathConstants pathConstants,
         IEventBusService eventBus)
     {
-        this.scopeFactory = scopeFactory;
-        _RecordLogic = recordLogic;
+        _scopeFactory = scopeFactory;
+        _recordLogic = recordLogic;
         _applicationLogic = applicationLogic;
         _isBrowseWindowOpen = false;
         _isSelectDirectoryOpen = false;
@@ -45,7 +45,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         _configuration = configuration;
         _isBelroNiaWindowOpen = false;
         _pathConstants = pathConstants;
-        ReportWindowIds = new ();
+        _reportWindowIds = new ();
         _eventBusService = eventBus;
 
         // The timer fires immediately and then every three seconds. Each tick shows at most one
@@ -53,8 +53,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         // dialogs.
         _errorTimer = new Timer(ProcessQueue, null, TimeSpan.Zero, ErrorWindowTimeSpan);
     }
-    private readonly IServiceScopeFactory scopeFactory;
-    private readonly IRecordLogic _RecordLogic;
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly IRecordLogic _recordLogic;
     private readonly IApplicationLogic _applicationLogic;
     private readonly IPathConstants _pathConstants;
     private readonly IEventBusService _eventBusService;
@@ -69,9 +69,9 @@ public sealed class ElectronService : IElectronService, IDisposable
     private static readonly TimeSpan ErrorWindowTimeSpan = TimeSpan.FromSeconds(3);
     private readonly Timer _errorTimer;
     private readonly ConcurrentQueue<Exception> _queue = new();
-    private int? processCheckWindowId;
-    private int? documentationWindowId;
-    private List<int> ReportWindowIds;
+    private int? _processCheckWindowId;
+    private int? _documentationWindowId;
+    private List<int> _reportWindowIds;
     private int? _mainWindowId;
 
     /// <summary>
@@ -88,12 +88,12 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             // Lets the datastore service raise an "Add Folder" error box per message without
             // depending on Electron.
-            Action<string> func = (message) => { ErrorBox("Add Folder", message); };
-            await service.CreateDataSet(files, func);
+            Action<string> showErrorBox = (message) => { ErrorBox("Add Folder", message); };
+            await service.CreateDataSet(files, showErrorBox);
         }
         catch (Exception ex)
         {
@@ -110,7 +110,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IExportService>();
             await service.Export(model);
         }
@@ -124,7 +124,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
             using var recordService = scope.ServiceProvider.GetRequiredService<IRecordService>();
             var record = await recordService.GetRecord(recordId);
@@ -143,7 +143,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var dataStoreService = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             await dataStoreService.AddSingleDataset(data);
         }
@@ -161,7 +161,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var presetService = scope.ServiceProvider.GetRequiredService<IPresetService>();
             return await presetService.Import(file);
         }
@@ -232,13 +232,13 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
-            using var aLogging = scope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
+            using var scope = _scopeFactory.CreateScope();
+            using var amplitudeLoggerService = scope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
             var err = ex.GetType().Name;
             var stackTraceLines = ex.StackTrace?.Split('\n') ?? new string[] { "No stack trace available" };
             var stackTrace = string.Join("\n", stackTraceLines.Take(5));
             var errorProperties = $"{ex.Message}\nStack Trace:\n{stackTrace}";
-            await aLogging.TrackEvent(err, errorProperties);
+            await amplitudeLoggerService.TrackEvent(err, errorProperties);
         }
         catch (Exception amplitudeEx)
         {
@@ -258,7 +258,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Treats a missing or empty FirstRun setting as a first run. GetDefaultParameters writes
     /// "false" after a successful pass.
     /// </summary>
-    private bool _IsFirstTimeRunning{
+    private bool IsFirstTimeRunning{
         get{
             var firstRun =_applicationLogic.ReadFromAppSettings("FirstRun");
             return string.IsNullOrEmpty(firstRun) || firstRun == "true";
@@ -277,8 +277,8 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Reads the scan schedule where the automatic scan writes it (scan_state.json). A
     /// notification is shown only when automatic scanning is on and a last-scan value exists.
     /// </summary>
-    private void _AutomaticScanLastScanNotify(){
-        using var scope = scopeFactory.CreateScope();
+    private void NotifyLastAutomaticScan(){
+        using var scope = _scopeFactory.CreateScope();
         var scanSchedule = scope.ServiceProvider.GetRequiredService<ISettingsService>().GetScanSchedule();
         if(scanSchedule.IsAutomaticScanning){
             var lastTimeString = scanSchedule.LastAutomaticScanning?.ToString();
@@ -332,7 +332,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         window.SetTitle("BelroNia");
         // Closing the main window calls Dispose, which exits the whole application.
         window.OnClose += Window_OnClosed;
-        _AutomaticScanLastScanNotify();
+        NotifyLastAutomaticScan();
         // Button index 0 is "Reload". Any other response, including dismissal, closes the window.
         window.WebContents.OnCrashed += async (killed) =>
         {
@@ -400,7 +400,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             }
         }
     }
-    public bool GetWindowOpen => _isBelroNiaWindowOpen;
+    public bool IsWindowOpen => _isBelroNiaWindowOpen;
 
     /// <summary>
     /// Registers all IPC channels and logic events. Each registration adds another handler, so
@@ -470,8 +470,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                     return;
                 // The id arrives as a string or a number. A non-numeric value throws from int.Parse
                 // inside this handler.
-                var recordid2 = int.Parse(recordId.ToString());
-                await OpenStudyInNoxturnal(recordid2);
+                await OpenStudyInNoxturnal(int.Parse(recordId.ToString()));
             });
 
             // Stores the renderer's browser versions for the About dialog. Until this message
@@ -681,7 +680,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                     // && binds before ||, so this reads ("first" and first run) or "force". A
                     // "first" command after setup has finished replies with Success false and
                     // leaves the window as it is.
-                    if (updateModel.Command.Equals("first") && this._IsFirstTimeRunning || (updateModel.Command.Equals("force"))){
+                    if (updateModel.Command.Equals("first") && this.IsFirstTimeRunning || (updateModel.Command.Equals("force"))){
                         await GetDefaultParameters();
                         updateModel.Success=true;
                         Log.Information("update parameter Finished GetDefaultParameters");
@@ -723,7 +722,7 @@ public sealed class ElectronService : IElectronService, IDisposable
 
             // Forwards each progress event to the renderer. Null success and failed counts are
             // sent as 0, and every event also feeds the automatic scan counter.
-            _RecordLogic.SendProcess += (sender, args) =>
+            _recordLogic.SendProcess += (sender, args) =>
             {
             
                 var retObj = new 
@@ -732,20 +731,20 @@ public sealed class ElectronService : IElectronService, IDisposable
                         status=args.Status, total=args.Total, success =args.Success??0, 
                         failed = args.Failed??0, timeElapsed = args.TimeElapsed
                     };
-                _AutomaticScanCountSuccessRecords(args.RecordProgress);
+                CountAutomaticScanRecord(args.RecordProgress);
                 var json = JsonSerializer.Serialize(retObj);
                 Electron.IpcMain.Send(Electron.WindowManager.BrowserWindows.First(), "process-change", json);
             };
             // Runs when the logic layer signals exit. It records the time and the new-study count,
             // then exits the app. Example: "03/14/2025 02:05:09 PM with 12 new studies".
-            _RecordLogic.ExitHandler +=(sender,args)=>{
+            _recordLogic.ExitHandler +=(sender,args)=>{
                 var datetime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt");
                 var scanSummary = $"{datetime} with {_automaticCounter} new studies";
                 _applicationLogic.WriteToAppsettings<string>("LastAutomaticScanning",scanSummary);
                 ExitApplication();
             };
 
-            _RecordLogic.UpdateParameters += (sender, args) =>
+            _recordLogic.UpdateParameters += (sender, args) =>
             {
                 Electron.IpcMain.Send(
                     Electron.WindowManager.BrowserWindows.First(), "update-parameters-after-scan", new { }
@@ -754,7 +753,7 @@ public sealed class ElectronService : IElectronService, IDisposable
 
             // Errors raised by the record logic take the same queued dialog and logging path as
             // local errors.
-            _RecordLogic.MessageHandler += (sender, args) =>
+            _recordLogic.MessageHandler += (sender, args) =>
             {
                 HandlingError(args.Exception);
             };
@@ -773,8 +772,8 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Forwards export progress to the main window on "export-progress-update".
     /// </summary>
     public void OnExportProgress(object sender, int progress){
-        ElectronNET.API.BrowserWindow browserWindow = ElectronNET.API.Electron.WindowManager.BrowserWindows.First();
-        ElectronNET.API.Electron.IpcMain.Send(browserWindow, "export-progress-update", progress);
+        var browserWindow = Electron.WindowManager.BrowserWindows.First();
+        Electron.IpcMain.Send(browserWindow, "export-progress-update", progress);
     }
     /// <summary>
     /// Pushes a generated report list, together with its study id, to the renderer on
@@ -793,7 +792,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// <summary>
     /// Only the AnalyzingFolder stage increments the counter. Other progress stages are ignored.
     /// </summary>
-    public void _AutomaticScanCountSuccessRecords(RecordProgress progress){
+    public void CountAutomaticScanRecord(RecordProgress progress){
         if(progress ==RecordProgress.AnalyzingFolder){
             _automaticCounter++;
         }
@@ -826,8 +825,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             },
             DefaultPath = dialog.DefaultPath
         };
-        var filePath = await Electron.Dialog.ShowSaveDialogAsync(mainWindow, options);
-        return filePath;
+        return await Electron.Dialog.ShowSaveDialogAsync(mainWindow, options);
     }
 
     public async Task WarningWithoutWindow(string title, string message, MessageBoxType type)
@@ -893,20 +891,17 @@ public sealed class ElectronService : IElectronService, IDisposable
     public Task<ReleasedModel> GetDateAndVersion()
     {
         var currentOS = RuntimeInformation.OSDescription;
-        var chromeVersion = _chromeVersion;
-        var v8 = _v8Engine;
-        var electronVersion = _electronVersion;
-        var version = _configuration.GetValue(typeof(string), "Released:version") as string;
-        var date = _configuration.GetValue(typeof(string), $"Released:date") as string;
+        var version = _configuration.GetValue<string>("Released:version");
+        var date = _configuration.GetValue<string>("Released:date");
 
         var result = new ReleasedModel
         {
             Version = version,
             Date = date,
-            ElectronVersion = electronVersion,
+            ElectronVersion = _electronVersion,
             CurrentOS = currentOS,
-            ChromeVersion = chromeVersion,
-            V8 = v8
+            ChromeVersion = _chromeVersion,
+            V8 = _v8Engine
         };
 
         return Task.FromResult(result);
@@ -918,7 +913,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     public async Task ProcessCheck(bool forced)
     {
         var jsonStr = "";
-        using(var scope = scopeFactory.CreateScope())
+        using(var scope = _scopeFactory.CreateScope())
         {
             var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             var result = await settingsService.ProcessCheck();
@@ -929,13 +924,13 @@ public sealed class ElectronService : IElectronService, IDisposable
             // '/' and '=', which the receiving page must read back correctly.
             jsonStr = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonStr));
         }
-        var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_green.ico");
+        var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_green.ico");
         var startUrl = $"http://localhost:{BridgeSettings.WebPort}/window/processcheck?data="+jsonStr;
         Console.WriteLine(startUrl);
         var options = new BrowserWindowOptions
         {
             Frame = false,
-            Icon = icostart,
+            Icon = iconPath,
         };
         var processCheckWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
         // The window stays on top, and its id is kept so that CloseProcessCheckWindow can find it
@@ -943,60 +938,60 @@ public sealed class ElectronService : IElectronService, IDisposable
         processCheckWindow.OnReadyToShow += () =>
         {
             processCheckWindow.SetAlwaysOnTop(true);
-            processCheckWindowId = processCheckWindow.Id;
+            _processCheckWindowId = processCheckWindow.Id;
         };
 
     }
 
     public async Task Documentation(){
         
-        var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
-        var startUrl="http://localhost:"+BridgeSettings.WebPort+"/window/documentation";;
+        var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
+        var startUrl="http://localhost:"+BridgeSettings.WebPort+"/window/documentation";
         var options = new BrowserWindowOptions
         {
             Frame = true,
-            Icon = icostart,
+            Icon = iconPath,
             Title="Documentation",
             Width = 1280,
             Height = 720,
         };
-        var documentationCheckWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
-        documentationCheckWindow.RemoveMenu();
-        documentationCheckWindow.OnReadyToShow += () =>
+        var documentationWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
+        documentationWindow.RemoveMenu();
+        documentationWindow.OnReadyToShow += () =>
         {
-            documentationWindowId = documentationCheckWindow.Id;
+            _documentationWindowId = documentationWindow.Id;
         };
     
     }
     public async Task OpenNewWindowWithPDF(string reportPath, string reportName){
-        var icostart = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
+        var iconPath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "datastore_logo_indigo.ico");
 
-        var filenameEncoded = Uri.EscapeDataString(reportPath);
+        var encodedPath = Uri.EscapeDataString(reportPath);
         // The path and the report name are escaped because they can contain '\', ':', '&', '#' and
         // spaces.
-        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={filenameEncoded}&name={Uri.EscapeDataString(reportName)}";;
+        var startUrl=$"http://localhost:{BridgeSettings.WebPort}/window/PDF?path={encodedPath}&name={Uri.EscapeDataString(reportName)}";
         var options = new BrowserWindowOptions
         {
             Frame = true,
-            Icon = icostart,
+            Icon = iconPath,
             Title=reportName,
             Width = 1280,
             Height = 720,
         };
-        var ReportWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
-        ReportWindow.RemoveMenu();
+        var reportWindow = await Electron.WindowManager.CreateWindowAsync(options,startUrl);
+        reportWindow.RemoveMenu();
         // Each report window id is added once it is ready. Nothing in this class removes ids from
         // the list.
-        ReportWindow.OnReadyToShow += () =>
+        reportWindow.OnReadyToShow += () =>
         {
-            ReportWindowIds.Add(ReportWindow.Id);
+            _reportWindowIds.Add(reportWindow.Id);
         };
     
     }
     public  void CloseProcessCheckWindow()
     {
-        if(processCheckWindowId.HasValue)
-            Electron.WindowManager.BrowserWindows.SingleOrDefault(m=>m.Id==processCheckWindowId.Value).Close();
+        if(_processCheckWindowId.HasValue)
+            Electron.WindowManager.BrowserWindows.SingleOrDefault(m=>m.Id==_processCheckWindowId.Value).Close();
     }
 
     /// <summary>
@@ -1006,7 +1001,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// </summary>
     public async Task GetDefaultParameters()
     {
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var parameterService = scope.ServiceProvider.GetRequiredService<IParameterService>();
         var result = await parameterService.GetDefaultParametersFromNoxturnal(true);
         if (result == SyncResult.Success)
@@ -1023,7 +1018,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// </summary>
     public async Task FolderSync(SyncProcessModel syncProcessModel)
     {
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
         var scanSchedule = settingsService.GetScanSchedule();
         if (scanSchedule.IsAutomaticScanning)
@@ -1035,15 +1030,15 @@ public sealed class ElectronService : IElectronService, IDisposable
                 return;
             }
         }
-        var service = scope.ServiceProvider.GetRequiredService<IRecordService>();
+        var recordService = scope.ServiceProvider.GetRequiredService<IRecordService>();
         // Reload first marks every record of this datastore as unsynced, so the following sync
         // processes all of them again. Id must be a GUID string, otherwise the Guid constructor
         // throws.
         if(syncProcessModel.ProcessAction==ProcessAction.Reload)
-            await service.SetAllRecordSync(new Guid(syncProcessModel.Id), false);
+            await recordService.SetAllRecordSync(new Guid(syncProcessModel.Id), false);
 
-        var service2 = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
-        await service2.FolderSync(syncProcessModel);
+        var datastoreService = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
+        await datastoreService.FolderSync(syncProcessModel);
     }
 
     /// <summary>
@@ -1051,25 +1046,25 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// path of the PDF.
     /// </summary>
     public async Task<string> GetCLIReport(CLIReportModel model){
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
-        var m = new NoxturnalCLIModel{
+        var cliModel = new NoxturnalCLIModel{
             RecordId = model.Id.GetValueOrDefault(-1),
-            Type=2,
+            Type=(int)NoxturnalCLIType.Report,
             Arg= model.Name
         };
-        var report = await noxturnalCLIservice.CommandCLIHandler(m);
+        var report = await noxturnalCLIservice.CommandCLIHandler(cliModel);
         return report.PDFPath;
     }
     public async Task<NoxturnalCLIViewModel> GetReportList(CLIReportListModel reportList){
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var noxturnalCLIservice = scope.ServiceProvider.GetRequiredService<INoxturnalCLIService>();
-        var m = new NoxturnalCLIModel{
+        var cliModel = new NoxturnalCLIModel{
             RecordId = reportList.Id.GetValueOrDefault(-1),
             Type=reportList.Type,
             Arg= reportList.Arg
         };
-        return await noxturnalCLIservice.CommandCLIHandler(m);
+        return await noxturnalCLIservice.CommandCLIHandler(cliModel);
     }
 
     public void CreateMenu()
@@ -1224,7 +1219,7 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
         try
         {
-            using var scope = scopeFactory.CreateScope();
+            using var scope = _scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IAutomaticScanService>();
             Log.Information($"SyncAllDatastoreAndExit: ");
             await service.SyncAllDatastoreAndExit();
