@@ -148,9 +148,9 @@ namespace BelroNia.Application.Models
 
             TimeSpan estimatedRemaining = TimeSpan.FromMilliseconds(((Convert.ToInt32(Math.Floor(ms)) - Convert.ToInt32(Math.Floor(timeElapsed.TotalMilliseconds)))));
             var timeElapsedFormatted = FormatTimeSpan(timeElapsed);
-            var estimatedRemainingfFormatted = FormatTimeSpan(estimatedRemaining);
+            var estimatedRemainingFormatted = FormatTimeSpan(estimatedRemaining);
 
-            return $"Time elapsed: {timeElapsedFormatted}. Estimated remaining: {estimatedRemainingfFormatted}.";
+            return $"Time elapsed: {timeElapsedFormatted}. Estimated remaining: {estimatedRemainingFormatted}.";
         }
 
 
@@ -173,9 +173,9 @@ namespace BelroNia.Application.Models
         {
             get
             {
-                int keyDic = FolderDic.Values.ToList().SelectMany(x => x.RecordStatuses).ToList().Where(m => m.Status == RecordProgress.WaitingForAction).Count();
+                int waitingCount = FolderDic.Values.ToList().SelectMany(x => x.RecordStatuses).ToList().Where(m => m.Status == RecordProgress.WaitingForAction).Count();
 
-                if (keyDic == 0)
+                if (waitingCount == 0)
                 {
                     return false;
                 }
@@ -192,15 +192,15 @@ namespace BelroNia.Application.Models
         {
             get
             {
-                var FolderList = FolderDic.Values.ToList().SelectMany(x => x.RecordStatuses).ToList();
-                var minDateList = FolderList.Where(m => m.Status == RecordProgress.WaitingForAction);
-                if (minDateList == null || minDateList.Count() == 0)
+                var recordStatuses = FolderDic.Values.ToList().SelectMany(x => x.RecordStatuses).ToList();
+                var waitingRecords = recordStatuses.Where(m => m.Status == RecordProgress.WaitingForAction);
+                if (waitingRecords == null || waitingRecords.Count() == 0)
                 {
                     return null;
                 }
 
-                var minDate = minDateList.Min(m => m.DateAdded.Ticks);
-                return minDateList.FirstOrDefault(m => m.DateAdded.Ticks == minDate);
+                var minDate = waitingRecords.Min(m => m.DateAdded.Ticks);
+                return waitingRecords.FirstOrDefault(m => m.DateAdded.Ticks == minDate);
             }
         }
 
@@ -215,10 +215,10 @@ namespace BelroNia.Application.Models
                 return null;
             }
             var recordStatusCollection = FolderDic[id];
-            var recordStatus = recordStatusCollection.RecordStatuses;
-            var success = recordStatus.Count(m => m.Status == RecordProgress.Finished && m.Status != RecordProgress.WaitingForAction);
-            var failedCollection = recordStatus.Where(m => m.Status == RecordProgress.Failed && m.Status != RecordProgress.WaitingForAction).ToList();
-            var cancelCount = recordStatus.Count(m => m.Status == RecordProgress.Cancelled);
+            var recordStatuses = recordStatusCollection.RecordStatuses;
+            var success = recordStatuses.Count(m => m.Status == RecordProgress.Finished && m.Status != RecordProgress.WaitingForAction);
+            var failedCollection = recordStatuses.Where(m => m.Status == RecordProgress.Failed && m.Status != RecordProgress.WaitingForAction).ToList();
+            var cancelCount = recordStatuses.Count(m => m.Status == RecordProgress.Cancelled);
             var errorMessage = "";
             var currentstatus = DatasetProgress.InProgress;
             if (failedCollection.Count() > 0)
@@ -233,7 +233,7 @@ namespace BelroNia.Application.Models
                 errorMessage = JsonSerializer.Serialize(errorMessageList);
             }
 
-            var total = recordStatus.Count();
+            var total = recordStatuses.Count();
             var done = success + failedCollection.Count();
             // Finished or Failed only once every tracked record is done; waiting or cancelled
             // records keep it in progress.
@@ -340,8 +340,8 @@ namespace BelroNia.Application.Models
                 return;
             }
 
-            var roc = values.SingleOrDefault(m => m.RecordPath == recPath);
-            roc.Status = progress;
+            var recordStatus = values.SingleOrDefault(m => m.RecordPath == recPath);
+            recordStatus.Status = progress;
         }
 
         /// <summary>
