@@ -99,7 +99,7 @@ namespace BelroNia.Application.Models
             }
 
             // Overwritten on every call, so the last call decides whether the search is complete.
-            FolderDic[dataSetId].IsDictionarySearchFinished = isDirectorySearchFinished;
+            FolderDic[dataSetId].IsDirectorySearchFinished = isDirectorySearchFinished;
             return addedRecordStatus.ToList();
         }
 
@@ -252,7 +252,7 @@ namespace BelroNia.Application.Models
                 currentstatus = DatasetProgress.Cancelled;
             }
 
-            if (!recordStatusCollection.IsDictionarySearchFinished)
+            if (!recordStatusCollection.IsDirectorySearchFinished)
             {
                 // A negative total tells the caller the directory search is still running and the
                 // count may grow.

@@ -21,7 +21,7 @@ namespace BelroNia.Application.Models
         /// <summary>
         /// Set from the latest AddDataSet call; while false, GetStatus reports a negative total.
         /// </summary>
-        public bool IsDictionarySearchFinished { get; set; }
+        public bool IsDirectorySearchFinished { get; set; }
 
         public void Dispose()
         {
