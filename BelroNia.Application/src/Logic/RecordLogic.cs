@@ -1017,7 +1017,7 @@ namespace BelroNia.Application.Logic
                 currentStatus = _recordManager.GetStatus(new Guid(id));
 
                 // cancel the status of the dataset in the record manager
-                _recordManager.CancellId(new Guid(id));
+                _recordManager.CancelDataSet(new Guid(id));
             }
 
             IEnumerable<ProcessRecordsLogic> records = null;

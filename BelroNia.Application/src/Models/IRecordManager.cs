@@ -24,7 +24,7 @@ namespace BelroNia.Application.Models
         void RecordFinished(string recPath, RecordProgress progress, Guid datasetId);
         void RecordFailed(string recPath, string errorMessage, Guid datasetId);
         int GetCurrentProcess(string parentId);
-        void CancellId(Guid id);
+        void CancelDataSet(Guid id);
         DateTime GetStartTime(Guid id);
         /// <summary>
         /// The failed count is nullable because it may be unknown; total, failed and success feed

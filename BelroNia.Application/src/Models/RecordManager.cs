@@ -305,7 +305,7 @@ namespace BelroNia.Application.Models
         /// <summary>
         /// Only flags the data set; record statuses are left as they are.
         /// </summary>
-        public void CancellId(Guid id)
+        public void CancelDataSet(Guid id)
         {
             if (!FolderDic.ContainsKey(id))
             {
