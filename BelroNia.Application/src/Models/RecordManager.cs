@@ -65,7 +65,7 @@ namespace BelroNia.Application.Models
                         var status = RecordProgress.Finished;
                         // A known record is requeued when action is 2, it has an error status or
                         // it is not synced; otherwise it counts as already finished.
-                        if (action == 2 || record.ErrorStatus != null || !record.IsSynced.GetValueOrDefault(false))
+                        if (action == (int)Types.ProcessAction.RunAllCollection || record.ErrorStatus != null || !record.IsSynced.GetValueOrDefault(false))
                         {
                             status = RecordProgress.WaitingForAction;
                         }
