@@ -386,7 +386,7 @@ namespace BelroNia.Application.Models
         public int GetCurrentProcess(string parentId)
         {
             var values = FolderDic[new Guid(parentId)].RecordStatuses;
-            return (int)(((double)values.Count(m => m.Status == RecordProgress.Finished || m.Status == RecordProgress.Failed) / (double)values.Count()) * 100);
+            return (int)(((double)values.Count(m => m.Status == RecordProgress.Finished || m.Status == RecordProgress.Failed) / values.Count()) * 100);
         }
     }
 
