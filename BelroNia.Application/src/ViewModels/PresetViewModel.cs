@@ -62,12 +62,12 @@ namespace BelroNia.Application.ViewModels
                 {
                     // SingleOrDefault throws when two parameters share a unique id; the Equals
                     // comparison is case-sensitive.
-                    var filterModel = parameters.SingleOrDefault(m => m.ParameterUniqueId.Equals(this.Filters[i].ParameterUniqueIdentifier));
-                    if (filterModel != null)
+                    var matchingParameter = parameters.SingleOrDefault(m => m.ParameterUniqueId.Equals(this.Filters[i].ParameterUniqueIdentifier));
+                    if (matchingParameter != null)
                     {
                         // When no parameter matches, the filter keeps the Id that was stored in
                         // the JSON.
-                        this.Filters[i].Id = filterModel.Id;
+                        this.Filters[i].Id = matchingParameter.Id;
                     }
                 }
             }
