@@ -32,7 +32,6 @@ public class PresetModel
     {
         string json = JsonSerializer.Serialize(Data);
 
-        Domain.Entities.Preset pr = new() { Name = this.Name, Description = this.Description, Id = this.Id, Data = json };
-        return pr;
+        return new Domain.Entities.Preset() { Name = this.Name, Description = this.Description, Id = this.Id, Data = json };
     }
 }
