@@ -31,14 +31,14 @@ class Program
         PathConstants pathConstants = new();
         // Set only after StartApplicationAsync has returned; the stopping callback reads it to
         // decide whether scan_state still needs to be reset.
-        bool _cleanFinish = false;
+        bool cleanFinish = false;
         // **Configure Logging (Serilog)**
-        var BelroNiaLogger = Path.Combine(pathConstants.AppDataRoamingPath);
-        var Logfilepath = Path.Combine(BelroNiaLogger, "log_auto_scan.txt");
+        var logFolder = Path.Combine(pathConstants.AppDataRoamingPath);
+        var logFilePath = Path.Combine(logFolder, "log_auto_scan.txt");
 
-        if (!Directory.Exists(BelroNiaLogger))
+        if (!Directory.Exists(logFolder))
         {
-            Directory.CreateDirectory(BelroNiaLogger);
+            Directory.CreateDirectory(logFolder);
         }
 
         // Logs to a file that rolls daily and keeps 31 files; each file is capped at 1 GiB, and
@@ -49,7 +49,7 @@ class Program
             .MinimumLevel.Verbose()
             .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
             .WriteTo.File(
-                Logfilepath,
+                logFilePath,
                 restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Verbose,
                 outputTemplate:
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
@@ -79,9 +79,9 @@ class Program
                 // escaping it would not be observed by RunAsync.
                 await StartApplicationAsync(scopeFactory);
                 Log.Information("Exit");
-                _cleanFinish = true;
+                cleanFinish = true;
 
-                // Stopping the host raises ApplicationStopping, and by then _cleanFinish is
+                // Stopping the host raises ApplicationStopping, and by then cleanFinish is
                 // already true, so ExecuteFinalCleanup is skipped on a normal finish.
                 await host.StopAsync(); // Gracefully stop the host
                 
@@ -94,7 +94,7 @@ class Program
 
                 // Reached with false when the host stops before the scan completes, for example on
                 // Ctrl+C; the running syncs are stopped and scan_state is reset there instead.
-                if (_cleanFinish == false)
+                if (cleanFinish == false)
                 {
                     ExecuteFinalCleanup(scopeFactory);
                 }
