@@ -221,7 +221,7 @@ class Program
              {
                 try
                 {
-                    _AutomaticScanCountSuccessRecords(args.RecordProgress);
+                    AutomaticScanCountSuccessRecords(args.RecordProgress);
                     var json = JsonSerializer.Serialize(new { args.ParentId, args.IsProcess, args.RecordId, args.Failed, args.Success });
                     Serilog.Log.Information("Process directory: {Json}", json);
                 }
@@ -332,7 +332,7 @@ class Program
     /// Counts only Finished progress events. The static counter is never reset, and nothing here
     /// reads it.
     /// </summary>
-    private static void _AutomaticScanCountSuccessRecords(RecordProgress progress)
+    private static void AutomaticScanCountSuccessRecords(RecordProgress progress)
     {
         if (progress == RecordProgress.Finished)
         {
