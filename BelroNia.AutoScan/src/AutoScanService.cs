@@ -16,13 +16,13 @@ namespace BelroNia.AutoScan;
 /// </summary>
 public class AutoScanService
 {
-    private IRecordLogic _RecordLogic;
+    private IRecordLogic _recordLogic;
     private int _automaticCounter;
     private IApplicationLogic _applicationLogic;
 
     public AutoScanService(IRecordLogic recordLogic, IApplicationLogic applicationLogic)
     {
-        _RecordLogic = recordLogic;
+        _recordLogic = recordLogic;
         _automaticCounter = 0;
         _applicationLogic = applicationLogic;
     }
@@ -33,7 +33,7 @@ public class AutoScanService
     /// </summary>
     public void Events()
     {
-        _RecordLogic.ExitHandler += (sender, args) =>
+        _recordLogic.ExitHandler += (sender, args) =>
         {
             // 12-hour local time, e.g. "05/01/2024 02:15:07 PM with 3 new studies".
             var today = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt");
@@ -43,7 +43,7 @@ public class AutoScanService
     }
 
 
-    public void _AutomaticScanCountSuccessRecords(RecordProgress progress)
+    public void AutomaticScanCountSuccessRecords(RecordProgress progress)
     {
         if (progress == RecordProgress.Finished)
         {
