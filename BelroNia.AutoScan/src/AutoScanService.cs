@@ -37,8 +37,7 @@ public class AutoScanService
         {
             // 12-hour local time, e.g. "05/01/2024 02:15:07 PM with 3 new studies".
             var today = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt");
-            string str = $"{today} with {_automaticCounter} new studies";
-            _applicationLogic.WriteToAppsettings("ScanSchedule:LastAutomaticScanning", str);
+            _applicationLogic.WriteToAppsettings("ScanSchedule:LastAutomaticScanning", $"{today} with {_automaticCounter} new studies");
         };
     }
 
