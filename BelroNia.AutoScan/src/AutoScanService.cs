@@ -16,13 +16,13 @@ namespace BelroNia.AutoScan;
 /// </summary>
 public class AutoScanService
 {
-    private IRecordLogic _RecordLogic;
+    private IRecordLogic _recordLogic;
     private int _automaticCounter;
     private IApplicationLogic _applicationLogic;
 
     public AutoScanService(IRecordLogic recordLogic, IApplicationLogic applicationLogic)
     {
-        _RecordLogic = recordLogic;
+        _recordLogic = recordLogic;
         _automaticCounter = 0;
         _applicationLogic = applicationLogic;
     }
@@ -33,17 +33,16 @@ public class AutoScanService
     /// </summary>
     public void Events()
     {
-        _RecordLogic.ExitHandler += (sender, args) =>
+        _recordLogic.ExitHandler += (sender, args) =>
         {
             // 12-hour local time, e.g. "05/01/2024 02:15:07 PM with 3 new studies".
             var today = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt");
-            string str = $"{today} with {_automaticCounter} new studies";
-            _applicationLogic.WriteToAppsettings("ScanSchedule:LastAutomaticScanning", str);
+            _applicationLogic.WriteToAppsettings("ScanSchedule:LastAutomaticScanning", $"{today} with {_automaticCounter} new studies");
         };
     }
 
 
-    public void _AutomaticScanCountSuccessRecords(RecordProgress progress)
+    public void AutomaticScanCountSuccessRecords(RecordProgress progress)
     {
         if (progress == RecordProgress.Finished)
         {
