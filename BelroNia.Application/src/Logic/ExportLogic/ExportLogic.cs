@@ -105,8 +105,8 @@ public class ExportLogic
                         // gives BETWEEN 10 AND 20. Any other count writes no condition, so 1=1
                         // stands after the " AND " already appended for it.
                         if (rangeParts.Length != 2) break;
-                        var xValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[0].Trim()) : QuoteIfStringNumber(model, rangeParts[0].Trim());
-                        var yValue = model.FilterType == 3 ? NumberOrQuoted(rangeParts[1].Trim()) : QuoteIfStringNumber(model, rangeParts[1].Trim());
+                        var xValue = model.FilterType == (int)UnitType.NUMBER ? NumberOrQuoted(rangeParts[0].Trim()) : QuoteIfStringNumber(model, rangeParts[0].Trim());
+                        var yValue = model.FilterType == (int)UnitType.NUMBER ? NumberOrQuoted(rangeParts[1].Trim()) : QuoteIfStringNumber(model, rangeParts[1].Trim());
                         builder.AppendFormat("{0} BETWEEN {1} AND {2}", pivotExpr, xValue, yValue);
                         break;
                     case UnitOptionType.TimespanBefore:
@@ -178,7 +178,7 @@ public class ExportLogic
     /// </summary>
     private string QuoteIfStringNumber(RecordHeaderModel model, string value)
     {
-        if (model.FilterType == 3)
+        if (model.FilterType == (int)UnitType.NUMBER)
         {
             return NumberOrQuoted(value);
         }
@@ -209,11 +209,11 @@ public class ExportLogic
     private string GetPivotExpression(RecordHeaderModel model)
     {
         // Map FilterType to correct SQL expression
-        if (model.FilterType == 3 || model.FilterType == 32 || model.FilterType == 5 || model.FilterType == 52)
+        if (model.FilterType == (int)UnitType.NUMBER || model.FilterType == (int)UnitType.NUMBER_STRING || model.FilterType == (int)UnitType.TIMESPAN || model.FilterType == (int)UnitType.TIMESPAN_STRING)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueNumeric END)";
         }
-        else if (model.FilterType == 4 || model.FilterType == 42)
+        else if (model.FilterType == (int)UnitType.DATETIME || model.FilterType == (int)UnitType.DATETIME_STRING)
         {
             return $"MAX(CASE WHEN pv.ParameterId = {model.Id} THEN pv.ValueDateTime END)";
         }
