@@ -5,6 +5,7 @@ using BelroNia.Application.Constants;
 using BelroNia.Application.Dtos;
 using BelroNia.Application.Models;
 using BelroNia.Application.Services;
+using BelroNia.Application.Types;
 using BelroNia.Application.ViewModels;
 using BelroNia.Domain.Entities;
 using Serilog;
@@ -168,7 +169,7 @@ namespace BelroNia.Application.Logic
             this.HasParamerterChanged = hasParamerterChanged;
         }
 
-        private void TriggerUIChangeIfParameersChanged()
+        private void TriggerUIChangeIfParametersChanged()
         {
             // The flag is reset after raising the event, so one batch of parameter changes causes
             // a single UI refresh.
@@ -297,7 +298,7 @@ namespace BelroNia.Application.Logic
                             {
                                 // insert/update the parameters and notify that a parameter insert may have taken place
                                 await InsertOrUpdateParametersToDatabase(recordStatus.OutputPath, id, reportIdx);
-                                TriggerUIChangeIfParameersChanged();
+                                TriggerUIChangeIfParametersChanged();
                             }
 
                             // The dataset status is re-read for every night because other workers
@@ -360,7 +361,7 @@ namespace BelroNia.Application.Logic
                         if (_RecordStatusList.Count() > 0)
                         {
                             Log.Information("If process stopped and still RecordStatusList count");
-                            Task task1 = Task.Factory.StartNew(() =>
+                            Task.Factory.StartNew(() =>
                             {
                                 RunRecordProcesses(RecordProcessFinish);
                             });
@@ -455,18 +456,18 @@ namespace BelroNia.Application.Logic
                 }
                 // Action 2 and both final flags are passed because the whole folder is listed in a
                 // single call, not in batches.
-                List<RecordStatus> records2 = _recordManager.AddDataSet(dataset.Id, files, records, 2, true, true);
-                _RecordStatusList.AddRange(records2);
+                List<RecordStatus> recordStatuses = _recordManager.AddDataSet(dataset.Id, files, records, (int)ProcessAction.RunAllCollection, true, true);
+                _RecordStatusList.AddRange(recordStatuses);
             }
             Log.Information("Add Range: " + _RecordStatusList.Count.ToString());
 
-            bool notrunning = false;
+            bool notRunning = false;
             lock (_IsRecordProcessRunningObj)
             {
-                notrunning = !_IsRecordProcessRunning;
+                notRunning = !_IsRecordProcessRunning;
             }
 
-            if (notrunning)
+            if (notRunning)
             {
                 await Task.Factory.StartNew(() =>
                 {
@@ -580,15 +581,15 @@ namespace BelroNia.Application.Logic
 
                     var fileNames = directoriesCallback.Select(m => Path.GetFileName(m)).ToList();
                     var records = await GetRecordsFromRecordUniqueName(fileNames);
-                    List<RecordStatus> records2 = null;
+                    List<RecordStatus> recordStatuses = null;
                     lock (_recordManagerObj)
                     {
-                        records2 = _recordManager.AddDataSet(syncId, directoriesCallback, records, (int)model.Action, isDirectorySearchFinished, first);
+                        recordStatuses = _recordManager.AddDataSet(syncId, directoriesCallback, records, (int)model.Action, isDirectorySearchFinished, first);
                     }
 
                     lock (_recordStatusListObj)
                     {
-                        foreach (var recStat in records2)
+                        foreach (var recStat in recordStatuses)
                         {
                             // Paths are compared ignoring case, so a record already queued by
                             // another batch or sync is not queued twice.
@@ -651,16 +652,16 @@ namespace BelroNia.Application.Logic
                 ReloadAppsettingsAndVariables();
 
                 // putting the total nr of files in the global processing queue
-                var dsstatous = _recordManager.GetStatus(new Guid(model.Id));
+                var currentStatus = _recordManager.GetStatus(new Guid(model.Id));
                 DatasetStatus status = new DatasetStatus();
-                dsstatous.Status = DatasetProgress.InProgress;
+                currentStatus.Status = DatasetProgress.InProgress;
                 // A dataset whose success count already equals its total is reported as Finished
                 // instead of InProgress.
-                if (dsstatous.Success == dsstatous.Total)
+                if (currentStatus.Success == currentStatus.Total)
                 {
-                    dsstatous.Status = DatasetProgress.Finished;
+                    currentStatus.Status = DatasetProgress.Finished;
                 }
-                status.AddStatusModel(dsstatous);
+                status.AddStatusModel(currentStatus);
 
                 _cq.Enqueue(new Tuple<RecordStatus, DatasetStatus>(new RecordStatus(), status));
 
@@ -682,7 +683,7 @@ namespace BelroNia.Application.Logic
                 if (!isRunning)
                 {
                     // start all the tasks in the list, up to tha max amount allowed, as defined in the appSettings by MaxThreadsCountProcessing
-                    Task task1 = Task.Factory.StartNew(() =>
+                    Task.Factory.StartNew(() =>
                     {
                         RunRecordProcesses(RecordProcessFinish);
                     });
@@ -765,7 +766,7 @@ namespace BelroNia.Application.Logic
 
             int maxWorkItems = _maxTaskWorkers;  // Maximum number of work items to process at any time.
 
-            int WorkItemCount = 0;
+            int workItemCount = 0;
 
             Log.Information("RunRecordProcesses");
             try
@@ -841,7 +842,7 @@ namespace BelroNia.Application.Logic
                             }
 
                             // nr of records being processed incremented
-                            WorkItemCount++;
+                            workItemCount++;
 
                             // if the number of items to process is zero, stop the process.
                             // this is assuming all items in the process are done
@@ -868,7 +869,7 @@ namespace BelroNia.Application.Logic
                         {
                             // blocks the main queue until all the child tasks are completed
                             Task.WaitAll(tasks.ToArray());
-                            WorkItemCount = 0;
+                            workItemCount = 0;
                             lock (_IsRecordProcessRunningObj)
                             {
                                 // Clearing this flag lets SyncOneFolder,
@@ -966,12 +967,12 @@ namespace BelroNia.Application.Logic
                         return;
                     }
 
-                    var destroyedProccess = _processes.SingleOrDefault(m => m.RecordStatus != null && m.RecordStatus.RecordUniqueId == args.RecordUniqueId);
-                    if (destroyedProccess != null)
+                    var loadedProcess = _processes.SingleOrDefault(m => m.RecordStatus != null && m.RecordStatus.RecordUniqueId == args.RecordUniqueId);
+                    if (loadedProcess != null)
                     {
                         // Unsubscribed after the first call, so later events from the same process
                         // do not add its key again.
-                        destroyedProccess.LoadingConfigFinished -= LoadingConfig;
+                        loadedProcess.LoadingConfigFinished -= LoadingConfig;
                     }
                 }
 
@@ -1088,7 +1089,7 @@ namespace BelroNia.Application.Logic
         {
             try
             {
-                List<ProcessRecordsLogic> ls = null;
+                List<ProcessRecordsLogic> datasetProcesses = null;
                 lock (_processesObj)
                 {
                     IEnumerable<ProcessRecordsLogic> records = _processes.Where(m => m.RecordStatus.ParentId == parentId);
@@ -1096,12 +1097,12 @@ namespace BelroNia.Application.Logic
                     {
                         return;
                     }
-                    ls = records.ToList();
+                    datasetProcesses = records.ToList();
                 }
 
-                for (int i = 0; i < ls.Count; i++)
+                for (int i = 0; i < datasetProcesses.Count; i++)
                 {
-                    RemoveFromProcess(ls[i].RecordStatus.RecordUniqueId);
+                    RemoveFromProcess(datasetProcesses[i].RecordStatus.RecordUniqueId);
                 }
             }
             catch (Exception ex)
@@ -1255,7 +1256,7 @@ namespace BelroNia.Application.Logic
                                 if (!_IsRecordProcessRunning)
                                 {
                                     Log.Information("process stoped running and failed study");
-                                    Task task1 = Task.Factory.StartNew(() =>
+                                    Task.Factory.StartNew(() =>
                                     {
                                         RunRecordProcesses(RecordProcessFinish);
                                     });
@@ -1360,7 +1361,7 @@ namespace BelroNia.Application.Logic
                 }
                 catch (Exception err)
                 {
-                    Serilog.Log.Error((err).Message);
+                    Serilog.Log.Error(err.Message);
                 }
             }
         }
@@ -1430,7 +1431,7 @@ namespace BelroNia.Application.Logic
             }
         }
 
-        private async Task InsertOrUpdateParametersToDatabase(string ouputPath, int recordId, int reportIdx)
+        private async Task InsertOrUpdateParametersToDatabase(string outputPath, int recordId, int reportIdx)
         {
             try
             {
@@ -1441,12 +1442,12 @@ namespace BelroNia.Application.Logic
 
                     // reads the parameters from the xml file
                     // this has been updated for multiple nights
-                    var data = parameterService.ReadParameters(ouputPath, reportIdx);
+                    var data = parameterService.ReadParameters(outputPath, reportIdx);
                     parameterService.XMLParametersToParameterViewModel(list, data);
 
                     // The parameter service reports through this delegate whether it created or
                     // changed a parameter definition. That sets the flag
-                    // TriggerUIChangeIfParameersChanged reads.
+                    // TriggerUIChangeIfParametersChanged reads.
                     Action<bool> isModifiedDelegate = (bool isModified) =>
                     {
                         SetHasParamerterChanged(isModified);
@@ -1510,15 +1511,15 @@ namespace BelroNia.Application.Logic
             File.SetAttributes(targetDir, FileAttributes.Normal);
             string[] files = Directory.GetFiles(targetDir);
             string[] dirs = Directory.GetDirectories(targetDir);
-            foreach (string text in files)
+            foreach (string file in files)
             {
-                File.SetAttributes(text, FileAttributes.Normal);
-                File.Delete(text);
+                File.SetAttributes(file, FileAttributes.Normal);
+                File.Delete(file);
             }
 
-            foreach (string text in dirs)
+            foreach (string dir in dirs)
             {
-                DeleteDirectory(text);
+                DeleteDirectory(dir);
             }
 
             // Contents are already removed above, so a non-recursive delete is enough.
@@ -1536,11 +1537,11 @@ namespace BelroNia.Application.Logic
             {
                 // first empty the processing - these keys are what is shown in the UI
                 // A copy is walked, as clearing removes entries; the values are the dataset ids.
-                foreach (var keyvalue in _RecordsLoadingNoxturnalConfig.ToList())
+                foreach (var entry in _RecordsLoadingNoxturnalConfig.ToList())
                 {
-                    var key = keyvalue.Value;
-                    ClearLoadingConfigDictionary(key);
-                    FinishDataset(key);
+                    var parentId = entry.Value;
+                    ClearLoadingConfigDictionary(parentId);
+                    FinishDataset(parentId);
                 }
             }
             // then remove all remaining keys that weren't shown in the UI
