@@ -56,7 +56,7 @@ namespace BelroNia.Application.Logic
             {
                 // Reads ConnectionStrings:productionDB; a missing entry becomes
                 // KeyNotFoundException, never a null return.
-                return _configRoot.GetConnectionString("productionDB") ?? throw new KeyNotFoundException("Connection String not found in Appsettings"); ;
+                return _configRoot.GetConnectionString("productionDB") ?? throw new KeyNotFoundException("Connection String not found in Appsettings");
             }
         }
 
@@ -95,7 +95,7 @@ namespace BelroNia.Application.Logic
                 if (registryKey == null)
                 {
                     IsUsVersion = true;
-                    using var temp = key.OpenSubKey("Noxturnal US_is1");
+                    using var usKey = key.OpenSubKey("Noxturnal US_is1");
                 }
                 else
                 {
@@ -106,7 +106,7 @@ namespace BelroNia.Application.Logic
             catch (Exception ex)
             {
                 Log.Error("Cannot find noxturnal Culture in the registry", ex.Message);
-                throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine"); ;
+                throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine");
             }
         }
         /// <summary>
@@ -137,20 +137,20 @@ namespace BelroNia.Application.Logic
                 using var openedKey = registryKey;
                 // A missing InstallLocation value, or a missing US key, throws
                 // NullReferenceException here, which becomes KeyNotFoundException.
-                string InstallPath = registryKey.GetValue("InstallLocation").ToString();
-                Log.Information("InstallPath: " + InstallPath);
+                string installPath = registryKey.GetValue("InstallLocation").ToString();
+                Log.Information("InstallPath: " + installPath);
 
-                string LorvitorCmdApplicationPath = Path.Combine(InstallPath, "LorvitorCmd.exe");
-                if (!File.Exists(LorvitorCmdApplicationPath))
+                string lorvitorCmdApplicationPath = Path.Combine(installPath, "LorvitorCmd.exe");
+                if (!File.Exists(lorvitorCmdApplicationPath))
                 {
                     throw new FileNotFoundException("Noxturnal application not found in the registry");
                 }
-                return LorvitorCmdApplicationPath;
+                return lorvitorCmdApplicationPath;
             }
             catch (Exception ex)
             {
                 Log.Error("Cannot find noxturnal installation path in the registry", ex.Message);
-                throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine"); ;
+                throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine");
             }
         }
 
@@ -181,9 +181,9 @@ namespace BelroNia.Application.Logic
                     // registryKey is reassigned above, so the key it ends up with is disposed
                     // through this alias.
                     using var openedKey = registryKey;
-                    string InstallPath = registryKey.GetValue("InstallLocation").ToString();
-                    Log.Information("InstallPath: " + InstallPath);
-                    string noxturnalApplicationPath = Path.Combine(InstallPath, "Noxturnal.exe");
+                    string installPath = registryKey.GetValue("InstallLocation").ToString();
+                    Log.Information("InstallPath: " + installPath);
+                    string noxturnalApplicationPath = Path.Combine(installPath, "Noxturnal.exe");
                     if (!File.Exists(noxturnalApplicationPath))
                     {
                         throw new FileNotFoundException("Noxturnal application not found in the registry");
@@ -193,7 +193,7 @@ namespace BelroNia.Application.Logic
                 catch (Exception ex)
                 {
                     Log.Error("Cannot find noxturnal installation path in the registry", ex.Message);
-                    throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine"); ;
+                    throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine");
                 }
             }
 
@@ -243,7 +243,7 @@ namespace BelroNia.Application.Logic
             catch (Exception ex)
             {
                 Log.Error("Cannot find noxturnal version path in the registry", ex.Message);
-                throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine"); ;
+                throw new KeyNotFoundException("Key nout found in registry, Please check if noxturnal is installed on the machine");
             }
         }
 
@@ -265,24 +265,24 @@ namespace BelroNia.Application.Logic
         /// </summary>
         public void WriteToAppsettings<T>(string key, T value)
         {
-            string appsettings_path = Path.Combine(_pathConstants.SharedFolder, "appsettings.json");
+            string appsettingsPath = Path.Combine(_pathConstants.SharedFolder, "appsettings.json");
 
             // AddOrUpdateAppSetting logs and swallows its own errors, so the reload still runs
             // after a failed write.
-            AddOrUpdateAppSetting(key, value, appsettings_path);
+            AddOrUpdateAppSetting(key, value, appsettingsPath);
             _configRoot.Reload();
 
             // direct modify the memory configs so that the changes visit immediately
-            foreach (var _provider in _configRoot.Providers.ToList())
+            foreach (var provider in _configRoot.Providers.ToList())
             {
                 // Chained providers wrap another IConfigurationRoot that the outer Reload does not
                 // refresh. Its private "_config" field is reached by reflection, so a renamed
                 // field makes GetField return null and the chain throws.
-                if (_provider is ChainedConfigurationProvider)
+                if (provider is ChainedConfigurationProvider)
                 {
                     var config = typeof(ChainedConfigurationProvider)
                         .GetField("_config", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                        .GetValue(_provider as ChainedConfigurationProvider) as IConfigurationRoot;
+                        .GetValue(provider) as IConfigurationRoot;
                     config?.Reload();
                 }
             }
@@ -297,9 +297,9 @@ namespace BelroNia.Application.Logic
         /// </summary>
         public void WriteToConfig(string key, string value, string fileName)
         {
-            string file_path = Path.Combine(_pathConstants.SharedFolder, fileName);
+            string filePath = Path.Combine(_pathConstants.SharedFolder, fileName);
 
-            string jsonData = OpenAndRead(file_path);
+            string jsonData = OpenAndRead(filePath);
             Dictionary<string, string> jsonStruct;
             if (string.IsNullOrEmpty(jsonData))
             {
@@ -322,7 +322,7 @@ namespace BelroNia.Application.Logic
 
             // File.Create truncates the file. ASCII encoding turns any non-ASCII character into
             // '?'.
-            using (FileStream fs = File.Create(file_path))
+            using (FileStream fs = File.Create(filePath))
             {
 
                 Byte[] info = Encoding.ASCII.GetBytes(newJsonData);
@@ -433,15 +433,15 @@ namespace BelroNia.Application.Logic
         public string ReadFromConfig(string key, string fileName)
         {
 
-            string appsettings_path = Path.Combine(_pathConstants.SharedFolder, fileName);
-            if (!File.Exists(appsettings_path))
+            string filePath = Path.Combine(_pathConstants.SharedFolder, fileName);
+            if (!File.Exists(filePath))
             {
-                using (var fs = File.Create(appsettings_path))
+                using (var fs = File.Create(filePath))
                 {
 
                 }
             }
-            string jsonData = OpenAndRead(appsettings_path);
+            string jsonData = OpenAndRead(filePath);
             if (string.IsNullOrEmpty(jsonData))
             {
                 return "";
@@ -471,17 +471,17 @@ namespace BelroNia.Application.Logic
                 byte[] b = new byte[fs.Length];
                 // The constructor argument only controls BOM emission. GetString does not strip a
                 // leading BOM, so one would stay in the text.
-                UTF8Encoding temp = new UTF8Encoding(true);
+                UTF8Encoding utf8 = new UTF8Encoding(true);
                 IAsyncResult r = fs.BeginRead(b, 0, b.Length, null, null);
                 int numBytesToRead = fs.EndRead(r);
-                message = temp.GetString(b, 0, numBytesToRead); //displaying the text from the file.
+                message = utf8.GetString(b, 0, numBytesToRead); //displaying the text from the file.
             }
             return message;
         }
 
         public string ReadFromAppSettings(string key)
         {
-            return _configRoot.GetSection(key).Value; ;
+            return _configRoot.GetSection(key).Value;
         }
 
         public IConfigurationSection ReadFromConfigurationSection(string key)
