@@ -70,20 +70,20 @@ namespace BelroNia.Application.Logic
             if (path.StartsWith("\\\\"))
             {
 
-                using Ping p = new Ping();
+                using Ping ping = new Ping();
                 // Uri accepts "\\host\share" and exposes host as Host.
-                Uri u = new Uri(path);
-                string host = u.Host;
-                PingReply r = null;
+                Uri uri = new Uri(path);
+                string host = uri.Host;
+                PingReply reply = null;
                 try
                 {
-                    r = await p.SendPingAsync(host, 200);
+                    reply = await ping.SendPingAsync(host, 200);
                 }
                 catch (PingException)
                 {
                     // A host that cannot be resolved falls through to Directory.Exists.
                 }
-                if (r?.Status == IPStatus.TimedOut)
+                if (reply?.Status == IPStatus.TimedOut)
                 {
                     return false;
                 }
@@ -268,14 +268,14 @@ namespace BelroNia.Application.Logic
                 if (path.StartsWith("\\\\"))
                 {
 
-                    using Ping p = new Ping();
-                    Uri u = new Uri(path);
-                    string host = u.Host;
-                    PingOptions o = new PingOptions();
-                    o.DontFragment = true;
+                    using Ping ping = new Ping();
+                    Uri uri = new Uri(path);
+                    string host = uri.Host;
+                    PingOptions options = new PingOptions();
+                    options.DontFragment = true;
 
-                    PingReply r = await p.SendPingAsync(host, 10000);
-                    if (r.Status == IPStatus.TimedOut)
+                    PingReply reply = await ping.SendPingAsync(host, 10000);
+                    if (reply.Status == IPStatus.TimedOut)
                     {
                         // A timed-out ping counts as unreachable only if arp also lacks an entry
                         // for the host.
@@ -305,7 +305,7 @@ namespace BelroNia.Application.Logic
 
         public bool IsComputerReachable(string ipAddress)
         {
-            using Process pProcess = new Process
+            using Process process = new Process
             {
                 StartInfo =
                 {
@@ -315,11 +315,11 @@ namespace BelroNia.Application.Logic
                     RedirectStandardOutput = true,
                 }
             };
-            pProcess.Start();
+            process.Start();
 
-            string outputResults = pProcess.StandardOutput.ReadToEnd();
+            string outputResults = process.StandardOutput.ReadToEnd();
 
-            pProcess.WaitForExit();
+            process.WaitForExit();
             return outputResults.Contains(ipAddress);
         }
     }
