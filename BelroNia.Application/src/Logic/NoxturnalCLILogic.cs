@@ -52,7 +52,7 @@ namespace BelroNia.Application.Logic
 
             statusModel.IsOutPut = false;
             var timeOut = (int)new TimeSpan(0, 2, 0).TotalMilliseconds;
-            using (var proccessLogic = new ProcessCLILogic(applicationPath, statusModel, _pathconstants, timeOut))
+            using (var processLogic = new ProcessCLILogic(applicationPath, statusModel, _pathconstants, timeOut))
             {
                 // This handler removes itself after step 1, so the report list is published at
                 // most once per run even if the step is raised again.
@@ -62,7 +62,7 @@ namespace BelroNia.Application.Logic
                     if (e.Step == 1)
                     {
                         List<string> listReport = ParseCLI2ReportList(e.Messages);
-                        proccessLogic.LoadingConfigFinish -= loadingConfigFinish;
+                        processLogic.LoadingConfigFinish -= loadingConfigFinish;
 
                         _eventBusService.PublishReportList(new ReportListHandler()
                         {
@@ -71,15 +71,15 @@ namespace BelroNia.Application.Logic
                         });
                     }
                 };
-                proccessLogic.LoadingConfigFinish += loadingConfigFinish;
-                proccessLogic.FinishHandler += (sender, args) =>
+                processLogic.LoadingConfigFinish += loadingConfigFinish;
+                processLogic.FinishHandler += (sender, args) =>
                 {
                     Console.WriteLine("Get Report From directory, convert to JSON");
                     // TrySetResult ignores any later completion, so the awaited task resolves
                     // once.
                     tcs.TrySetResult(args.StatusModel);
                 };
-                await proccessLogic.BuildWorkItem();
+                await processLogic.BuildWorkItem();
             }
             // If FinishHandler never fires during BuildWorkItem, this await does not complete.
             return await tcs.Task;
@@ -135,15 +135,15 @@ namespace BelroNia.Application.Logic
 
             statusModel.IsOutPut = false;
             var timeOut = (int)new TimeSpan(0, 2, 0).TotalMilliseconds;
-            using (var proccessLogic = new ProcessCLILogic(applicationPath, statusModel, _pathconstants, timeOut))
+            using (var processLogic = new ProcessCLILogic(applicationPath, statusModel, _pathconstants, timeOut))
             {
-                proccessLogic.FinishHandler += (sender, args) =>
+                processLogic.FinishHandler += (sender, args) =>
                 {
                     Console.WriteLine("Get Report From directory, convert to JSON");
                     var outputPath = Path.Combine(outputDir, model.Arg + "_1.pdf");
                     tcs.TrySetResult(outputPath);
                 };
-                await proccessLogic.BuildWorkItem();
+                await processLogic.BuildWorkItem();
             }
             return await tcs.Task;
         }

@@ -31,8 +31,7 @@ namespace BelroNia.Application.Logic
                 WorkingDirectory = "c:\\"
             };
 
-            var applicationPath = _applicationLogic.GetNoxturnalApplicationPath();
-            startInfo.FileName = applicationPath;
+            startInfo.FileName = _applicationLogic.GetNoxturnalApplicationPath();
             var arguments = command;
             Console.WriteLine(arguments);
             Log.Information("Noxturnal CLI: " + arguments);
@@ -62,7 +61,7 @@ namespace BelroNia.Application.Logic
             var progressStatus = RecordProgress.WaitingForAction;
 
 
-            DataReceivedEventHandler outputRecived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
+            DataReceivedEventHandler outputReceived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
             {
                 var output = args.Data;
                 if (!string.IsNullOrEmpty(output))
@@ -71,7 +70,7 @@ namespace BelroNia.Application.Logic
                     finishOutput.Add(output);
                 }
             });
-            DataReceivedEventHandler errorRecived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
+            DataReceivedEventHandler errorReceived = new DataReceivedEventHandler((Object sender, DataReceivedEventArgs args) =>
             {
                 // Any stderr line marks the run as failed; an empty line and the null that signals
                 // end of stream do not.
@@ -82,31 +81,31 @@ namespace BelroNia.Application.Logic
                     progressStatus = RecordProgress.Failed;
                 }
             });
-            Process _exeProcess = new Process { StartInfo = startInfo };
+            Process exeProcess = new Process { StartInfo = startInfo };
             try
             {
-                _exeProcess.OutputDataReceived += outputRecived;
-                _exeProcess.ErrorDataReceived += errorRecived;
+                exeProcess.OutputDataReceived += outputReceived;
+                exeProcess.ErrorDataReceived += errorReceived;
 
                 // Event: Detect on process close.
-                _exeProcess.EnableRaisingEvents = true;
+                exeProcess.EnableRaisingEvents = true;
 
-                _exeProcess.Start();
+                exeProcess.Start();
 
                 // Both stdout and stderr are read asynchronously.
-                _exeProcess.BeginOutputReadLine();
-                _exeProcess.BeginErrorReadLine();
+                exeProcess.BeginOutputReadLine();
+                exeProcess.BeginErrorReadLine();
 
                 // The wait is 12 seconds. Kill(true) also ends child processes, and the wait after it
                 // lets the output events end. If the process has already exited, Kill may throw,
                 // and that exception is ignored.
-                var finished = _exeProcess.WaitForExit(12000);
+                var finished = exeProcess.WaitForExit(12000);
 
-                if (finished == false & _exeProcess.HasExited == false)
+                if (finished == false & exeProcess.HasExited == false)
                 {
                     try {
-                        _exeProcess.Kill(true);
-                        _exeProcess.WaitForExit();
+                        exeProcess.Kill(true);
+                        exeProcess.WaitForExit();
                     }catch( Exception e1 )
                     {
 
@@ -118,7 +117,7 @@ namespace BelroNia.Application.Logic
                 else
                 {
                     // Only the wait without a time-out waits for the redirected output to be read.
-                    _exeProcess.WaitForExit();
+                    exeProcess.WaitForExit();
                 }
 
                 // Contain 2 situation. 1. Process Close function was trigger, 2 WaitForExit on conditional Time away.
@@ -143,11 +142,11 @@ namespace BelroNia.Application.Logic
             }
             finally
             {
-                _exeProcess.OutputDataReceived -= outputRecived;
-                _exeProcess.ErrorDataReceived -= errorRecived;
+                exeProcess.OutputDataReceived -= outputReceived;
+                exeProcess.ErrorDataReceived -= errorReceived;
 
-                _exeProcess.Dispose();
-                _exeProcess = null;
+                exeProcess.Dispose();
+                exeProcess = null;
             }
 
 
