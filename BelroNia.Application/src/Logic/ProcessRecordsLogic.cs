@@ -94,8 +94,7 @@ namespace BelroNia.Application.Logic
 
             try
             {
-                var psi = CreateStartInfo();
-                var result = await RunProcessAsync(psi).ConfigureAwait(false);
+                var result = await RunProcessAsync(CreateStartInfo()).ConfigureAwait(false);
 
                 _recordStatus.Status = result;
 

@@ -77,13 +77,13 @@ namespace BelroNia.Application.Logic
             LoadingConfigFinish = (e, g) => { };
             FinishHandler = (e, g) => { };
 
-            string AppData = _pathConstants.AppDataRoamingPath;
-            if (!Directory.Exists(Path.Combine(AppData, "Data")))
+            string appData = _pathConstants.AppDataRoamingPath;
+            if (!Directory.Exists(Path.Combine(appData, "Data")))
             {
-                Directory.CreateDirectory(Path.Combine(AppData, "Data"));
+                Directory.CreateDirectory(Path.Combine(appData, "Data"));
             }
 
-            OutputDir = Path.Combine(AppData, "Data", Path.GetFileName(RecordStatus.RecordPath));
+            OutputDir = Path.Combine(appData, "Data", Path.GetFileName(RecordStatus.RecordPath));
             RecordStatus.OutputPath = OutputDir;
             Log.Information($"Create Record Directory: {OutputDir}");
 
@@ -351,8 +351,8 @@ namespace BelroNia.Application.Logic
                 catch (Exception ex)
                 {
                     Log.Error("Record: " + RecordStatus.RecordUniqueId + " " + ex.Message);
-                    // 4 is used as a raw RecordProgress value and is cast back by the caller.
-                    tcs.TrySetResult(4);
+                    // A RecordProgress value is passed as int and is cast back by the caller.
+                    tcs.TrySetResult((int)RecordProgress.Failed);
                 }
                 finally
                 {

@@ -30,8 +30,7 @@ namespace BelroNia.Application.Logic
         {
             try
             {
-                var start = GenerateStartInfo();
-                var result = (CLIStatus)await RunProcessAsync(start);
+                var result = (CLIStatus)await RunProcessAsync(GenerateStartInfo());
                 // The file check overrides the tool's own status, so a clean exit with no report
                 // is Failed.
                 if (File.Exists(Path.Combine(_statusModel.OuputPath, _statusModel.OutputFileName)) == false)
