@@ -468,13 +468,13 @@ namespace BelroNia.Application.Logic
                     return message;
                 }
                 //asynchronously read the information from the file. 
-                byte[] b = new byte[fs.Length];
+                byte[] buffer = new byte[fs.Length];
                 // The constructor argument only controls BOM emission. GetString does not strip a
                 // leading BOM, so one would stay in the text.
                 UTF8Encoding utf8 = new UTF8Encoding(true);
-                IAsyncResult r = fs.BeginRead(b, 0, b.Length, null, null);
-                int numBytesToRead = fs.EndRead(r);
-                message = utf8.GetString(b, 0, numBytesToRead); //displaying the text from the file.
+                IAsyncResult asyncResult = fs.BeginRead(buffer, 0, buffer.Length, null, null);
+                int numBytesToRead = fs.EndRead(asyncResult);
+                message = utf8.GetString(buffer, 0, numBytesToRead); //displaying the text from the file.
             }
             return message;
         }

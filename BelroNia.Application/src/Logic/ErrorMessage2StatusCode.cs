@@ -117,7 +117,7 @@ namespace BelroNia.Application.Logic
 
         public string ConvertListOfErrorMessage(List<ErrorMessageModel> model)
         {
-            string tempString = "";
+            string messages = "";
             for (int i = 0; i < model.Count(); i++)
             {
                 if (model[i].Message == null)
@@ -127,10 +127,10 @@ namespace BelroNia.Application.Logic
                     model[i].Message = "null";
                 }
 
-                tempString += ConvertErrorMessage(model[i].Message, model[i].Id) + "\r\n";
+                messages += ConvertErrorMessage(model[i].Message, model[i].Id) + "\r\n";
             }
 
-            return tempString;
+            return messages;
         }
 
     }
