@@ -50,7 +50,7 @@ public sealed class DatabaseFixture : IAsyncLifetime
         using var unitOfWork = new UnitOfWork(NewContext());
         await unitOfWork.DatabaseMigrate();
 
-        await ParameterDataAccess(unitOfWork, context).ModifOrCreateParameters(new List<Parameter>
+        await ParameterDataAccess(unitOfWork, context).ModifyOrCreateParameters(new List<Parameter>
         {
             new() { Name = "AHI", ParameterUniqueId = "AHI", Type = 3 },
             new() { Name = "RecordingStartDate", ParameterUniqueId = "RecordingStartDate", Type = 4 },

@@ -30,7 +30,7 @@ public class ParameterDataAccessTests
         var date = await values.GetParameterValuesFromParameterIdAndRecordId(_db.Date.Id, _db.Records[1].Id);
         Assert.Equal((new DateTime(2024, 2, 20, 22, 15, 0), "20.02.2024 22:15:00"), (date.ValueDateTime!.Value, date.Value));
         Assert.Equal(12.25m, (await values.GetParameterValuesFromParameterIdAndRecordId(_db.Number.Id, _db.Records[1].Id)).ValueNumeric);
-        Assert.False(await values.AnyItemWithhRecordId(-1));
+        Assert.False(await values.AnyItemWithRecordId(-1));
 
         var active = await new DatastoreRepository(context).GetActiveDatasets();
         Assert.Equal("Active", Assert.Single(active).Name);
@@ -46,7 +46,7 @@ public class ParameterDataAccessTests
         var modified = false;
         try
         {
-            await _db.ParameterDataAccess(unitOfWork, context).ModifOrCreateParameters(new List<Parameter>
+            await _db.ParameterDataAccess(unitOfWork, context).ModifyOrCreateParameters(new List<Parameter>
             {
                 new() { Name = "PLMS Index", ParameterUniqueId = "PLMSIndex", Type = 3 },
                 new() { Name = "ODI", ParameterUniqueId = "ODI", Type = 3 }
@@ -56,7 +56,7 @@ public class ParameterDataAccessTests
                 Assert.Equal(2, await check.Parameters.CountAsync(p => p.ParameterUniqueId == "PLMSIndex" || p.ParameterUniqueId == "ODI"));
             }
 
-            await _db.ParameterDataAccess(unitOfWork, context).ModifOrCreateParameters(new List<Parameter>
+            await _db.ParameterDataAccess(unitOfWork, context).ModifyOrCreateParameters(new List<Parameter>
             {
                 new() { Name = "PLMS Index REM", ParameterUniqueId = "PLMSIndex", Type = 3 }
             }, m => modified = m);

@@ -16,7 +16,7 @@ namespace BelroNia.Application.Constants
 
         string OriginalDefaultData { get; }
 
-        string DoucumentsPath { get; }
+        string DocumentsPath { get; }
 
         string AppDataRoamingPath { get; }
 

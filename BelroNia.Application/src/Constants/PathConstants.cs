@@ -46,7 +46,7 @@ namespace BelroNia.Application.Constants
         /// </summary>
         public string OriginalDefaultData { get { return Path.Combine(SharedFolder, "default_data"); } }
 
-        public string DoucumentsPath { get { return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments); } }
+        public string DocumentsPath { get { return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments); } }
 
         public string AppDataRoamingPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lorvitor Medical", "BelroNia"); } }
 

@@ -9,7 +9,7 @@ namespace BelroNia.Application.Interfaces
         /// </summary>
         /// <param name="parameters"></param>
         /// <param name="isModifiedCallback">Receives true if a Parameter was created or Modified else false.</param>
-        Task ModifOrCreateParameters(List<Parameter> parameters, Action<bool> isModifiedCallback);
+        Task ModifyOrCreateParameters(List<Parameter> parameters, Action<bool> isModifiedCallback);
 
         /// <summary>
         ///  Flush stuf to the database;

@@ -9,6 +9,6 @@ namespace BelroNia.Application.Interfaces
         /// <summary>
         /// True if any value row belongs to the record.
         /// </summary>
-        Task<bool> AnyItemWithhRecordId(int recordId);
+        Task<bool> AnyItemWithRecordId(int recordId);
     }
 }

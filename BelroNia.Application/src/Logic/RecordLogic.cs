@@ -1417,7 +1417,7 @@ namespace BelroNia.Application.Logic
                     if (recordStatus.XMLReportNumber > 1)
                     {
                         // since this will now have a different record.Name, a new record needs to be created with the new record.RecordId
-                        recordStatus.RecordId = await recService.GetRecordIdFromyUniqueName(recordUniqueName);
+                        recordStatus.RecordId = await recService.GetRecordIdFromUniqueName(recordUniqueName);
                     }
 
                     // if the record status record id HasValue, it already exists in the database. assigning to the db record, as we need to tell the db to update it

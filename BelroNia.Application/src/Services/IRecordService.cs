@@ -16,7 +16,7 @@ namespace BelroNia.Application.Services
         RecordViewModel GetAllRecordsWithParameters();
         void CreateRecordViewModelFromSQLResult(RecordViewModel viewModel, List<RecordsWithSelectedParametersModel> recWithSelmodel, RecordModel recModel);
         Task<Record?> GetRecord(int id);
-        Task<int?> GetRecordIdFromyUniqueName(string uniqueName);
+        Task<int?> GetRecordIdFromUniqueName(string uniqueName);
         Task<List<Record>> GetRecordsByDatasetId(Guid id);
         /// <summary>
         /// Fills and returns the view model passed in, using the stored procedure's pivoted rows.

@@ -203,7 +203,7 @@ namespace BelroNia.Application.Services
                     return;
                 }
 
-                await _parameterDataAccess.ModifOrCreateParameters(parameters, isModifiedCallback);
+                await _parameterDataAccess.ModifyOrCreateParameters(parameters, isModifiedCallback);
             }
             catch (Exception ex)
             {
@@ -421,7 +421,7 @@ namespace BelroNia.Application.Services
 
             // Retrieve data from the database
             bool hasValues =
-                await _parameterValuesRepository.AnyItemWithhRecordId(parameterValues.First().RecordId);
+                await _parameterValuesRepository.AnyItemWithRecordId(parameterValues.First().RecordId);
 
             // Update the database based on the retrieved data
             if (!hasValues)

@@ -126,7 +126,7 @@ public class RecordService : IRecordService
     {
         return await _repository.GetByIdAsync(id);
     }
-    public async Task<int?> GetRecordIdFromyUniqueName(string uniqueName)
+    public async Task<int?> GetRecordIdFromUniqueName(string uniqueName)
     {
         var record = await _repository.GetRecordIdByRecordUniqueId(uniqueName);
         if (record == null)

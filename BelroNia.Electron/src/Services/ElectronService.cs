@@ -420,7 +420,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                 {
                     Title = "Save To File",
                     Ext = exportModel.EXT,
-                    DefaultPath = _pathConstants.DoucumentsPath,
+                    DefaultPath = _pathConstants.DocumentsPath,
                 };
                 // The chosen path is written back into the model and returned to the renderer on
                 // "export-reply". Cancelling the dialog returns whatever the save dialog yields

@@ -23,9 +23,9 @@ namespace BelroNia.Infrastructure.DataAccess
             _connectionString = applicationLogic.GetConnectionString;
         }
 
-        #region ModifOrCreateParameters
+        #region ModifyOrCreateParameters
 
-        public async Task ModifOrCreateParameters(List<Parameter> parameters, Action<bool> isModifiedCallback)
+        public async Task ModifyOrCreateParameters(List<Parameter> parameters, Action<bool> isModifiedCallback)
         {
             try
             {

@@ -23,7 +23,7 @@ namespace BelroNia.Infrastructure.Repositories
         /// <summary>
         /// Runs as an EXISTS check, so no rows are loaded.
         /// </summary>
-        public async Task<bool> AnyItemWithhRecordId(int recordId)
+        public async Task<bool> AnyItemWithRecordId(int recordId)
         {
             return await _dbSet.AnyAsync(m => m.RecordId == recordId);
         }
