@@ -13,7 +13,7 @@ namespace BelroNia.Application.Services
     {
         Task<List<ParameterViewModel>> GetAllSelectedParameters(List<RecordHeaderModel> headers, List<ParameterViewModel> paramList);
         Task<List<RecordHeaderModel>> GetAllParametersToRecordHeader();
-        void UpdateHeaders(List<RecordHeaderModel> FromTable, List<RecordHeaderModel> allParameters);
+        void UpdateHeaders(List<RecordHeaderModel> fromTable, List<RecordHeaderModel> allParameters);
         Task GetSelectedParametersFromHeaders(List<ParameterViewModel> paramViewModel, RecordModel model);
         Task GetAllSelectedParametersForExport(List<ParameterViewModel> paramViewModel, ExportModel model);
         /// <summary>
@@ -35,7 +35,7 @@ namespace BelroNia.Application.Services
         /// reportParameterIndex picks which report's parameters to read from the recording.
         /// </summary>
         XMLParameters ReadParameters(string recordPath,int reportParameterIndex);
-        Task<List<ParametersValue>> GetParameterValues(XMLParameters XMLParameters,int RecordId);
+        Task<List<ParametersValue>> GetParameterValues(XMLParameters xmlParameters,int recordId);
         Task UpdateParameterValues(List<ParametersValue> parameterValues);
         void ParametersFromNoxturnalToDatabase();
         /// <summary>

@@ -17,8 +17,8 @@ namespace BelroNia.Application.Services
     /// </summary>
     public class ParameterService : IParameterService
     {
-        private readonly IRepository<Parameter> _pRepository;
-        private readonly IRecordLogic _RecordLogic;
+        private readonly IRepository<Parameter> _parameterRepository;
+        private readonly IRecordLogic _recordLogic;
         private readonly IParameterValueLogic _parameterValueLogic;
         private readonly IPathConstants _pathConstants;
         private IDbConstants _dbConstants;
@@ -28,18 +28,18 @@ namespace BelroNia.Application.Services
         private INoxturnalCmdConstants _noxturnalCmdConstants;
 
         public ParameterService(
-            IParameterRepository pRepository,
+            IParameterRepository parameterRepository,
             IParameterValuesRepository parameterValuesRepository,
-            IRecordLogic prl, IParameterValueLogic parameterValueLogic,
+            IRecordLogic recordLogic, IParameterValueLogic parameterValueLogic,
             IParameterDataAccess parameterDataAccess, IPathConstants pathConstants,
             IDbConstants dbConstants, IUnitOfWork unitOfWork,
             INoxturnalCmdConstants noxturnalCmdConstants)
         {
-            _RecordLogic = prl;
+            _recordLogic = recordLogic;
             _parameterValueLogic = parameterValueLogic;
             _pathConstants = pathConstants;
             _dbConstants = dbConstants;
-            _pRepository = pRepository;
+            _parameterRepository = parameterRepository;
             _parameterDataAccess = parameterDataAccess;
             _parameterValuesRepository = parameterValuesRepository;
             _unitOfWork = unitOfWork;
@@ -52,7 +52,7 @@ namespace BelroNia.Application.Services
         /// </summary>
         public async Task<List<ParameterViewModel>> GetAllSelectedParameters(List<RecordHeaderModel> headers, List<ParameterViewModel> paramList)
         {
-            var allParameters = (await _pRepository.GetAllAsync()).ToList();
+            var allParameters = (await _parameterRepository.GetAllAsync()).ToList();
 
             for (int i = 0; i < headers.Count; i++)
             {
@@ -100,7 +100,7 @@ namespace BelroNia.Application.Services
             }
             else
             {
-                var dbParams = (await _pRepository.GetAllAsync()).ToList();
+                var dbParams = (await _parameterRepository.GetAllAsync()).ToList();
                 for (int i = 0; i < dbParams.Count; i++)
                 {
                     paramViewModel.Add(new ParameterViewModel(dbParams[i]));
@@ -110,7 +110,7 @@ namespace BelroNia.Application.Services
         
         public async Task<List<RecordHeaderModel>> GetAllParametersToRecordHeader()
         {
-            var paramList = (await _pRepository.GetAllAsync()).ToList();
+            var paramList = (await _parameterRepository.GetAllAsync()).ToList();
             var recordHeaderList = new List<RecordHeaderModel>();
             for (int i = 0; i < paramList.Count; i++)
             {
@@ -146,7 +146,7 @@ namespace BelroNia.Application.Services
 
             if (fromDB)
             {
-                List<Parameter> dbParams = (await _pRepository.GetAllAsync()).ToList();
+                List<Parameter> dbParams = (await _parameterRepository.GetAllAsync()).ToList();
                 for (int i = 0; i < dbParams.Count; i++)
                 {
                     paramViewModel.Add(new ParameterViewModel(dbParams[i]));
@@ -221,7 +221,7 @@ namespace BelroNia.Application.Services
         {
             try
             {
-                Parameter? parameter = await _pRepository.GetByIdAsync(id);
+                Parameter? parameter = await _parameterRepository.GetByIdAsync(id);
 
                 if (parameter == null)
                 {
@@ -235,8 +235,8 @@ namespace BelroNia.Application.Services
 
                 // Marking the state explicitly makes the row be written even if the entity was
                 // loaded untracked.
-                _pRepository.SetState(parameter, Microsoft.EntityFrameworkCore.EntityState.Modified);
-                _pRepository.Update(parameter);
+                _parameterRepository.SetState(parameter, Microsoft.EntityFrameworkCore.EntityState.Modified);
+                _parameterRepository.Update(parameter);
                 await _unitOfWork.CommitAsync();
             }
             catch (Exception e)
@@ -280,12 +280,12 @@ namespace BelroNia.Application.Services
         /// Builds one value per stored parameter whose Name exactly matches an XML label. Null
         /// entries and empty values are skipped, and so are labels with no matching parameter.
         /// </summary>
-        public async Task<List<ParametersValue>> GetParameterValues(XMLParameters XMLParameters, int RecordId)
+        public async Task<List<ParametersValue>> GetParameterValues(XMLParameters xmlParameters, int recordId)
         {
             var paramValues = new Dictionary<string, ParametersValue>();
-            List<Parameter> allParameters = (await _pRepository.GetAllAsync()).ToList();
+            List<Parameter> allParameters = (await _parameterRepository.GetAllAsync()).ToList();
             
-            foreach (var param in XMLParameters.parameters)
+            foreach (var param in xmlParameters.parameters)
             {
                 if (param is null || string.IsNullOrEmpty(param.value))
                 {
@@ -306,7 +306,7 @@ namespace BelroNia.Application.Services
                     if (!paramValues.TryAdd(dbParam.Name.ToUpper(), new ParametersValue()
                     {
                         ParameterId = dbParam!.Id,
-                        RecordId = RecordId,
+                        RecordId = recordId,
                         Value = values.ValueString,
                         ValueNumeric = values.ValueNumeric,
                         ValueDateTime = values.ValueDateTime
@@ -346,7 +346,6 @@ namespace BelroNia.Application.Services
         public async Task<SyncResult> GetDefaultParametersFromNoxturnal(bool force)
         {
             TaskCompletionSource<SyncResult> tcs = new TaskCompletionSource<SyncResult>();
-            var df = new SyncProcessModel();
             var parameterDataSet = new DataSet();
             var defaultDataPath = _pathConstants.DefaultData;
             parameterDataSet.FolderPath = defaultDataPath;
@@ -358,13 +357,13 @@ namespace BelroNia.Application.Services
                 // The callback clears the temporary parameter dataset from the record logic's
                 // bookkeeping before it reports success, so the next sync starts from a clean
                 // state.
-                var result = await _RecordLogic.SyncOneFolder(parameterDataSet, (_, _) =>
+                var result = await _recordLogic.SyncOneFolder(parameterDataSet, (_, _) =>
                 {
                     Log.Information("Get Parameters from noxturnal complete");
                     var paramFolderpath = Path.GetFileName(_pathConstants.ParameterListDir);
-                    _RecordLogic.ClearLoadingConfigDictionary(_noxturnalCmdConstants.NoxturnalParameterDataset.ToString());
-                    _RecordLogic.RemoveFromProcess(paramFolderpath);
-                    _RecordLogic.RemoveFromFolderDicInRecordManager(_noxturnalCmdConstants.NoxturnalParameterDataset);
+                    _recordLogic.ClearLoadingConfigDictionary(_noxturnalCmdConstants.NoxturnalParameterDataset.ToString());
+                    _recordLogic.RemoveFromProcess(paramFolderpath);
+                    _recordLogic.RemoveFromFolderDicInRecordManager(_noxturnalCmdConstants.NoxturnalParameterDataset);
                     tcs.TrySetResult(SyncResult.CompletedWithoutErrors);
                 });
                 // A scan already in progress is passed straight back to the caller, without
@@ -457,7 +456,7 @@ namespace BelroNia.Application.Services
             var parameters = await GetDefaultParameters(false);
             // The data layer reports through this callback whether anything was modified, and the
             // result is passed on to the record logic.
-            Action<bool> callback = (isModified) => { _RecordLogic.SetHasParamerterChanged(isModified); };
+            Action<bool> callback = (isModified) => { _recordLogic.SetHasParamerterChanged(isModified); };
             await CreateParameter(parameters, callback);
         }
 
@@ -467,7 +466,7 @@ namespace BelroNia.Application.Services
         /// </summary>
         public async Task<string> ExportParameterConfig()
         {
-            var allParameters = (await _pRepository.GetAllAsync()).ToList();
+            var allParameters = (await _parameterRepository.GetAllAsync()).ToList();
             return System.Text.Json.JsonSerializer.Serialize(allParameters);
         }
         
