@@ -28,7 +28,7 @@ namespace BelroNia.Application.Services
         private readonly string _appDataRoamingPath;
         private IConfigurationRoot _configRoot { get; set; }
 
-        private IRecordLogic _RecordLogic;
+        private IRecordLogic _recordLogic;
 
         private IApplicationLogic _applicationLogic { get; set; }
 
@@ -38,13 +38,13 @@ namespace BelroNia.Application.Services
         private readonly string _Password = "Password";
         private readonly string _IntegratedSecurity = "Integrated Security";
 
-        public DatabaseService(IConfiguration configuration, IHostEnvironment env, IDatabaseConfigurationAndModification databaseConfigurationAndModification, IUnitOfWork unitOfWork, IRecordLogic prl, IApplicationLogic applicationLogic, IPathConstants pathConstants)
+        public DatabaseService(IConfiguration configuration, IHostEnvironment env, IDatabaseConfigurationAndModification databaseConfigurationAndModification, IUnitOfWork unitOfWork, IRecordLogic recordLogic, IApplicationLogic applicationLogic, IPathConstants pathConstants)
         {
             _rootPath = env.ContentRootPath;
             _configuration = configuration;
             _databaseConfigurationAndModification = databaseConfigurationAndModification;
             _unitOfWork = unitOfWork;
-            _RecordLogic = prl;
+            _recordLogic = recordLogic;
             _configRoot = (IConfigurationRoot)configuration;
             _applicationLogic = applicationLogic;
             _pathConstants = pathConstants;
@@ -267,7 +267,7 @@ namespace BelroNia.Application.Services
             // RecordLogic is disposed before the settings are reloaded and is only initialized
             // again after every reload, so it reconnects with the connection string just written
             // rather than the old one.
-            _RecordLogic.Dispose();
+            _recordLogic.Dispose();
 
             _configRoot.Reload();
 
@@ -287,7 +287,7 @@ namespace BelroNia.Application.Services
                     }
                 }
             }
-            _RecordLogic.Initialize();
+            _recordLogic.Initialize();
         }
 
         public void ParseConnectionStringToDatabaseViewModel(string connectionString, DatabaseViewModel databaseViewModel)
