@@ -51,7 +51,8 @@ namespace BelroNia.Application.Services
         }
         public async Task GetConfigForDatabase(DatabaseViewModel databaseViewModel)
         {
-            // This returns before parsing, because parsing a null string at line 261 would throw.
+            // This returns before parsing, because parsing a null string in
+            // ParseConnectionStringToDatabaseViewModel would throw.
             if (CheckIfConnectionStringIsNew())
             {
                 databaseViewModel.ConnectionStatus = "Check Connection string";
@@ -251,7 +252,7 @@ namespace BelroNia.Application.Services
             // rejected database never ends up in appsettings.json.
             DatabaseNeedForMigrationType needForMigration = databaseVM.IsNewDatabase ? DatabaseNeedForMigrationType.MigrateForNewDatabase : _databaseConfigurationAndModification.DoesDatabaseVersionSupportCodeBaseVersion(connString);
 
-            // This check comes before the write at line 238, so a database made by a newer client
+            // This check comes before the AddOrUpdateAppSetting write, so a database made by a newer client
             // throws and leaves the stored connection string unchanged.
             if (needForMigration == DatabaseNeedForMigrationType.YouNeedToUpdateYourBelroNiaClient)
             {
@@ -323,7 +324,7 @@ namespace BelroNia.Application.Services
             {
                 var indexOfFieldName = field.IndexOf(fieldName, StringComparison.OrdinalIgnoreCase);
                 // This keeps the text after the field name. For "User Id = sa", that is " = sa",
-                // which line 283 trims to "sa".
+                // which is trimmed to "sa" below.
                 field = field.Substring(indexOfFieldName + fieldName.Length, field.Length - (indexOfFieldName + fieldName.Length));
                 // Only the "=" that separates name and value is removed, so a password such as
                 // "a=b" stays "a=b". SqlConnectionStringBuilder writes such a value in quotes,
