@@ -16,19 +16,19 @@ public class ExportService : Logic.ExportLogic.ExportLogic, IExportService, IDis
     private IDbConstants _dbConstants;
     private IParameterValueLogic _parameterValueLogic;
     private IRepository<Parameter> _repository;
-    private IExportDataAccess _exportDataAceess;
+    private IExportDataAccess _exportDataAccess;
     private readonly IEventBusService _eventBus;
 
     public string _Constraint { get; set; }
     public event EventHandler<ExportProcessHandlerArgs> ProcessHandler;
 
-    public ExportService(IRepository<Parameter> repository, IDbConstants dbConstants, IParameterValueLogic parameterValueLogic, IEventBusService eventBus, IExportDataAccess exportDataAceess)
+    public ExportService(IRepository<Parameter> repository, IDbConstants dbConstants, IParameterValueLogic parameterValueLogic, IEventBusService eventBus, IExportDataAccess exportDataAccess)
     {
         _dbConstants = dbConstants;
         _parameterValueLogic = parameterValueLogic;
         _repository = repository;
         _eventBus = eventBus;
-        _exportDataAceess = exportDataAceess;
+        _exportDataAccess = exportDataAccess;
     }
 
     public async Task Export(ExportModel model)
@@ -66,13 +66,13 @@ public class ExportService : Logic.ExportLogic.ExportLogic, IExportService, IDis
         }
         // Each progress value is written to the console and published, so subscribers get every
         // step the data access layer reports.
-        Action<int> progressReport = (int process) =>
+        Action<int> progressReport = (int progress) =>
         {
-            Console.WriteLine("Progress: " + process);
-            _eventBus.PublishExportProgress(process);
+            Console.WriteLine("Progress: " + progress);
+            _eventBus.PublishExportProgress(progress);
         };
 
-        await _exportDataAceess.ExportPagedEavDataAsync(writer, model, exportedParameters, isCustom, progressReport);
+        await _exportDataAccess.ExportPagedEavDataAsync(writer, model, exportedParameters, isCustom, progressReport);
     }
 
     public void Dispose()
