@@ -56,10 +56,10 @@ public class DatastoreService : IDatastoreService, IDisposable
         return datastores.Select(m => "" + m.Id).ToList();
     }
 
-    public async Task AddSingleDataset(DataSet Item)
+    public async Task AddSingleDataset(DataSet item)
     {
 
-        await _repository.AddAsync(Item);
+        await _repository.AddAsync(item);
         await _unitOfWork.CommitAsync();
     }
 

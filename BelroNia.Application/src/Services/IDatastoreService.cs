@@ -8,7 +8,7 @@ namespace BelroNia.Application.Services
     /// </summary>
     public interface IDatastoreService : IDisposable
     {
-        Task AddSingleDataset(DataSet Item);
+        Task AddSingleDataset(DataSet item);
         Task CreateDataSet(string[] files, Action<string> errorMessage);
         string Errors(List<Dtos.RecordDto> records);
         /// <summary>
