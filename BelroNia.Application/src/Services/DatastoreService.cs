@@ -305,7 +305,7 @@ public class DatastoreService : IDatastoreService, IDisposable
                     Name = directoryName,
                     Id = id,
                     Count = ndbFileCount * -1,
-                    Status = 1,
+                    Status = (int)DatasetProgress.WaitingForAction,
                     Active = true,
                 };
             }
