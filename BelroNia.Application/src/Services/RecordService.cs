@@ -205,8 +205,7 @@ public class RecordService : IRecordService
 
     public async Task<MinMaxViewModel> MinMax(int id)
     {
-        var rv = await _recordDataAccess.MinMaxProcedure(id);
-        return rv;
+        return await _recordDataAccess.MinMaxProcedure(id);
     }
 
     public async Task SetRecordsSync(int recordId, bool isSynced)
