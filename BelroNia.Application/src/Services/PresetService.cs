@@ -139,7 +139,7 @@ public class PresetService : IPresetService
     /// </summary>
     public async Task<int> SaveOrUpdatePreset(PresetModel model)
     {
-        if (model.Name == null!)
+        if (model.Name == null)
         {
             throw new ArgumentNullException("Name for PresetModel is null");
         }
