@@ -269,8 +269,8 @@ public class SettingsService : ISettingsService
                 Log.Error("GetScanSchedule: Could not parse json to object");
                 return new ScanScheduleSettings();
             }
-            var scanScheduleJson = scanScheduleJsonObject.ToObject<ScanScheduleSettings>();
-            if (scanScheduleJson == null)
+            var scanSchedule = scanScheduleJsonObject.ToObject<ScanScheduleSettings>();
+            if (scanSchedule == null)
             {
                 Log.Error("GetScanSchedule: Could not parse json to object");
                 return new ScanScheduleSettings();
@@ -278,8 +278,8 @@ public class SettingsService : ISettingsService
             // IsScanning reflects whether a "BelroNia.AutoScan" process is running now, not what
             // the file says.
             var isRunning = IsProcessRunning("BelroNia.AutoScan");
-            scanScheduleJson!.IsScanning = isRunning;
-            return scanScheduleJson;
+            scanSchedule.IsScanning = isRunning;
+            return scanSchedule;
         }
         catch (Exception e)
         {
