@@ -14,7 +14,7 @@ namespace BelroNia.Application.Services
         Task CreateRecord(Record record);
         Task<List<Record>> GetAllRecords();
         RecordViewModel GetAllRecordsWithParameters();
-        void CreateRecordViewModelFromSQLResult(RecordViewModel viewModel, List<RecordsWithSelectedParametersModel> recWithSelmodel, RecordModel recModel);
+        void CreateRecordViewModelFromSQLResult(RecordViewModel viewModel, List<RecordsWithSelectedParametersModel> recordsWithSelectedParameters, RecordModel recModel);
         Task<Record?> GetRecord(int id);
         Task<int?> GetRecordIdFromUniqueName(string uniqueName);
         Task<List<Record>> GetRecordsByDatasetId(Guid id);

@@ -54,7 +54,7 @@ public class RecordService : IRecordService
     /// Builds the grid model: an "Id" column first, then one column per requested header, and one
     /// JSON row per record keyed by column name.
     /// </summary>
-    public void CreateRecordViewModelFromSQLResult(RecordViewModel viewModel, List<RecordsWithSelectedParametersModel> recWithSelmodel, RecordModel recModel)
+    public void CreateRecordViewModelFromSQLResult(RecordViewModel viewModel, List<RecordsWithSelectedParametersModel> recordsWithSelectedParameters, RecordModel recModel)
     {
         List<RecordHeaderViewModel> headers = new List<RecordHeaderViewModel>();
         string idString = "Id";
@@ -75,7 +75,7 @@ public class RecordService : IRecordService
 
         viewModel.Header = headers;
         viewModel.Items = new List<string>();
-        foreach (var item in recWithSelmodel)
+        foreach (var item in recordsWithSelectedParameters)
         {
             Dictionary<string, string> itemMap = new Dictionary<string, string>();
 
@@ -99,7 +99,7 @@ public class RecordService : IRecordService
         }
         // With no rows the total is 0 and the sort column is left as it was. Otherwise the total
         // comes from the first row, because every row carries the same overall count.
-        if (recWithSelmodel.Count == 0)
+        if (recordsWithSelectedParameters.Count == 0)
         {
             viewModel.TotalRows = 0;
             viewModel.Rows = recModel.Rows;
@@ -107,7 +107,7 @@ public class RecordService : IRecordService
         }
         else
         {
-            viewModel.TotalRows = recWithSelmodel[0].RowCount;
+            viewModel.TotalRows = recordsWithSelectedParameters[0].RowCount;
             viewModel.Rows = recModel.Rows;
             viewModel.Offset = recModel.Offset;
             viewModel.SortColumn = recModel.SortColumn;
