@@ -12,7 +12,7 @@ namespace BelroNia.Application.Interfaces
         /// </summary>
         event EventHandler<int> ExportProgress;
 
-        void PublishExportProgress(int message);
+        void PublishExportProgress(int progress);
 
         event EventHandler<ReportListHandler> SendReportList;
 

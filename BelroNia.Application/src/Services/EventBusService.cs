@@ -8,10 +8,10 @@ public class EventBusService : IEventBusService
 {
 	public event EventHandler<int>? ExportProgress;
 
-	public void PublishExportProgress(int message)
+	public void PublishExportProgress(int progress)
 	{
 		// With no subscribers, publishing does nothing.
-		ExportProgress?.Invoke(this, message);
+		ExportProgress?.Invoke(this, progress);
 	}
 
 	public event EventHandler<ReportListHandler>? SendReportList;

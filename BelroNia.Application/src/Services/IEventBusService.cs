@@ -11,7 +11,7 @@ namespace BelroNia.Application.Services
         /// The export progress value is an int.
         /// </summary>
         event EventHandler<int> ExportProgress;
-        void PublishExportProgress(int message);
+        void PublishExportProgress(int progress);
         event EventHandler<ReportListHandler> SendReportList;
         void PublishReportList(ReportListHandler reportList);
 
