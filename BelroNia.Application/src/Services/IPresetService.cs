@@ -15,7 +15,7 @@ namespace BelroNia.Application.Services
         Task<List<PresetViewModel>> GetPresetList();
         Task<Preset?> GetPresetEntityById(int id);
         /// <summary>
-        /// Returns an int, presumably an id or count.
+        /// Returns the id of the preset the import creates.
         /// </summary>
         Task<int> Import(string file);
         /// <summary>
