@@ -59,8 +59,7 @@ public class SettingsService : ISettingsService
                 output = res.Item2[0];
             return new Tuple<RecordProgress, string>(RecordProgress.Finished, output);
         }
-        var outputString = string.Join(',', res.Item2);
-        return new Tuple<RecordProgress, string>(RecordProgress.Failed, outputString);
+        return new Tuple<RecordProgress, string>(RecordProgress.Failed, string.Join(',', res.Item2));
     }
 
     /// <summary>
@@ -277,8 +276,7 @@ public class SettingsService : ISettingsService
             }
             // IsScanning reflects whether a "BelroNia.AutoScan" process is running now, not what
             // the file says.
-            var isRunning = IsProcessRunning("BelroNia.AutoScan");
-            scanSchedule.IsScanning = isRunning;
+            scanSchedule.IsScanning = IsProcessRunning("BelroNia.AutoScan");
             return scanSchedule;
         }
         catch (Exception e)
