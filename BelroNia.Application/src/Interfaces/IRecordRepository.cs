@@ -7,7 +7,7 @@ namespace BelroNia.Application.Interfaces
     {
         Task<List<Record>> GetRecordsByDatasetId(Guid id);
 
-        Task<Record?> GetRecordIdByRecordUniqueId(string id);
+        Task<Record?> GetRecordByRecordUniqueName(string uniqueName);
 
         Task<List<string>> GetRecordUniqueNamesByDatasetIdAsync(Guid datasetId);
 

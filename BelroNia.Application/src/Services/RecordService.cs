@@ -128,7 +128,7 @@ public class RecordService : IRecordService
     }
     public async Task<int?> GetRecordIdFromUniqueName(string uniqueName)
     {
-        var record = await _repository.GetRecordIdByRecordUniqueId(uniqueName);
+        var record = await _repository.GetRecordByRecordUniqueName(uniqueName);
         if (record == null)
             return null;
 

@@ -22,7 +22,7 @@ namespace BelroNia.Infrastructure.Repositories
             return await _dbSet.Where(m => m.DatasetId.Equals(id)).ToListAsync();
         }
 
-        public async Task<Record> GetRecordIdByRecordUniqueId(string id)
+        public async Task<Record> GetRecordByRecordUniqueName(string id)
         {
             // Throws if more than one record has the same unique name; returns null when none
             // matches.
