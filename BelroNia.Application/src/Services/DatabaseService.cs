@@ -28,7 +28,7 @@ namespace BelroNia.Application.Services
         private readonly string _appDataRoamingPath;
         private IConfigurationRoot _configRoot { get; set; }
 
-        private IRecordLogic _RecordLogic;
+        private IRecordLogic _recordLogic;
 
         private IApplicationLogic _applicationLogic { get; set; }
 
@@ -38,20 +38,21 @@ namespace BelroNia.Application.Services
         private readonly string _Password = "Password";
         private readonly string _IntegratedSecurity = "Integrated Security";
 
-        public DatabaseService(IConfiguration configuration, IHostEnvironment env, IDatabaseConfigurationAndModification databaseConfigurationAndModification, IUnitOfWork unitOfWork, IRecordLogic prl, IApplicationLogic applicationLogic, IPathConstants pathConstants)
+        public DatabaseService(IConfiguration configuration, IHostEnvironment env, IDatabaseConfigurationAndModification databaseConfigurationAndModification, IUnitOfWork unitOfWork, IRecordLogic recordLogic, IApplicationLogic applicationLogic, IPathConstants pathConstants)
         {
             _rootPath = env.ContentRootPath;
             _configuration = configuration;
             _databaseConfigurationAndModification = databaseConfigurationAndModification;
             _unitOfWork = unitOfWork;
-            _RecordLogic = prl;
+            _recordLogic = recordLogic;
             _configRoot = (IConfigurationRoot)configuration;
             _applicationLogic = applicationLogic;
             _pathConstants = pathConstants;
         }
         public async Task GetConfigForDatabase(DatabaseViewModel databaseViewModel)
         {
-            // This returns before parsing, because parsing a null string at line 261 would throw.
+            // This returns before parsing, because parsing a null string in
+            // ParseConnectionStringToDatabaseViewModel would throw.
             if (CheckIfConnectionStringIsNew())
             {
                 databaseViewModel.ConnectionStatus = "Check Connection string";
@@ -251,7 +252,7 @@ namespace BelroNia.Application.Services
             // rejected database never ends up in appsettings.json.
             DatabaseNeedForMigrationType needForMigration = databaseVM.IsNewDatabase ? DatabaseNeedForMigrationType.MigrateForNewDatabase : _databaseConfigurationAndModification.DoesDatabaseVersionSupportCodeBaseVersion(connString);
 
-            // This check comes before the write at line 238, so a database made by a newer client
+            // This check comes before the AddOrUpdateAppSetting write, so a database made by a newer client
             // throws and leaves the stored connection string unchanged.
             if (needForMigration == DatabaseNeedForMigrationType.YouNeedToUpdateYourBelroNiaClient)
             {
@@ -267,7 +268,7 @@ namespace BelroNia.Application.Services
             // RecordLogic is disposed before the settings are reloaded and is only initialized
             // again after every reload, so it reconnects with the connection string just written
             // rather than the old one.
-            _RecordLogic.Dispose();
+            _recordLogic.Dispose();
 
             _configRoot.Reload();
 
@@ -287,7 +288,7 @@ namespace BelroNia.Application.Services
                     }
                 }
             }
-            _RecordLogic.Initialize();
+            _recordLogic.Initialize();
         }
 
         public void ParseConnectionStringToDatabaseViewModel(string connectionString, DatabaseViewModel databaseViewModel)
@@ -323,7 +324,7 @@ namespace BelroNia.Application.Services
             {
                 var indexOfFieldName = field.IndexOf(fieldName, StringComparison.OrdinalIgnoreCase);
                 // This keeps the text after the field name. For "User Id = sa", that is " = sa",
-                // which line 283 trims to "sa".
+                // which is trimmed to "sa" below.
                 field = field.Substring(indexOfFieldName + fieldName.Length, field.Length - (indexOfFieldName + fieldName.Length));
                 // Only the "=" that separates name and value is removed, so a password such as
                 // "a=b" stays "a=b". SqlConnectionStringBuilder writes such a value in quotes,

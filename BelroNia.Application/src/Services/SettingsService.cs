@@ -59,8 +59,7 @@ public class SettingsService : ISettingsService
                 output = res.Item2[0];
             return new Tuple<RecordProgress, string>(RecordProgress.Finished, output);
         }
-        var outputString = string.Join(',', res.Item2);
-        return new Tuple<RecordProgress, string>(RecordProgress.Failed, outputString);
+        return new Tuple<RecordProgress, string>(RecordProgress.Failed, string.Join(',', res.Item2));
     }
 
     /// <summary>
@@ -269,17 +268,16 @@ public class SettingsService : ISettingsService
                 Log.Error("GetScanSchedule: Could not parse json to object");
                 return new ScanScheduleSettings();
             }
-            var scanScheduleJson = scanScheduleJsonObject.ToObject<ScanScheduleSettings>();
-            if (scanScheduleJson == null)
+            var scanSchedule = scanScheduleJsonObject.ToObject<ScanScheduleSettings>();
+            if (scanSchedule == null)
             {
                 Log.Error("GetScanSchedule: Could not parse json to object");
                 return new ScanScheduleSettings();
             }
             // IsScanning reflects whether a "BelroNia.AutoScan" process is running now, not what
             // the file says.
-            var isRunning = IsProcessRunning("BelroNia.AutoScan");
-            scanScheduleJson!.IsScanning = isRunning;
-            return scanScheduleJson;
+            scanSchedule.IsScanning = IsProcessRunning("BelroNia.AutoScan");
+            return scanSchedule;
         }
         catch (Exception e)
         {
