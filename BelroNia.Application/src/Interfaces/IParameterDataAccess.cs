@@ -15,6 +15,6 @@ namespace BelroNia.Application.Interfaces
         ///  Flush stuf to the database;
         /// </summary>
         /// <returns></returns>
-        Task Flush<T>(List<T> listOfItems, string databaseName, int commitBatchSize) where T : class;
+        Task Flush<T>(List<T> listOfItems, string tableName, int commitBatchSize) where T : class;
     }
 }

@@ -135,9 +135,9 @@ namespace BelroNia.Infrastructure.DataAccess
         #endregion
 
         #region SqlBulk
-        public async Task Flush<T>(List<T> listOfItems, string databaseName, int commitBatchSize) where T : class
+        public async Task Flush<T>(List<T> listOfItems, string tableName, int commitBatchSize) where T : class
         {
-            var dataTable = new DataTable(databaseName);
+            var dataTable = new DataTable(tableName);
 
             InitializeStructures(listOfItems[0], dataTable);
 
@@ -149,7 +149,7 @@ namespace BelroNia.Infrastructure.DataAccess
 
                 if (recordCount >= commitBatchSize)
                 {
-                    await WriteToDatabase(databaseName, dataTable);
+                    await WriteToDatabase(tableName, dataTable);
                     dataTable.Clear();
                     recordCount = 0;
                 }
@@ -157,7 +157,7 @@ namespace BelroNia.Infrastructure.DataAccess
 
             if (recordCount > 0)
             {
-                await WriteToDatabase(databaseName, dataTable);
+                await WriteToDatabase(tableName, dataTable);
                 dataTable.Clear();
                 recordCount = 0;
             }

@@ -22,11 +22,11 @@ namespace BelroNia.Infrastructure.Repositories
             return await _dbSet.Where(m => m.DatasetId.Equals(id)).ToListAsync();
         }
 
-        public async Task<Record> GetRecordByRecordUniqueName(string id)
+        public async Task<Record> GetRecordByRecordUniqueName(string uniqueName)
         {
             // Throws if more than one record has the same unique name; returns null when none
             // matches.
-            return await _dbSet.SingleOrDefaultAsync(m => m.RecordUniqueName.Equals(id));
+            return await _dbSet.SingleOrDefaultAsync(m => m.RecordUniqueName.Equals(uniqueName));
         }
 
         public async Task<List<string>> GetRecordUniqueNamesByDatasetIdAsync(Guid datasetId)
