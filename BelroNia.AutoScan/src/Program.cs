@@ -33,7 +33,7 @@ class Program
         // decide whether scan_state still needs to be reset.
         bool cleanFinish = false;
         // **Configure Logging (Serilog)**
-        var logFolder = Path.Combine(pathConstants.AppDataRoamingPath);
+        var logFolder = pathConstants.AppDataRoamingPath;
         var logFilePath = Path.Combine(logFolder, "log_auto_scan.txt");
 
         if (!Directory.Exists(logFolder))

@@ -154,7 +154,7 @@ namespace BelroNia.Application.Services
             }
             else
             {
-                var parameterFolderPath = Path.Combine(_pathConstants.ParameterListDir);
+                var parameterFolderPath = _pathConstants.ParameterListDir;
                 Log.Information("Default parameter path: " + parameterFolderPath);
                 XMLParameters parameters = ReadParameters(parameterFolderPath, 1);
                 XMLParametersToParameterViewModel(paramViewModel, parameters);
