@@ -212,6 +212,7 @@ async function control(req, res, body) {
             emit(input.channel, [null, input.payload]);
             return reply(200, { ok: true });
         case 'POST /menu': {
+            if (!socket) return reply(409, { error: '.NET program not connected' });
             const item = input.id ? { id: String(input.id) } : findMenuItem(state.menu, input.label);
             if (!item) return reply(404, { error: `no menu item labelled ${input.label}` });
             emit('menuItemClicked', item.id);
