@@ -10,6 +10,6 @@ namespace BelroNia.Application.Interfaces
         /// </summary>
         void ExecuteProcedure(Action<DbDataReader, bool> readerCallback, string procedure, Dictionary<string, object> sqlParameters);
 
-        Task ExecutePivotProcedureAsync(Action<DbDataReader, bool> readerCallback, string procedure, Dictionary<string, object> dbDic);
+        Task ExecutePivotProcedureAsync(Action<DbDataReader, bool> readerCallback, string procedure, Dictionary<string, object> sqlParameters);
     }
 }

@@ -24,6 +24,6 @@ namespace BelroNia.Application.Interfaces
         /// </summary>
         /// <param name="id"></param>
         /// <returns></returns>
-        Task<DataSet?> GetQueryableById(Guid id);
+        Task<DataSet?> GetDatasetById(Guid id);
     }
 }

@@ -427,7 +427,7 @@ public class DatastoreService : IDatastoreService, IDisposable
     {
         try
         {
-            var datastore = await _repository.GetQueryableById(new Guid(model.Id));
+            var datastore = await _repository.GetDatasetById(new Guid(model.Id));
             if (datastore == null)
             {
                 throw new Exception("Datastore entry not found");

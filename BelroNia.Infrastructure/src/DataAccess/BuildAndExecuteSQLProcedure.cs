@@ -39,10 +39,10 @@ namespace BelroNia.Infrastructure.DataAccess
         /// Calls back once before any row is read, so the callback reads all result sets itself,
         /// then once with finish set.
         /// </summary>
-        public async Task ExecutePivotProcedureAsync(Action<DbDataReader, bool> readerCallback, string procedure, Dictionary<string, object> dbDic)
+        public async Task ExecutePivotProcedureAsync(Action<DbDataReader, bool> readerCallback, string procedure, Dictionary<string, object> sqlParameters)
         {
             await using var connection = new SqlConnection(_connectionString);
-            await using var command = CreateCommand(connection, procedure, dbDic);
+            await using var command = CreateCommand(connection, procedure, sqlParameters);
             await connection.OpenAsync();
             await using var reader = await command.ExecuteReaderAsync();
             readerCallback(reader, false);

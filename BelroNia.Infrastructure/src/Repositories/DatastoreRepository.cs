@@ -61,7 +61,7 @@ namespace BelroNia.Infrastructure.Repositories
         /// <summary>
         /// Returns null when no data set has this id.
         /// </summary>
-        public async Task<DataSet> GetQueryableById(Guid id)
+        public async Task<DataSet> GetDatasetById(Guid id)
         {
             return await _dbSet
                 .AsQueryable()
