@@ -225,11 +225,11 @@ namespace BelroNia.Electron
             }
 
 
-            var amplitudeLoggerService1 = serviceScope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
+            var amplitudeLogger = serviceScope.ServiceProvider.GetRequiredService<IAmplitudeLoggerService>();
             // Blocks this background thread until the start event has been sent, and only then
             // disposes the service.
-            amplitudeLoggerService1.TrackEvent("start_application", "").GetAwaiter().GetResult();
-            amplitudeLoggerService1.Dispose();
+            amplitudeLogger.TrackEvent("start_application", "").GetAwaiter().GetResult();
+            amplitudeLogger.Dispose();
             
 
 
